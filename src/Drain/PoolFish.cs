@@ -13,7 +13,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
 using DrainTarPit.Drain;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 using WaterAndTarPools.Core;
 

@@ -10,7 +10,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using DrainTarPit.Drain;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace WaterAndTarPools.Drain

@@ -8,7 +8,7 @@
 using System;
 using System.Collections.Generic;
 using DrainTarPit.Drain;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 namespace WaterAndTarPools.Drain

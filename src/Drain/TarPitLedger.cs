@@ -10,7 +10,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using DrainTarPit.Drain;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 using WaterAndTarPools.Core;
 

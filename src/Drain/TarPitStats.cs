@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using BepInEx;
 using DrainTarPit.Drain;
 using HarmonyLib;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 using WaterAndTarPools.Core;
 

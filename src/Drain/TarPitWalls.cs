@@ -12,7 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
-using FensaroCore.Common;
+using KydlCore.Common;
 using DrainTarPit.Drain;
 using DrainTarPit.Building;
 using UnityEngine;

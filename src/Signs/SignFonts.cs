@@ -7,7 +7,7 @@
  * material or the label colour.
  */
 using System.Collections.Generic;
-using FensaroCore.Common;
+using KydlCore.Common;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

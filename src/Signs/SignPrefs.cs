@@ -5,7 +5,7 @@
  */
 using System.Collections.Generic;
 using BepInEx;
-using FensaroCore.Common;
+using KydlCore.Common;
 
 namespace WaterAndTarPools.Signs
 {

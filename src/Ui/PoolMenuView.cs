@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using DrainTarPit.Ui;
+using KydlCore.Ui;
 using UnityEngine;
 using UnityEngine.UIElements;
 

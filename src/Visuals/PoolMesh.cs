@@ -171,8 +171,8 @@ namespace WaterAndTarPools.Visuals
         public static void Refresh()
         {
             // Null settings, before the config is bound, leave the current values.
-            if (PoolSettings.PoolMeshFix != null) _enabled = PoolSettings.PoolMeshFix.Value;
-            if (PoolSettings.PoolMeshReach != null) _reach = Mathf.Clamp(PoolSettings.PoolMeshReach.Value, 1, 24);
+            if (ModSettings.PoolMeshFix != null) _enabled = ModSettings.PoolMeshFix.Value;
+            if (ModSettings.PoolMeshReach != null) _reach = Mathf.Clamp(ModSettings.PoolMeshReach.Value, 1, 24);
             // The new values only show once the meshes are built again.
             WaterAndTarPools.Drain.PoolDebug.MarkMeshDirty(LiquidType.Water);
         }

@@ -1,0 +1,210 @@
+// Stand-in for Unity's UnityEngine.UIElements.VisualElement: the element tree (children kept
+// in order, a parent, a content container that Add/Clear/Children work on, as ScrollView's
+// is its content), name, inline style, class list, enabled state (an element is enabled in
+// the hierarchy only if it and all its parents are), user data, tooltip and event callbacks.
+// UQueryExtensions.Q finds elements by type, name and class. No layout, no drawing.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.UIElements
+{
+    public class VisualElement : Focusable
+    {
+        readonly List<VisualElement> _children = new List<VisualElement>();
+        readonly List<string> _classes = new List<string>();
+        readonly InlineStyle _style = new InlineStyle();
+        VisualElement _parent;
+        bool _enabledSelf = true;
+
+        public VisualElement()
+        {
+            name = "";
+        }
+
+        public string name { get; set; }
+        public object userData { get; set; }
+        public string tooltip { get; set; } = "";
+        public PickingMode pickingMode { get; set; } = PickingMode.Position;
+
+        /// <summary>The element's inline style, as set by code.</summary>
+        public IStyle style => _style;
+
+        public bool visible
+        {
+            get => _style.visibility.keyword != StyleKeyword.Undefined || _style.visibility.value != Visibility.Hidden;
+            set => _style.visibility = value ? Visibility.Visible : Visibility.Hidden;
+        }
+
+        // ------------------------------------------------------------ enabled
+
+        public bool enabledSelf => _enabledSelf;
+
+        public bool enabledInHierarchy => _enabledSelf && (_parent == null || _parent.enabledInHierarchy);
+
+        public void SetEnabled(bool value) { _enabledSelf = value; }
+
+        internal override bool AcceptsPointer => enabledInHierarchy;
+        internal override bool CanFocus => focusable && enabledInHierarchy;
+
+        // ------------------------------------------------------------ tree
+
+        /// <summary>The element children are physically under (its hierarchy parent).</summary>
+        public VisualElement parent => _parent;
+
+        internal override CallbackEventHandler ParentHandler => _parent;
+
+        /// <summary>Where Add, Insert, Clear, Children and the indexer act: this element unless it has a content area.</summary>
+        public virtual VisualElement contentContainer => this;
+
+        public Hierarchy hierarchy => new Hierarchy(this);
+
+        /// <summary>The physical children, whatever the content container is.</summary>
+        public struct Hierarchy
+        {
+            readonly VisualElement _owner;
+            internal Hierarchy(VisualElement owner) { _owner = owner; }
+
+            public VisualElement parent => _owner._parent;
+            public int childCount => _owner._children.Count;
+            public VisualElement this[int key] => _owner._children[key];
+            public void Add(VisualElement child) => Insert(_owner._children.Count, child);
+
+            public void Insert(int index, VisualElement child)
+            {
+                if (child == null) { throw new ArgumentNullException(nameof(child)); }
+                for (VisualElement a = _owner; a != null; a = a._parent)
+                {
+                    if (ReferenceEquals(a, child)) { throw new InvalidOperationException("Cannot add an element to itself or to one of its children."); }
+                }
+                if (index < 0 || index > _owner._children.Count) { throw new ArgumentOutOfRangeException(nameof(index)); }
+                // Moving an element takes it out of its old place first, as UI Toolkit does.
+                if (child._parent != null)
+                {
+                    if (ReferenceEquals(child._parent, _owner) && _owner._children.IndexOf(child) < index) { index--; }
+                    child._parent._children.Remove(child);
+                }
+                child._parent = _owner;
+                _owner._children.Insert(index, child);
+            }
+
+            public void Remove(VisualElement child)
+            {
+                if (child == null) { throw new ArgumentNullException(nameof(child)); }
+                if (!ReferenceEquals(child._parent, _owner)) { throw new ArgumentException("This VisualElement is not my child"); }
+                _owner._children.Remove(child);
+                child._parent = null;
+            }
+
+            public void RemoveAt(int index)
+            {
+                if (index < 0 || index >= _owner._children.Count) { throw new ArgumentOutOfRangeException(nameof(index)); }
+                Remove(_owner._children[index]);
+            }
+
+            public void Clear()
+            {
+                foreach (VisualElement c in _owner._children) { c._parent = null; }
+                _owner._children.Clear();
+            }
+
+            public int IndexOf(VisualElement element) => _owner._children.IndexOf(element);
+            public IEnumerable<VisualElement> Children() => _owner._children.ToArray();
+        }
+
+        public void Add(VisualElement child) => contentContainer.hierarchy.Add(child);
+        public void Insert(int index, VisualElement element) => contentContainer.hierarchy.Insert(index, element);
+        public void Remove(VisualElement element) => contentContainer.hierarchy.Remove(element);
+        public void RemoveAt(int index) => contentContainer.hierarchy.RemoveAt(index);
+        public void Clear() => contentContainer.hierarchy.Clear();
+        public int childCount => contentContainer._children.Count;
+        public VisualElement this[int key] => contentContainer._children[key];
+        public VisualElement ElementAt(int index) => this[index];
+        public int IndexOf(VisualElement element) => contentContainer._children.IndexOf(element);
+        public IEnumerable<VisualElement> Children() => contentContainer._children.ToArray();
+
+        public void RemoveFromHierarchy()
+        {
+            if (_parent != null) { _parent.hierarchy.Remove(this); }
+        }
+
+        /// <summary>True if the element is this one or lies anywhere under it.</summary>
+        public bool Contains(VisualElement child)
+        {
+            for (VisualElement a = child; a != null; a = a._parent)
+            {
+                if (ReferenceEquals(a, this)) { return true; }
+            }
+            return false;
+        }
+
+        public void BringToFront()
+        {
+            if (_parent == null) { return; }
+            _parent._children.Remove(this);
+            _parent._children.Add(this);
+        }
+
+        public void SendToBack()
+        {
+            if (_parent == null) { return; }
+            _parent._children.Remove(this);
+            _parent._children.Insert(0, this);
+        }
+
+        /// <summary>Nothing is drawn, so there is nothing to repaint.</summary>
+        public void MarkDirtyRepaint() { }
+
+        // ------------------------------------------------------------ classes
+
+        public void AddToClassList(string className)
+        {
+            if (!string.IsNullOrEmpty(className) && !_classes.Contains(className)) { _classes.Add(className); }
+        }
+
+        public void RemoveFromClassList(string className) { _classes.Remove(className); }
+        public void ClearClassList() { _classes.Clear(); }
+        public bool ClassListContains(string cls) => _classes.Contains(cls);
+        public IEnumerable<string> GetClasses() => _classes.ToArray();
+
+        public void EnableInClassList(string className, bool enable)
+        {
+            if (enable) { AddToClassList(className); }
+            else { RemoveFromClassList(className); }
+        }
+
+        public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
+
+        public override string ToString() => GetType().Name + " " + name;
+    }
+
+    public static class UQueryExtensions
+    {
+        /// <summary>The first element of type T, the root included, depth first, with that name (null: any) and all those classes.</summary>
+        public static T Q<T>(this VisualElement e, string name = null, params string[] classes) where T : VisualElement
+        {
+            if (e == null) { throw new ArgumentNullException(nameof(e)); }
+            if (e is T t && Matches(e, name, classes)) { return t; }
+            for (int i = 0; i < e.hierarchy.childCount; i++)
+            {
+                T found = e.hierarchy[i].Q<T>(name, classes);
+                if (found != null) { return found; }
+            }
+            return null;
+        }
+
+        public static VisualElement Q(this VisualElement e, string name = null, params string[] classes) => e.Q<VisualElement>(name, classes);
+
+        static bool Matches(VisualElement e, string name, string[] classes)
+        {
+            if (name != null && e.name != name) { return false; }
+            if (classes != null)
+            {
+                foreach (string c in classes)
+                {
+                    if (!e.ClassListContains(c)) { return false; }
+                }
+            }
+            return true;
+        }
+    }
+}
