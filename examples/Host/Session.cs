@@ -126,6 +126,7 @@ namespace Host
             var at = p.transform.position;
             Say("player at " + at.ToString("0.00") + ", ground " + StandInWorld.GroundHeight(at.x, at.z).ToString("0.00", Inv)
                 + (p.InLiquid() ? ", in liquid" : ""));
+            foreach (var f in UnityEngine.Object.FindObjectsByType<global::Fish>()) Say("fish " + f.Describe());
         }
 
         // N strokes start now; the pump pours one every half second of game time.
@@ -199,11 +200,17 @@ namespace Host
         {
             var root = Screen();
             if (root == null || words.Length < 3) { Say("no window is open"); return; }
-            // The field may be several words ("All pools"); the last word is the option.
-            var option = words[words.Length - 1];
-            var fieldName = string.Join(" ", words, 1, words.Length - 2);
-            var drop = Control<Button>(root, fieldName, b => b.ClassListContains("ky-dropdown"));
-            if (drop == null) { Say("no dropdown '" + fieldName + "'"); return; }
+            // Field and option may both be several words ("All pools", "Not set"): the longest
+            // field that names a dropdown wins, the words after it are the option.
+            string option = null, fieldName = null;
+            Button drop = null;
+            for (var k = words.Length - 1; k >= 2 && drop == null; k--)
+            {
+                fieldName = string.Join(" ", words, 1, k - 1);
+                option = string.Join(" ", words, k, words.Length - k);
+                drop = Control<Button>(root, fieldName, b => b.ClassListContains("ky-dropdown"));
+            }
+            if (drop == null) { Say("no dropdown '" + string.Join(" ", words, 1, words.Length - 2) + "'"); return; }
             drop.Click();
             var popup = drop.parent != null ? drop.parent : drop;
             var item = UiTree.All(popup).OfType<Button>().FirstOrDefault(b => b != drop
@@ -228,6 +235,13 @@ namespace Host
                 if (first == null || !string.Equals(Plain(first.text), field, StringComparison.OrdinalIgnoreCase)) continue;
                 var c = UiTree.All(e).OfType<T>().FirstOrDefault(filter);
                 if (c != null) return c;
+            }
+            // A control without a label of its own: the one right under a heading of that name.
+            string heading = null;
+            foreach (var e in UiTree.All(root))
+            {
+                if (e is T own && heading != null && string.Equals(heading, field, StringComparison.OrdinalIgnoreCase) && filter(own)) return own;
+                if (e is Label l && !string.IsNullOrEmpty(l.text)) heading = Plain(l.text);
             }
             return null;
         }

@@ -37,7 +37,7 @@ namespace WaterAndTarPools.Debug {
         /// next run; Guarded itself never reads it.
         /// </summary>
         internal static bool Cancel;
-        private const string Help = "dtp ptest watch [sec] | pour [n] [interval] | tank [R] [wallH] [n] [flood|inject] | matrix | shape <closed|gap|mixed|pillars|island|inside> [water|tar] [rim0|rim1] [n] | walls <open|thick|submerged|full|real> | suite | rim | fields | out [folder] | stop   (report: DrainTarPit.PoolTests.txt; use dtp cleanpools for empty stale water pools)";
+        private const string Help = "dtp ptest watch [sec] | pour [n] [interval] | tank [R] [wallH] [n] [flood|inject] | matrix | shape <closed|gap|mixed|pillars|island|inside> [water|tar] [rim0|rim1] [n] | walls <open|thick|submerged|full|real> | suite | rim | fields | out [folder] | stop   (report: WaterAndTarPools.PoolTests.txt; use dtp cleanpools for empty stale water pools)";
 
         internal static void Run(string[] args) {
             if (RuleLog.IsOn())

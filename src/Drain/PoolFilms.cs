@@ -5,7 +5,9 @@
  * point thinner than PoolFilmDepth. A film whose ground falls away next to it (a slope, or the
  * outer face and top of a wall) slides to its lowest lower neighbour, one point per call, and
  * leaves the pool when that neighbour lies off the grid border. With PoolFilmEvaporates a film on
- * flat ground with nothing film-deep or deeper around it evaporates within 1.5 s. Only the owner
+ * flat ground with nothing film-deep or deeper around it evaporates within 1.5 s, unless the wet
+ * sheet it belongs to is held all round by higher ground (the first strokes into a flat-floored
+ * basin are a shallow pool, not a film). Only the owner
  * of a loaded pump pool runs it, under TarPits.Hold; what leaves is booked in the pool's budget
  * (ShedEdge, Evap) and, while the ledger watches the pool, as a "film" checkpoint.
  */
@@ -49,6 +51,13 @@ namespace WaterAndTarPools.Drain
         /// since every call runs on the main thread.
         /// </summary>
         private static float[] _before;
+        /// <summary>
+        /// Per call: the wet sheet (4-connected wet points) each point belongs to, 0 = not looked
+        /// at yet, and for each sheet whether it can still spread (see SheetOpen).
+        /// </summary>
+        private static int[] _sheet;
+        private static readonly List<bool> _sheetOpen = new List<bool>();
+        private static readonly Stack<int> _walk = new Stack<int>();
 
         private static readonly int[] Ox = { 1, -1, 0, 0 };
         private static readonly int[] Oy = { 0, 0, 1, -1 };
@@ -94,6 +103,9 @@ namespace WaterAndTarPools.Drain
                 if (_before == null || _before.Length < n) _before = new float[n];
                 float[] d0 = _before;
                 for (int i = 0; i < n; i++) d0[i] = d[i];
+                if (_sheet == null || _sheet.Length < n) _sheet = new int[n];
+                System.Array.Clear(_sheet, 0, n);
+                _sheetOpen.Clear();
                 if (ledgerOn) before = HeightWalls.Sum(d, n);
                 // Evaporation per call: a film of the full film depth is gone after EvapSeconds,
                 // e.g. 0.05 m over 1.5 s takes 0.005 m per 0.15 s call.
@@ -172,6 +184,9 @@ namespace WaterAndTarPools.Drain
                         }
                     }
                     if (deeperNear) continue;
+                    // A sheet that higher ground holds on every side is a shallow pool: it stays.
+                    if (_sheet[c] == 0) SheetOpen(c, h, d0, w);
+                    if (!_sheetOpen[_sheet[c] - 1]) continue;
                     float e = Mathf.Min(dc, evapStep);
                     d[c] -= e;
                     evap += e;
@@ -203,6 +218,48 @@ namespace WaterAndTarPools.Drain
             ModLog.Every("PoolFilms:" + v.GetInstanceID(), 5.0, "Pit " + v.name + ": films - " + slid + " points slid down, "
                 + ranOff + " ran off the grid border (" + (edge * cellArea).ToString("0.000") + " m3), "
                 + dried + " evaporating (" + (evap * cellArea).ToString("0.000") + " m3)");
+        }
+
+        /// <summary>
+        /// Marks the wet sheet round point s (4-connected points with liquid at the call's start)
+        /// with a new number and records whether it can still spread: some point of it has a dry
+        /// neighbour whose ground lies below that point's surface, or the grid border beyond it
+        /// (ground continued as in ShedFilms). A sheet with walls round it cannot.
+        /// </summary>
+        private static void SheetOpen(int s, List<float> h, float[] d0, int w)
+        {
+            int stride = w + 1;
+            _sheetOpen.Add(false);
+            int id = _sheetOpen.Count;
+            bool open = false;
+            _sheet[s] = id;
+            _walk.Clear();
+            _walk.Push(s);
+            while (_walk.Count > 0)
+            {
+                int c = _walk.Pop();
+                int cx = c % stride, cy = c / stride;
+                float sc = h[c] + d0[c];
+                for (int k = 0; k < 4; k++)
+                {
+                    int nx = cx + Ox[k], ny = cy + Oy[k];
+                    if (nx < 0 || ny < 0 || nx > w || ny > w)
+                    {
+                        if (2f * h[c] - h[(cy - Oy[k]) * stride + (cx - Ox[k])] < sc) open = true;
+                        continue;
+                    }
+                    int nb = ny * stride + nx;
+                    if (d0[nb] <= 0f)
+                    {
+                        if (h[nb] < sc) open = true;
+                        continue;
+                    }
+                    if (_sheet[nb] != 0) continue;
+                    _sheet[nb] = id;
+                    _walk.Push(nb);
+                }
+            }
+            _sheetOpen[id - 1] = open;
         }
     }
 }

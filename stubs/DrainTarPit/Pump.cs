@@ -1,8 +1,10 @@
 // Replacement for DrainTarPit's hand pump, as the host drives it: Pour(liquid, strokes) pumps one
 // stroke every 0.5 s of game time from the local player's hand (eye height) towards the crosshair.
 // Each stroke asks the pool mod for the water's colour, plays the splash clip where the stream
-// comes down, and hands the stroke to PoolHooks.Deposit.
+// comes down, and hands the stroke to PoolHooks.Deposit. Given a pump piece, the water goes through
+// it (its intake hoses draw where their strainer sits) and the colour is asked for that pump.
 using System.Collections;
+using DrainTarPit.Building;
 using UnityEngine;
 
 namespace DrainTarPit.Drain
@@ -29,7 +31,8 @@ namespace DrainTarPit.Drain
         }
 
         // Starts pumping and says so, or says why it cannot. A new pour replaces one still running.
-        public static string Pour(PumpLiquid liquid, int strokes)
+        // pump: the pump piece the water goes through, null for the hand pump.
+        public static string Pour(PumpLiquid liquid, int strokes, DtpPiece pump = null)
         {
             var plugin = DrainTarPitPlugin.Instance;
             if (plugin == null) return "pump: DrainTarPit is not loaded";
@@ -40,23 +43,23 @@ namespace DrainTarPit.Drain
             if (Player.m_localPlayer == null || Camera.main == null) return "pump: no player in a world";
             strokes = Mathf.Clamp(strokes, 1, 1000);
             if (_running != null) plugin.StopCoroutine(_running);
-            _running = plugin.StartCoroutine(Run(liquid, strokes));
+            _running = plugin.StartCoroutine(Run(liquid, strokes, pump));
             return "pump: " + strokes + " stroke(s) of " + liquid.ToString().ToLowerInvariant() + ", one every "
                 + StrokeInterval.ToString("0.0") + " s, " + ModSettings.VolumePerStroke.Value.ToString("0.00") + " m3 each";
         }
 
-        private static IEnumerator Run(PumpLiquid liquid, int strokes)
+        private static IEnumerator Run(PumpLiquid liquid, int strokes, DtpPiece pump)
         {
             for (int i = 0; i < strokes; i++)
             {
                 if (i > 0) yield return new WaitForSeconds(StrokeInterval);
-                if (!Stroke(liquid)) break;
+                if (!Stroke(liquid, pump)) break;
             }
             _running = null;
         }
 
         // One stroke; false when pumping has to stop (no player any more, switched off).
-        private static bool Stroke(PumpLiquid liquid)
+        private static bool Stroke(PumpLiquid liquid, DtpPiece pump)
         {
             Camera cam = Camera.main;
             if (Player.m_localPlayer == null || cam == null || !ModSettings.On) return false;
@@ -71,7 +74,8 @@ namespace DrainTarPit.Drain
                 var colourFor = PoolHooks.WaterColourFor;
                 if (colourFor != null)
                 {
-                    try { LastColour = colourFor(null, null, landing); }
+                    // The source end is left to the pool mod: it follows the pump's intake chain.
+                    try { LastColour = colourFor(pump, null, landing); }
                     catch (System.Exception e) { DtpLog.Every("colour", 10f, "pump: water colour failed: " + e.Message); }
                 }
                 Splash(landing);

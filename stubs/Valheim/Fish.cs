@@ -2,7 +2,8 @@
 // gravity: each fixed step (FixedUpdate -> CustomFixedUpdate) the owner reads its water level
 // (GetWaterLevel: the surface of the sea volume it is in), picks a waypoint around its spawn point
 // when it has none or its swim time ran out (RandomizeWaypoint), and steers towards it
-// (SwimDirection, which turns back from land ahead when asked to). Out of water it falls and flops.
+// (SwimDirection); it flees from a player close by, and only then asks SwimDirection to turn back
+// from land ahead. Out of water it falls and flops.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -50,6 +51,9 @@ public class Fish : MonoBehaviour
     private int m_isColliding;
     private bool m_isJumping;
 
+    // horizontal distance (m) from the player within which the fish flees
+    private const float FleeRange = 2.5f;
+
     private void Awake()
     {
         m_body = GetComponent<Rigidbody>();
@@ -94,12 +98,20 @@ public class Fish : MonoBehaviour
         float now = Time.time;
         m_swimTimer -= fixedDeltaTime;
         if ((!m_haveWaypoint || m_swimTimer <= 0f) && now >= m_blockChange) RandomizeWaypoint(true, now);
-        if (m_haveWaypoint)
+        // A player close by scares the fish away; only that flight looks out for land ahead.
+        Player scare = Player.m_localPlayer;
+        Vector3 away = scare != null ? p - scare.transform.position : Vector3.zero;
+        away.y = 0f;
+        if (scare != null && away.magnitude < FleeRange && away.sqrMagnitude > 1e-6f)
+        {
+            SwimDirection(away.normalized, true);
+        }
+        else if (m_haveWaypoint)
         {
             Vector3 target = m_waypointFF != null ? m_waypointFF.transform.position : m_waypoint;
             Vector3 to = target - p;
             if (to.magnitude < 0.3f) m_haveWaypoint = false;
-            else SwimDirection(to.normalized, true);
+            else SwimDirection(to.normalized, false);
         }
         else
         {

@@ -1,7 +1,8 @@
 // Stand-in for the game's prefab assets: the few vanilla prefabs the mods clone or the host
-// builds and spawns (TarLiquid, sign, wood_pole, walls, Fish1, portal_wood, Player) and their
-// materials. Like assets they are made once and outlive worlds: they sit under an inactive
-// DontDestroyOnLoad container, so none of their scripts runs; instances are Instantiate'd copies.
+// builds and spawns (TarLiquid, sign, wood_pole, walls, Fish1, portal_wood, Player), their
+// materials and the game's emoji TMP fonts (NotoEmoji Regular and Light). Like assets they are
+// made once and outlive worlds: they sit under an inactive DontDestroyOnLoad container, so none
+// of their scripts runs; instances are Instantiate'd copies.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -50,6 +51,9 @@ public static class StandInPrefabs
         WoodMaterial = Mat("woodwall", "Custom/Piece", new Color(0.55f, 0.4f, 0.25f, 1f));
         StoneMaterial = Mat("stonewall", "Custom/Piece", new Color(0.5f, 0.5f, 0.5f, 1f));
         WaterMaterial = Mat("water", "Custom/Water", new Color(0.2f, 0.4f, 0.5f, 0.8f));
+        // Loaded with the game's assets, so Resources.FindObjectsOfTypeAll finds them.
+        new TMP_FontAsset { name = "NotoEmoji-Regular SDF" };
+        new TMP_FontAsset { name = "NotoEmoji-Light SDF" };
 
         s_prefabs.Add(TarLiquid());
         s_prefabs.Add(SignPrefab());
@@ -134,6 +138,8 @@ public static class StandInPrefabs
         GameObject text = Child(go, "Text");
         text.transform.localPosition = new Vector3(0f, 0f, -0.03f);
         var tmp = text.AddComponent<TextMeshPro>();
+        // The prefab's text holds its font (no Awake runs under the container).
+        tmp.font = TMP_Settings.defaultFontAsset;
         tmp.fontSize = 3f;
         tmp.fontSizeMin = 1f;
         tmp.fontSizeMax = 8f;

@@ -38,13 +38,24 @@ namespace KydlCore.Ui
             return partial;
         }
 
-        // Presses the Button as a pointer would; false when there is none.
+        // Presses the Button as a pointer would, else flips the Toggle of that label (a click on a
+        // toggle does); false when there is neither.
         public static bool Click(VisualElement root, string text)
         {
             var b = FindButton(root, text);
-            if (b == null) return false;
-            b.Click();
-            return true;
+            if (b != null)
+            {
+                b.Click();
+                return true;
+            }
+            foreach (var e in All(root))
+            {
+                if (!(e is Toggle t) || !t.enabledInHierarchy) continue;
+                if (!string.Equals((t.label ?? "").Trim(), (text ?? "").Trim(), System.StringComparison.OrdinalIgnoreCase)) continue;
+                t.value = !t.value;
+                return true;
+            }
+            return false;
         }
 
         // A pointer press on any element: a Button is clicked, anything else (a letter box) gets
