@@ -24,10 +24,14 @@ namespace WaterAndTarPools.Tests
             Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
             prepare?.Invoke(Path.Combine(Dir, "BepInEx", "config"));
             // The mod's DLL stays loaded between the games of one test run while game time starts
-            // again at 0: the sign piece's once-per-process guard and the time of the next world
-            // style check are cleared as a new game process would have them.
+            // again at 0: the sign piece's once-per-process guard, the time of the next world
+            // style check and the copies of the ocean look and the styles are cleared as a new game process would
+            // have them.
             typeof(Plugin).GetField("_signRegistered", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             typeof(WaterAndTarPools.Signs.PoolStyles).GetField("_nextWorldCheck", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
+            WaterAndTarPools.Visuals.PoolWater.ResetLook(true);
+            foreach (DrainTarPit.WaterStyleOption style in Enum.GetValues(typeof(DrainTarPit.WaterStyleOption)))
+                WaterAndTarPools.Visuals.PoolWater.ResetStyle(style);
             // Tunables live in memory only, so a new process starts them at their defaults.
             foreach (var t in KydlCore.Common.Tunable.All) t.BoxedValue = t.GetType().GetProperty("DefaultValue").GetValue(t);
             Session = Session.Start(Dir, Lines.Add);
