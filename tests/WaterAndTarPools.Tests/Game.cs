@@ -25,8 +25,8 @@ namespace WaterAndTarPools.Tests
             prepare?.Invoke(Path.Combine(Dir, "BepInEx", "config"));
             // The mod's DLL stays loaded between the games of one test run while game time starts
             // again at 0: the sign piece's once-per-process guard, the time of the next world
-            // style check and the copies of the ocean look and the styles are cleared as a new game process would
-            // have them.
+            // style check and the copies of the ocean look and the styles are cleared, as a new
+            // game process would have them.
             typeof(Plugin).GetField("_signRegistered", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             typeof(WaterAndTarPools.Signs.PoolStyles).GetField("_nextWorldCheck", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
             WaterAndTarPools.Visuals.PoolWater.ResetLook(true);
