@@ -40,7 +40,7 @@ namespace DrainTarPit
             WaterSplashVolume = c.Bind("Water", "WaterSplashVolume", 0.6f, new ConfigDescription("Volume of the water splash (0 = silent).", new AcceptableValueRange<float>(0f, 1f)));
             WaterSlugFlow = c.Bind("Water", "WaterSlugFlow", true, "Show a slug of water travelling through see-through hoses on every stroke.");
 
-            VolumePerStroke = c.Bind("Pump", "VolumePerStroke", 0.5f, new ConfigDescription("Liquid moved by one pump stroke (m3).", new AcceptableValueRange<float>(0.05f, 5f)));
+            VolumePerStroke = c.Bind("Pump", "VolumePerStroke", 6f, new ConfigDescription("Liquid moved by one pump stroke (m3).", new AcceptableValueRange<float>(0.05f, 20f)));
             NozzlePressure = c.Bind("Pump", "NozzlePressure", 6f, new ConfigDescription("Speed of the stream leaving the nozzle (m/s).", new AcceptableValueRange<float>(0.5f, 30f)));
             MaxChainPieces = c.Bind("Pump", "MaxChainPieces", 10, new ConfigDescription("Longest hose chain a pump can follow (pieces).", new AcceptableValueRange<int>(1, 64)));
 

@@ -21,8 +21,11 @@ namespace WaterAndTarPools.Tests
         internal Game(Action<string> prepare = null)
         {
             Dir = Path.Combine(Path.GetTempPath(), "wtp-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(Dir, "BepInEx", "config"));
-            prepare?.Invoke(Path.Combine(Dir, "BepInEx", "config"));
+            Directory.CreateDirectory(ConfigDir);
+            // The tests pump in strokes of half a cubic metre (DrainTarPit's default is 6), so a
+            // small dug bowl takes several strokes before it is full.
+            File.WriteAllText(Path.Combine(ConfigDir, "com.velvemex.DrainTarPit.cfg"), "[Pump]\nVolumePerStroke = 0.5\n");
+            prepare?.Invoke(ConfigDir);
             // The mod's DLL stays loaded between the games of one test run while game time starts
             // again at 0: the sign piece's once-per-process guard, the time of the next world
             // style check and the copies of the ocean look and the styles are cleared, as a new
