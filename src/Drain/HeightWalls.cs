@@ -36,11 +36,10 @@ namespace WaterAndTarPools.Drain
             int head = 0;
             int[] ox = { 1, -1, 0, 0 };
             int[] oy = { 0, 0, 1, -1 };
-            // Seeds: raised cells with an open neighbour. A cell listed twice is seeded once,
-            // since its landing is already set the second time.
+            // Seeds: raised cells with an open neighbour, each landing on the first such
+            // neighbour in the fixed direction order.
             foreach (int cell in raisedCells)
             {
-                if (cell < 0 || cell >= n || landing[cell] >= 0) continue;
                 int x = cell % stride, y = cell / stride;
                 for (int k = 0; k < 4; k++)
                 {
@@ -82,10 +81,7 @@ namespace WaterAndTarPools.Drain
         internal static double Sum(List<float> d, int n)
         {
             double s = 0;
-            // n larger than the list would read past its end; the callers check the count first,
-            // and the bound here keeps a short list from throwing in a ledger-only sum.
-            int m = d == null ? 0 : System.Math.Min(n, d.Count);
-            for (int i = 0; i < m; i++) s += d[i];
+            for (int i = 0; i < n; i++) s += d[i];
             if (RuleLog.IsOn())
                 RuleLog.Every("HeightWalls.Sum", 2d, string.Format("HeightWalls.Sum(n={0}): returns {1:0.000}", n, s));
             return s;
