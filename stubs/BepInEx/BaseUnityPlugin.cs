@@ -22,7 +22,6 @@ namespace BepInEx
             Init();
         }
 
-        public PluginInfo Info { get { Init(); return _info; } }
         public ConfigFile Config { get { Init(); return _config; } }
         public ManualLogSource Logger { get { Init(); return _logger; } }
 
@@ -38,9 +37,7 @@ namespace BepInEx
             {
                 info = new PluginInfo
                 {
-                    Metadata = meta,
-                    Location = type.Assembly.Location,
-                    Dependencies = type.GetCustomAttributes(typeof(BepInDependency), true).Cast<BepInDependency>().ToArray()
+                    Metadata = meta
                 };
                 Chainloader.PluginInfos[meta.GUID] = info;
             }

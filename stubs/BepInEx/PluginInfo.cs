@@ -7,8 +7,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
-        public IEnumerable<BepInDependency> Dependencies { get; internal set; } = new BepInDependency[0];
 
         public override string ToString()
         {

@@ -9,8 +9,6 @@ namespace DrainTarPit.Drain
 {
     public class HoseEnd
     {
-        public DtpPiece Piece;
-        public DtpKind Kind;
         // Where the far end draws (a strainer's tip; another piece's position).
         public Vector3 StrainerTip;
     }
@@ -51,8 +49,6 @@ namespace DrainTarPit.Drain
                     walk.Ok = true;
                     walk.Terminal = new HoseEnd
                     {
-                        Piece = at,
-                        Kind = at.Kind,
                         StrainerTip = at.Kind == DtpKind.Strainer ? at.TipPosition : at.transform.position
                     };
                     return walk;

@@ -177,12 +177,5 @@ namespace DrainTarPit.Drain
             }
             return lines;
         }
-
-        // The pool a strainer or character was last seen in, or null.
-        internal static LiquidVolume PoolOf(Component who)
-        {
-            LiquidVolume v;
-            return who != null && In.TryGetValue(who, out v) ? v : null;
-        }
     }
 }

@@ -17,7 +17,6 @@ namespace DrainTarPit.Drain
         public static int Strokes;
         public static int Splashes;
         public static WaterColour LastColour;
-        public static Vector3 LastLanding;
 
         private static Coroutine _running;
 
@@ -26,7 +25,6 @@ namespace DrainTarPit.Drain
             Strokes = 0;
             Splashes = 0;
             LastColour = null;
-            LastLanding = Vector3.zero;
             _running = null;
         }
 
@@ -68,7 +66,6 @@ namespace DrainTarPit.Drain
             // The hand holds the nozzle a little in front of the eyes.
             Vector3 nozzle = cam.transform.position + dir * 0.4f;
             Vector3 landing = Arc(nozzle, dir);
-            LastLanding = landing;
             if (liquid == PumpLiquid.Water)
             {
                 var colourFor = PoolHooks.WaterColourFor;

@@ -22,12 +22,7 @@ public class ItemDrop : MonoBehaviour
 {
     public class ItemData
     {
-        public string m_name = "";
-        public int m_stack = 1;
-        public override string ToString() { return m_name + " x" + m_stack; }
     }
-
-    public ItemData m_itemData = new ItemData();
 }
 
 public class Character : MonoBehaviour, Hoverable
@@ -173,17 +168,7 @@ public class Character : MonoBehaviour, Hoverable
         return m_liquidDepth > 0f;
     }
 
-    public float GetLiquidDepth()
-    {
-        UpdateLiquid();
-        return m_liquidDepth;
-    }
-
-    public bool IsOnGround() { return m_onGround; }
     public bool IsDead() { return m_health <= 0f; }
-    public bool IsSwimming() { return m_liquidDepth > m_swimDepth; }
-
-    public bool IsOwner() { return m_nview != null && m_nview.IsOwner(); }
 
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {

@@ -32,17 +32,6 @@ public class Localization
         m_words[key] = text ?? "";
     }
 
-    public bool TryTranslate(string key, out string text)
-    {
-        if (key.Length > 0 && key[0] == '$') key = key.Substring(1);
-        return m_words.TryGetValue(key, out text);
-    }
-
-    public string Translate(string key)
-    {
-        return TryTranslate(key, out string t) ? t : key;
-    }
-
     // Every $token (letters, digits, '_') with a known word is replaced.
     public string Localize(string text)
     {

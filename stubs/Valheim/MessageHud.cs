@@ -1,6 +1,6 @@
 // Stand-in for Valheim's MessageHud: the messages shown to the player (top left, centre). Each
-// one is localized, kept in a short history and raised through MessageHud.Shown, which the host
-// listens to (with no listener the message goes to standard output).
+// one is localized and raised through MessageHud.Shown, which the host listens to (with no
+// listener the message goes to standard output).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -17,8 +17,6 @@ public class MessageHud : MonoBehaviour
 
     public static event Action<MessageType, string> Shown;
 
-    public readonly List<string> m_history = new List<string>();
-
     private void Awake()
     {
         instance = this;
@@ -33,8 +31,6 @@ public class MessageHud : MonoBehaviour
     {
         if (Localization.instance != null) text = Localization.instance.Localize(text);
         if (amount > 1) text += " x" + amount;
-        m_history.Add(type + ": " + text);
-        if (m_history.Count > 200) m_history.RemoveAt(0);
         Action<MessageType, string> sink = Shown;
         if (sink != null) sink(type, text);
         else System.Console.WriteLine("[" + type + "] " + text);

@@ -9,7 +9,6 @@ public class Piece : MonoBehaviour
 {
     public string m_name = "";
     public string m_description = "";
-    public Sprite m_icon;
     public bool m_groundOnly;
     public bool m_notOnFloor;
     public bool m_onlyInTeleportArea;
@@ -17,33 +16,15 @@ public class Piece : MonoBehaviour
     public bool m_canRotate = true;
 
     private ZNetView m_nview;
-    private static readonly List<Piece> s_allPieces = new List<Piece>();
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_nview != null && m_nview.IsValid()) s_allPieces.Add(this);
-    }
-
-    private void OnDestroy()
-    {
-        s_allPieces.Remove(this);
-    }
-
-    public static List<Piece> GetAllPieces()
-    {
-        s_allPieces.RemoveAll(p => p == null);
-        return s_allPieces;
     }
 
     public void SetCreator(long uid)
     {
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
-    }
-
-    public long GetCreator()
-    {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L) : 0L;
     }
 }
 
@@ -51,7 +32,6 @@ public class Sign : MonoBehaviour, Hoverable, Interactable
 {
     public TMP_Text m_textWidget;
     public string m_name = "$piece_sign";
-    public int m_characterLimit = 50;
 
     private ZNetView m_nview;
     private uint m_lastRevision = uint.MaxValue;
@@ -78,17 +58,6 @@ public class Sign : MonoBehaviour, Hoverable, Interactable
         return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_text, "") : "";
     }
 
-    // What typing into the sign's text box does.
-    public void SetText(string text)
-    {
-        if (m_nview == null || !m_nview.IsValid()) return;
-        text = text ?? "";
-        if (text.Length > m_characterLimit) text = text.Substring(0, m_characterLimit);
-        m_nview.ClaimOwnership();
-        m_nview.GetZDO().Set(ZDOVars.s_text, text);
-        UpdateText();
-    }
-
     public string GetHoverText()
     {
         string t = "\"" + GetText() + "\"\n[<color=yellow><b>$KEY_Use</b></color>] $piece_sign_input";
@@ -100,7 +69,7 @@ public class Sign : MonoBehaviour, Hoverable, Interactable
         return Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
     }
 
-    // The game opens a text box here; the stand-in has none (SetText is what it would do).
+    // The game opens a text box here; the stand-in has none.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         return !hold;

@@ -3,7 +3,7 @@
 // build piece is selected runs UpdatePlacementGhost (a ghost copy of the piece at the crosshair,
 // its m_placementStatus from the piece's rules) and places it when asked (TryPlacePiece).
 // LateUpdate keeps the camera at eye height, looking where the player aims. Stand-in only:
-// StandAt, Aim/AimAt, StandInMove, StandInPressJump, SetSelectedPiece, PlaceSelectedPiece,
+// StandAt, Aim/AimAt, StandInPressJump, SetSelectedPiece, PlaceSelectedPiece,
 // HoverText and Use stand for a player's keys and mouse.
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -105,7 +105,6 @@ public class Player : Humanoid
     }
 
     public long GetPlayerID() { return ZDOMan.GetSessionID(); }
-    public string GetPlayerName() { return GetHoverName(); }
 
     public Vector3 EyePosition()
     {
@@ -229,10 +228,6 @@ public class Player : Humanoid
         return true;
     }
 
-    public Piece GetSelectedPiece() { return m_buildPiece; }
-
-    public void RotatePiece(int steps) { m_placeRotation += steps; }
-
     // Places the selected piece at the crosshair now (ghost update, then the game's placement).
     public bool PlaceSelectedPiece()
     {
@@ -241,9 +236,7 @@ public class Player : Humanoid
         return TryPlacePiece(m_buildPiece);
     }
 
-    public GameObject PlacementGhost { get { return m_placementGhost; } }
     public PlacementStatus CurrentPlacementStatus { get { return m_placementStatus; } }
-    public bool PlacementGhostValid { get { return m_placementGhostValid; } }
     public GameObject LastPlaced { get { return m_lastPlaced; } }
 
     // ------------------------------------------------------------ hover and use
@@ -326,13 +319,6 @@ public class Player : Humanoid
         Aim(yaw, pitch);
     }
 
-    public void StandInMove(Vector3 direction, bool run)
-    {
-        m_inputMove = direction;
-        m_inputRun = run;
-    }
-
     public void StandInPressJump() { m_inputJump = true; }
-    public void StandInPressAttack() { m_inputAttack = true; }
     public void StandInSetCamera(Camera cam) { m_camera = cam; }
 }

@@ -52,12 +52,6 @@ public static class StandInGround
         Bounds();
     }
 
-    public static void Reset()
-    {
-        s_bowls.Clear();
-        Bounds();
-    }
-
     public static List<Bowl> Save() { return new List<Bowl>(s_bowls); }
 
     public static void Load(List<Bowl> bowls)
@@ -175,11 +169,6 @@ public class StandInTerrain : Collider
     {
         if (!enabled || !gameObject.activeInHierarchy) return false;
         return center.y - radius <= StandInGround.Height(center.x, center.z);
-    }
-
-    public override Vector3 ClosestPoint(Vector3 position)
-    {
-        return new Vector3(position.x, StandInGround.Height(position.x, position.z), position.z);
     }
 
     private static float Above(Vector3 o, Vector3 d, float t)

@@ -25,13 +25,6 @@ public static class StandInPrefabs
         return new List<GameObject>(s_prefabs);
     }
 
-    public static GameObject Get(string name)
-    {
-        foreach (GameObject p in All())
-            if (p.name == name) return p;
-        return null;
-    }
-
     private static Material Mat(string name, string shader, Color color)
     {
         var m = new Material(Shader.Find(shader));

@@ -25,7 +25,6 @@ public static class StandInWorld
     private static readonly System.Random s_random = new System.Random();
 
     public static bool Running { get; private set; }
-    public static Player LocalPlayer { get { return Player.m_localPlayer; } }
     public static Camera MainCamera { get; private set; }
     public static WaterVolume Ocean { get; private set; }
 
@@ -84,7 +83,7 @@ public static class StandInWorld
         EnsureUi();
         List<GameObject> prefabs = StandInPrefabs.All();
 
-        ZNet.World = save != null && save.World != null ? save.World : new World { m_name = WorldName, m_uid = NewId(), m_seedName = "standin" };
+        ZNet.World = save != null && save.World != null ? save.World : new World { m_name = WorldName, m_uid = NewId() };
         ZDOMan.instance = new ZDOMan(NewId());
         ZRoutedRpc.instance = new ZRoutedRpc();
         new GameObject("_NetworkManager").AddComponent<ZNet>();

@@ -1,8 +1,8 @@
 // Stand-in for Valheim's Terminal (the in-game console's base) and Console. Commands live in one
 // static table: new Terminal.ConsoleCommand(name, description, action) adds one (mods do this at
 // load, before any world). TryRunCommand splits a line into words and runs the command named by
-// the first. Print adds a line to the console's history and raises Terminal.Printed, which the
-// host listens to (with no listener the line goes to standard output).
+// the first. Print raises Terminal.Printed, which the host listens to (with no listener the line
+// goes to standard output).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -15,12 +15,10 @@ public class Terminal : MonoBehaviour
     {
         // Args[0] is the command's name, the rest are the words after it.
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
             Args = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
         }
@@ -54,9 +52,6 @@ public class Terminal : MonoBehaviour
     // Every printed line, wherever it came from (stand-in: for the host).
     public static event Action<string> Printed;
 
-    public readonly List<string> m_history = new List<string>();
-    private const int MaxHistory = 500;
-
     static Terminal()
     {
         new ConsoleCommand("help", "lists the console commands", args =>
@@ -70,8 +65,6 @@ public class Terminal : MonoBehaviour
     public void Print(string text)
     {
         text = text ?? "";
-        m_history.Add(text);
-        if (m_history.Count > MaxHistory) m_history.RemoveAt(0);
         Action<string> sink = Printed;
         if (sink != null) sink(text);
         else System.Console.WriteLine(text);

@@ -8,7 +8,6 @@ using UnityEngine;
 public class WaterVolume : MonoBehaviour
 {
     public MeshRenderer m_waterSurface;
-    public bool m_useGlobalWind = true;
 
     private static readonly List<WaterVolume> s_instances = new List<WaterVolume>();
     private static float s_waterTime;
@@ -40,8 +39,6 @@ public class WaterVolume : MonoBehaviour
         s_lastFrame = Time.frameCount;
         s_waterTime += Time.deltaTime;
     }
-
-    public static float WaterTime { get { return s_waterTime; } }
 
     public float GetWaterSurface(Vector3 point, float waveFactor = 1f)
     {

@@ -19,12 +19,9 @@ public struct ZDOID : IEquatable<ZDOID>
         ID = id;
     }
 
-    public bool IsNone() { return UserID == 0 && ID == 0; }
     public bool Equals(ZDOID o) { return UserID == o.UserID && ID == o.ID; }
     public override bool Equals(object o) { return o is ZDOID z && Equals(z); }
     public override int GetHashCode() { return UserID.GetHashCode() ^ (int)ID; }
-    public static bool operator ==(ZDOID a, ZDOID b) { return a.Equals(b); }
-    public static bool operator !=(ZDOID a, ZDOID b) { return !a.Equals(b); }
     public override string ToString() { return UserID + ":" + ID; }
 }
 
@@ -40,7 +37,6 @@ public class ZDO
     private Quaternion m_rotation = Quaternion.identity;
 
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, Vector3> m_vecs = new Dictionary<int, Vector3>();
@@ -56,7 +52,6 @@ public class ZDO
     }
 
     public int GetPrefab() { return m_prefab; }
-    public void SetPrefab(int prefab) { m_prefab = prefab; Changed(); }
 
     public Vector3 GetPosition() { return m_position; }
     public Quaternion GetRotation() { return m_rotation; }
@@ -84,38 +79,22 @@ public class ZDO
     public void Set(string key, string value) { Set(key.GetStableHashCode(), value); }
     public void Set(int key, string value) { m_strings[key] = value ?? ""; Changed(); }
 
-    // --- floats
-    public float GetFloat(string key, float defaultValue = 0f) { return GetFloat(key.GetStableHashCode(), defaultValue); }
-    public float GetFloat(int key, float defaultValue = 0f) { return m_floats.TryGetValue(key, out float v) ? v : defaultValue; }
-    public void Set(string key, float value) { Set(key.GetStableHashCode(), value); }
-    public void Set(int key, float value) { m_floats[key] = value; Changed(); }
-
     // --- ints and bools (a bool is an int 0/1, as a packed value would be)
-    public int GetInt(string key, int defaultValue = 0) { return GetInt(key.GetStableHashCode(), defaultValue); }
-    public int GetInt(int key, int defaultValue = 0) { return m_ints.TryGetValue(key, out int v) ? v : defaultValue; }
-    public void Set(string key, int value) { Set(key.GetStableHashCode(), value); }
     public void Set(int key, int value) { m_ints[key] = value; Changed(); }
     public bool GetBool(string key, bool defaultValue = false) { return GetBool(key.GetStableHashCode(), defaultValue); }
     public bool GetBool(int key, bool defaultValue = false) { return m_ints.TryGetValue(key, out int v) ? v != 0 : defaultValue; }
     public void Set(string key, bool value) { Set(key.GetStableHashCode(), value ? 1 : 0); }
-    public void Set(int key, bool value) { Set(key, value ? 1 : 0); }
 
     // --- longs
-    public long GetLong(string key, long defaultValue = 0) { return GetLong(key.GetStableHashCode(), defaultValue); }
-    public long GetLong(int key, long defaultValue = 0) { return m_longs.TryGetValue(key, out long v) ? v : defaultValue; }
-    public void Set(string key, long value) { Set(key.GetStableHashCode(), value); }
     public void Set(int key, long value) { m_longs[key] = value; Changed(); }
 
     // --- vectors
-    public Vector3 GetVec3(string key, Vector3 defaultValue) { return GetVec3(key.GetStableHashCode(), defaultValue); }
     public Vector3 GetVec3(int key, Vector3 defaultValue) { return m_vecs.TryGetValue(key, out Vector3 v) ? v : defaultValue; }
-    public void Set(string key, Vector3 value) { Set(key.GetStableHashCode(), value); }
     public void Set(int key, Vector3 value) { m_vecs[key] = value; Changed(); }
 
     // --- byte arrays (kept as copies, like bytes sent over the wire)
     public byte[] GetByteArray(string key, byte[] defaultValue = null) { return GetByteArray(key.GetStableHashCode(), defaultValue); }
     public byte[] GetByteArray(int key, byte[] defaultValue = null) { return m_bytes.TryGetValue(key, out byte[] v) ? (byte[])v.Clone() : defaultValue; }
-    public void Set(string key, byte[] value) { Set(key.GetStableHashCode(), value); }
     public void Set(int key, byte[] value) { m_bytes[key] = value != null ? (byte[])value.Clone() : new byte[0]; Changed(); }
 
     public override string ToString()
@@ -131,7 +110,6 @@ public class ZDO
         z.m_persistent = m_persistent;
         z.DataRevision = DataRevision;
         foreach (var kv in m_strings) z.m_strings[kv.Key] = kv.Value;
-        foreach (var kv in m_floats) z.m_floats[kv.Key] = kv.Value;
         foreach (var kv in m_ints) z.m_ints[kv.Key] = kv.Value;
         foreach (var kv in m_longs) z.m_longs[kv.Key] = kv.Value;
         foreach (var kv in m_vecs) z.m_vecs[kv.Key] = kv.Value;

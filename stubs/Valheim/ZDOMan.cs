@@ -13,7 +13,6 @@ public class ZDOMan
 
     private readonly long m_sessionID;
     private uint m_nextUid = 1;
-    private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     // In creation order, so a paging scan sees a stable order.
     private readonly List<ZDO> m_objects = new List<ZDO>();
 
@@ -45,26 +44,14 @@ public class ZDOMan
 
     private void Add(ZDO zdo)
     {
-        m_objectsByID[zdo.m_uid] = zdo;
         m_objects.Add(zdo);
-    }
-
-    public ZDO GetZDO(ZDOID id)
-    {
-        return m_objectsByID.TryGetValue(id, out ZDO z) ? z : null;
     }
 
     public void DestroyZDO(ZDO zdo)
     {
         if (zdo == null || zdo.m_destroyed) return;
         zdo.m_destroyed = true;
-        m_objectsByID.Remove(zdo.m_uid);
         m_objects.Remove(zdo);
-    }
-
-    public int NrOfObjects()
-    {
-        return m_objects.Count;
     }
 
     // Adds the ZDOs of a prefab from index on, one page per call; true once the scan has reached

@@ -9,7 +9,6 @@ public class World
 {
     public string m_name = "";
     public long m_uid;
-    public string m_seedName = "";
 
     public override string ToString() { return m_name + " (" + m_uid + ")"; }
 }
@@ -17,7 +16,6 @@ public class World
 public interface ISocket
 {
     string GetHostName();
-    bool IsConnected();
 }
 
 // The socket of a stand-in peer: only its host name (the platform id the admin list holds).
@@ -26,7 +24,6 @@ public class StandInSocket : ISocket
     private readonly string m_host;
     public StandInSocket(string host) { m_host = host ?? ""; }
     public string GetHostName() { return m_host; }
-    public bool IsConnected() { return true; }
 }
 
 public class ZRpc
@@ -42,7 +39,6 @@ public class ZNetPeer
     public string m_playerName = "";
     public Vector3 m_refPos;
     public ZRpc m_rpc;
-    public ISocket m_socket;
 
     public override string ToString() { return "peer " + m_uid + " '" + m_playerName + "'"; }
 }
@@ -54,9 +50,6 @@ public class SyncedList
 
     public bool Contains(string id) { return m_list.Contains(id); }
     public void Add(string id) { if (!string.IsNullOrEmpty(id) && !m_list.Contains(id)) m_list.Add(id); }
-    public void Remove(string id) { m_list.Remove(id); }
-    public List<string> GetList() { return new List<string>(m_list); }
-    public int Count() { return m_list.Count; }
 }
 
 public class ZNet : MonoBehaviour
@@ -132,16 +125,9 @@ public class ZNet : MonoBehaviour
             m_uid = uid,
             m_playerName = string.IsNullOrEmpty(playerName) ? hostName : playerName,
             m_refPos = refPos,
-            m_socket = socket,
             m_rpc = new ZRpc(socket),
         };
         m_peers.Add(peer);
         return peer;
-    }
-
-    public bool StandInRemovePeer(long uid)
-    {
-        ZNetPeer p = GetPeer(uid);
-        return p != null && m_peers.Remove(p);
     }
 }

@@ -47,28 +47,12 @@ public class ZNetScene : MonoBehaviour
         return m_namedPrefabs.TryGetValue(hash, out GameObject p) && p != null ? p : null;
     }
 
-    public List<string> GetPrefabNames()
-    {
-        var names = new List<string>();
-        foreach (GameObject p in m_namedPrefabs.Values)
-            if (p != null) names.Add(p.name);
-        names.Sort();
-        return names;
-    }
-
     internal void AddInstance(ZDO zdo, ZNetView view) { m_instances[zdo] = view; }
 
     internal void RemoveInstance(ZDO zdo, ZNetView view)
     {
         if (m_instances.TryGetValue(zdo, out ZNetView v) && ReferenceEquals(v, view)) m_instances.Remove(zdo);
     }
-
-    public ZNetView FindInstance(ZDO zdo)
-    {
-        return zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) && v != null ? v : null;
-    }
-
-    public int NrOfInstances() { return m_instances.Count; }
 
     // The object and its ZDO go; only the owner may do this (the request of anyone else is ignored).
     public void Destroy(GameObject go)
@@ -103,18 +87,6 @@ public class ZNetScene : MonoBehaviour
         {
             ZNetView.s_bindZdo = null;
         }
-    }
-
-    // Every network object goes, their ZDOs stay (leaving the world).
-    public void Shutdown()
-    {
-        foreach (ZNetView v in new List<ZNetView>(m_instances.Values))
-        {
-            if (v == null) continue;
-            v.ResetZDO();
-            Object.Destroy(v.gameObject);
-        }
-        m_instances.Clear();
     }
 
     // Owned objects carry their place into their ZDO (what the game's transform sync does).

@@ -96,25 +96,11 @@ public class ZNetView : MonoBehaviour
         m_zdo = null;
     }
 
-    public void Destroy()
-    {
-        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
-        else UnityEngine.Object.Destroy(gameObject);
-    }
-
-    public void Register(string name, Action<long> f) { Add(name, new ZRpcMethod0(f)); }
     public void Register<T>(string name, Action<long, T> f) { Add(name, new ZRpcMethod<T>(f)); }
-    public void Register<T1, T2>(string name, Action<long, T1, T2> f) { Add(name, new ZRpcMethod<T1, T2>(f)); }
-    public void Register<T1, T2, T3>(string name, Action<long, T1, T2, T3> f) { Add(name, new ZRpcMethod<T1, T2, T3>(f)); }
 
     private void Add(string name, ZRpcMethod m)
     {
         m_functions[name.GetStableHashCode()] = m;
-    }
-
-    public void Unregister(string name)
-    {
-        m_functions.Remove(name.GetStableHashCode());
     }
 
     // To the object's owner. Owned here (or by nobody yet): the handler runs now. Owned by a

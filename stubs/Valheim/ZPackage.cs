@@ -34,12 +34,6 @@ public class ZPackage
         m_stream.Position = 0;
     }
 
-    public void Clear()
-    {
-        m_stream.SetLength(0);
-        m_stream.Position = 0;
-    }
-
     // Writes always go to the end, whatever has been read so far.
     private BinaryWriter W()
     {
@@ -63,10 +57,7 @@ public class ZPackage
     }
 
     public void Write(int v) { W().Write(v); }
-    public void Write(uint v) { W().Write(v); }
-    public void Write(long v) { W().Write(v); }
     public void Write(float v) { W().Write(v); }
-    public void Write(bool v) { W().Write(v); }
     public void Write(string v) { W().Write(v ?? ""); }
 
     public void Write(Vector3 v)
@@ -75,50 +66,13 @@ public class ZPackage
         w.Write(v.x); w.Write(v.y); w.Write(v.z);
     }
 
-    public void Write(Quaternion v)
-    {
-        var w = W();
-        w.Write(v.x); w.Write(v.y); w.Write(v.z); w.Write(v.w);
-    }
-
-    public void Write(byte[] v)
-    {
-        var w = W();
-        v = v ?? new byte[0];
-        w.Write(v.Length);
-        w.Write(v);
-    }
-
-    public void Write(ZPackage pkg)
-    {
-        Write(pkg != null ? pkg.GetArray() : new byte[0]);
-    }
-
     public int ReadInt() { return Read(r => r.ReadInt32()); }
-    public uint ReadUInt() { return Read(r => r.ReadUInt32()); }
-    public long ReadLong() { return Read(r => r.ReadInt64()); }
     public float ReadSingle() { return Read(r => r.ReadSingle()); }
-    public bool ReadBool() { return Read(r => r.ReadBoolean()); }
     public string ReadString() { return Read(r => r.ReadString()); }
 
     public Vector3 ReadVector3()
     {
         return Read(r => new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()));
-    }
-
-    public Quaternion ReadQuaternion()
-    {
-        return Read(r => new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()));
-    }
-
-    public byte[] ReadByteArray()
-    {
-        return Read(r => r.ReadBytes(r.ReadInt32()));
-    }
-
-    public ZPackage ReadPackage()
-    {
-        return new ZPackage(ReadByteArray());
     }
 
     public byte[] GetArray()
@@ -129,21 +83,6 @@ public class ZPackage
     public string GetBase64()
     {
         return Convert.ToBase64String(GetArray());
-    }
-
-    public int Size()
-    {
-        return (int)m_stream.Length;
-    }
-
-    public int GetPos()
-    {
-        return (int)_readPos;
-    }
-
-    public void SetPos(int pos)
-    {
-        _readPos = Math.Max(0, Math.Min(pos, m_stream.Length));
     }
 
     // A copy holding the same bytes, read from the start: what a receiver gets.

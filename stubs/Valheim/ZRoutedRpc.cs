@@ -11,7 +11,6 @@ using UnityEngine;
 // One registered handler; converts the sent arguments to the handler's parameter types.
 public abstract class ZRpcMethod
 {
-    public abstract int ArgCount { get; }
     public abstract void Invoke(long sender, object[] args);
 
     protected static T Arg<T>(object[] args, int i)
@@ -37,36 +36,11 @@ public abstract class ZRpcMethod
     }
 }
 
-public class ZRpcMethod0 : ZRpcMethod
-{
-    private readonly Action<long> m_action;
-    public ZRpcMethod0(Action<long> a) { m_action = a; }
-    public override int ArgCount { get { return 0; } }
-    public override void Invoke(long sender, object[] args) { m_action(sender); }
-}
-
 public class ZRpcMethod<T> : ZRpcMethod
 {
     private readonly Action<long, T> m_action;
     public ZRpcMethod(Action<long, T> a) { m_action = a; }
-    public override int ArgCount { get { return 1; } }
     public override void Invoke(long sender, object[] args) { m_action(sender, Arg<T>(args, 0)); }
-}
-
-public class ZRpcMethod<T1, T2> : ZRpcMethod
-{
-    private readonly Action<long, T1, T2> m_action;
-    public ZRpcMethod(Action<long, T1, T2> a) { m_action = a; }
-    public override int ArgCount { get { return 2; } }
-    public override void Invoke(long sender, object[] args) { m_action(sender, Arg<T1>(args, 0), Arg<T2>(args, 1)); }
-}
-
-public class ZRpcMethod<T1, T2, T3> : ZRpcMethod
-{
-    private readonly Action<long, T1, T2, T3> m_action;
-    public ZRpcMethod(Action<long, T1, T2, T3> a) { m_action = a; }
-    public override int ArgCount { get { return 3; } }
-    public override void Invoke(long sender, object[] args) { m_action(sender, Arg<T1>(args, 0), Arg<T2>(args, 1), Arg<T3>(args, 2)); }
 }
 
 // A call that left this machine for a stand-in remote peer.
@@ -84,27 +58,16 @@ public class ZRoutedRpc
     public static long Everybody = 0L;
 
     private readonly Dictionary<int, ZRpcMethod> m_functions = new Dictionary<int, ZRpcMethod>();
-    private readonly Dictionary<int, string> m_names = new Dictionary<int, string>();
 
     // Stand-in only: calls sent to remote peers, oldest first (the newest 500 are kept).
     public readonly List<StandInRpcCall> StandInSent = new List<StandInRpcCall>();
 
-    public void Register(string name, Action<long> f) { Add(name, new ZRpcMethod0(f)); }
     public void Register<T>(string name, Action<long, T> f) { Add(name, new ZRpcMethod<T>(f)); }
-    public void Register<T1, T2>(string name, Action<long, T1, T2> f) { Add(name, new ZRpcMethod<T1, T2>(f)); }
-    public void Register<T1, T2, T3>(string name, Action<long, T1, T2, T3> f) { Add(name, new ZRpcMethod<T1, T2, T3>(f)); }
 
     private void Add(string name, ZRpcMethod m)
     {
         int h = name.GetStableHashCode();
         m_functions[h] = m;
-        m_names[h] = name;
-    }
-
-    // To the server, which is this machine.
-    public void InvokeRoutedRPC(string methodName, params object[] parameters)
-    {
-        InvokeRoutedRPC(ZNet.GetUID(), methodName, parameters);
     }
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)

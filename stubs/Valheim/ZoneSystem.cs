@@ -29,12 +29,6 @@ public class ZoneSystem : MonoBehaviour
         return StandInGround.Height(p.x, p.z);
     }
 
-    public bool GetGroundHeight(Vector3 p, out float height)
-    {
-        height = StandInGround.Height(p.x, p.z);
-        return true;
-    }
-
     // The highest solid surface under p + margin: a piece, a static object or the ground.
     public bool GetSolidHeight(Vector3 p, out float height, int solidHeightMargin = 1000)
     {
@@ -72,24 +66,10 @@ public class ZoneSystem : MonoBehaviour
         m_globalKeys.Remove(name);
     }
 
-    public bool GetGlobalKey(string name)
-    {
-        Split(name, out string n, out _);
-        return m_globalKeys.ContainsKey(n);
-    }
-
     public bool GetGlobalKey(string name, out string value)
     {
         Split(name, out string n, out _);
         return m_globalKeys.TryGetValue(n, out value);
-    }
-
-    public List<string> GetGlobalKeys()
-    {
-        var all = new List<string>();
-        foreach (var kv in m_globalKeys) all.Add(kv.Value.Length > 0 ? kv.Key + " " + kv.Value : kv.Key);
-        all.Sort();
-        return all;
     }
 
     internal Dictionary<string, string> SaveKeys() { return new Dictionary<string, string>(m_globalKeys); }

@@ -39,15 +39,6 @@ namespace BepInEx.Bootstrap
             return Load(found);
         }
 
-        // The same, for assemblies the caller has already loaded (e.g. referenced by a test).
-        public static List<BaseUnityPlugin> LoadPlugins(IEnumerable<Assembly> assemblies)
-        {
-            var found = new List<KeyValuePair<Type, string>>();
-            foreach (var asm in assemblies)
-                foreach (var t in PluginTypes(asm)) found.Add(new KeyValuePair<Type, string>(t, asm.Location));
-            return Load(found);
-        }
-
         // Destroys the plug-ins (last loaded first, so a plug-in goes before what it depends on)
         // and the manager, and forgets every PluginInfo.
         public static void Reset()
@@ -105,7 +96,7 @@ namespace BepInEx.Bootstrap
                     ManagerObject = new GameObject("BepInEx_Manager");
                     UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
                 }
-                var info = new PluginInfo { Metadata = meta, Location = pair.Value, Dependencies = deps };
+                var info = new PluginInfo { Metadata = meta };
                 PluginInfos[meta.GUID] = info;
                 Log.LogInfo("Loading [" + meta.Name + " " + meta.Version + "]");
                 try

@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's AcceptableValueBase, AcceptableValueRange<T> and AcceptableValueList<T>:
+// Stand-in for BepInEx's AcceptableValueBase and AcceptableValueRange<T>:
 // the values a setting may take; an entry clamps what it is given and the .cfg shows the range.
 using System;
 using System.Linq;
@@ -15,7 +15,6 @@ namespace BepInEx.Configuration
         }
 
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -40,42 +39,10 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value)
-        {
-            return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-        }
-
         public override string ToDescriptionString()
         {
             return "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T))
                 + " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
-        }
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public virtual T[] AcceptableValues { get; }
-
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
-            AcceptableValues = acceptableValues;
-        }
-
-        // A value not in the list becomes the first one.
-        public override object Clamp(object value)
-        {
-            return IsValid(value) ? value : AcceptableValues[0];
-        }
-
-        public override bool IsValid(object value)
-        {
-            return value is T v && AcceptableValues.Any(x => x.Equals(v));
-        }
-
-        public override string ToDescriptionString()
-        {
-            return "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => TomlTypeConverter.ConvertToString(x, typeof(T))));
         }
     }
 }

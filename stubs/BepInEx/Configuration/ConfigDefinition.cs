@@ -1,6 +1,6 @@
 // Stand-in for BepInEx's ConfigDefinition and ConfigDescription: the section/key that names a
-// setting (equal by value, so it can key dictionaries such as OrphanedEntries) and the text,
-// allowed values and tags that describe it.
+// setting (equal by value, so it can key dictionaries such as OrphanedEntries) and the text and
+// allowed values that describe it.
 using System;
 
 namespace BepInEx.Configuration
@@ -49,15 +49,12 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
-
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? "";
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 }

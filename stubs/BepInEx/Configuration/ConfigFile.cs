@@ -30,8 +30,6 @@ namespace BepInEx.Configuration
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null) throw new ArgumentNullException(nameof(configPath));
@@ -41,24 +39,10 @@ namespace BepInEx.Configuration
             else if (saveOnInit) Save();
         }
 
-        public int Count { get { lock (_ioLock) return Entries.Count; } }
         public ICollection<ConfigDefinition> Keys { get { lock (_ioLock) return Entries.Keys.ToList(); } }
         public bool ContainsKey(ConfigDefinition key) { lock (_ioLock) return Entries.ContainsKey(key); }
 
         public ConfigEntryBase this[ConfigDefinition key] { get { lock (_ioLock) return Entries[key]; } }
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-
-        public bool TryGetEntry<T>(ConfigDefinition key, out ConfigEntry<T> entry)
-        {
-            lock (_ioLock)
-            {
-                entry = Entries.TryGetValue(key, out var e) ? e as ConfigEntry<T> : null;
-                return entry != null;
-            }
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-            => TryGetEntry(new ConfigDefinition(section, key), out entry);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
             => Bind(new ConfigDefinition(section, key), defaultValue, configDescription);

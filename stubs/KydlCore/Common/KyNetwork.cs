@@ -31,10 +31,8 @@ namespace KydlCore.Common
                 Registered[guid] = sync;
             }
             sync.Name = name;
-            sync.DisplayName = name;
             sync.CurrentVersion = version;
             sync.ModRequired = level == KyNetworkLevel.Required;
-            sync.MinimumRequiredVersion = sync.ModRequired ? version : null;
             return sync;
         }
 

@@ -26,7 +26,6 @@ namespace KydlCore.Common
 
         public string Section { get; }
         public string Key { get; }
-        public string Description { get; }
         public abstract Type SettingType { get; }
         public abstract object BoxedValue { get; set; }
 
@@ -34,7 +33,6 @@ namespace KydlCore.Common
         {
             Section = section;
             Key = key;
-            Description = description ?? "";
             lock (Registry) Registry.Add(this);
         }
 

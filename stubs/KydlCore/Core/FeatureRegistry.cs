@@ -45,9 +45,6 @@ namespace KydlCore.Core
             _log = log ?? (_ => { });
         }
 
-        public IEnumerable<IFeature> Features => _features.ToArray();
-        public bool IsRunning(IFeature f) => _running.Contains(f);
-
         public Response Add(IFeature f)
         {
             if (f == null) return Fail("a null feature cannot be added");

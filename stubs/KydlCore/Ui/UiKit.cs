@@ -9,12 +9,10 @@ namespace KydlCore.Ui
 {
     public class UiScroll
     {
-        public readonly ScrollView View;
         public readonly VisualElement Content;
 
         public UiScroll(ScrollView view)
         {
-            View = view;
             Content = view.contentContainer;
         }
     }

@@ -58,20 +58,6 @@ namespace KydlCore.Ui
             return false;
         }
 
-        // A pointer press on any element: a Button is clicked, anything else (a letter box) gets
-        // the pointer-down and click events its callbacks listen for.
-        public static void Press(VisualElement e)
-        {
-            if (e is Button b)
-            {
-                b.Click();
-                return;
-            }
-            if (e == null || !e.enabledInHierarchy) return;
-            using (var down = PointerDownEvent.GetPooled()) e.SendEvent(down);
-            using (var click = ClickEvent.GetPooled()) e.SendEvent(click);
-        }
-
         // One line per element that shows something, indented by depth; the parts of a row-wise
         // line (a label and its control) are joined with " | " on one line.
         public static string Describe(VisualElement root)

@@ -25,25 +25,6 @@ namespace UnityEngine
 
         public bool isTrigger { get; set; }
 
-        public float contactOffset { get; set; } = 0.01f;
-
-        // The Rigidbody on this object or the nearest parent.
-        public Rigidbody attachedRigidbody
-        {
-            get
-            {
-                for (Transform t = transform; (object)t != null; t = t.m_parent)
-                {
-                    Rigidbody rb = t.m_gameObject.GetComponent<Rigidbody>();
-                    if ((object)rb != null)
-                    {
-                        return rb;
-                    }
-                }
-                return null;
-            }
-        }
-
         internal override void OnAttach()
         {
             Physics.Register(this);
@@ -106,20 +87,10 @@ namespace UnityEngine
             return bounds.SqrDistance(center) <= radius * radius;
         }
 
-        public virtual Vector3 ClosestPoint(Vector3 position)
-        {
-            return bounds.ClosestPoint(position);
-        }
-
         // Bounds for the physics broad phase (box colliders answer from their cache).
         internal virtual Bounds QuickBounds()
         {
             return bounds;
-        }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position)
-        {
-            return bounds.ClosestPoint(position);
         }
 
         static Vector3 AabbNormal(Bounds b, Vector3 p)
@@ -233,11 +204,6 @@ namespace UnityEngine
         {
             return (WorldBox().ClosestPoint(c) - c).sqrMagnitude <= radius * radius;
         }
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            return WorldBox().ClosestPoint(position);
-        }
     }
 
     public class SphereCollider : Collider
@@ -297,13 +263,6 @@ namespace UnityEngine
         {
             World(out Vector3 c, out float r);
             return (p - c).sqrMagnitude <= (r + r2) * (r + r2);
-        }
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            World(out Vector3 c, out float r);
-            Vector3 d = position - c;
-            return d.magnitude <= r ? position : c + d.normalized * r;
         }
     }
 
@@ -392,20 +351,11 @@ namespace UnityEngine
             half[direction] = (b - a).magnitude * 0.5f + r;
             return Obb.Overlap(new Obb((a + b) * 0.5f, transform.rotation, half), new Obb(c, orientation, halfExtents));
         }
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            World(out Vector3 a, out Vector3 b, out float r);
-            Vector3 axisPoint = Shapes.ClosestOnSegment(a, b, position);
-            Vector3 d = position - axisPoint;
-            return d.magnitude <= r ? position : axisPoint + d.normalized * r;
-        }
     }
 
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
 
         bool WorldBox(out Obb box)
         {
@@ -447,11 +397,6 @@ namespace UnityEngine
         public override bool StandInOverlapSphere(Vector3 c, float radius)
         {
             return WorldBox(out Obb box) && (box.ClosestPoint(c) - c).sqrMagnitude <= radius * radius;
-        }
-
-        public override Vector3 ClosestPoint(Vector3 position)
-        {
-            return WorldBox(out Obb box) ? box.ClosestPoint(position) : position;
         }
     }
 }

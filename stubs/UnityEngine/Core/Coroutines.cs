@@ -1,6 +1,6 @@
 // Stand-in for Unity's coroutine types (YieldInstruction, Coroutine, WaitForSeconds,
-// WaitForSecondsRealtime, WaitForFixedUpdate, WaitForEndOfFrame, CustomYieldInstruction, WaitUntil,
-// WaitWhile) and the scheduler that resumes coroutines and fires Invoke/InvokeRepeating on simulated time.
+// WaitForSecondsRealtime, WaitForFixedUpdate, CustomYieldInstruction) and the scheduler that
+// resumes coroutines and fires InvokeRepeating on simulated time.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -22,10 +22,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction
     {
     }
 
@@ -53,7 +49,7 @@ namespace UnityEngine
 
         public float waitTime { get; set; }
 
-        // The clock starts at the first check, so one instance can be yielded again after Reset.
+        // The clock starts at the first check, so one instance can be yielded again.
         public override bool keepWaiting
         {
             get
@@ -70,35 +66,6 @@ namespace UnityEngine
                 return wait;
             }
         }
-
-        public override void Reset()
-        {
-            m_WaitUntil = -1;
-        }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-
-        public WaitUntil(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
-        public override bool keepWaiting { get { return !m_Predicate(); } }
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-
-        public WaitWhile(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
-        public override bool keepWaiting { get { return m_Predicate(); } }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -109,7 +76,6 @@ namespace UnityEngine
             NextFrame,
             Seconds,
             FixedUpdate,
-            EndOfFrame,
             Custom,
             Nested
         }
@@ -238,11 +204,6 @@ namespace UnityEngine
                 co.m_wait = Coroutine.Wait.FixedUpdate;
                 return true;
             }
-            if (y is WaitForEndOfFrame)
-            {
-                co.m_wait = Coroutine.Wait.EndOfFrame;
-                return true;
-            }
             if (y is Coroutine child)
             {
                 if (child.m_done)
@@ -341,9 +302,6 @@ namespace UnityEngine
                     case Coroutine.Wait.FixedUpdate:
                         go = phase == StandInEngine.Phase.AfterPhysics && (frame > co.m_frame || co.m_phase < StandInEngine.Phase.AfterPhysics);
                         break;
-                    case Coroutine.Wait.EndOfFrame:
-                        go = phase == StandInEngine.Phase.EndOfFrame && (frame > co.m_frame || co.m_phase < StandInEngine.Phase.EndOfFrame);
-                        break;
                     case Coroutine.Wait.Custom:
                         if (phase == StandInEngine.Phase.Coroutines)
                         {
@@ -376,18 +334,6 @@ namespace UnityEngine
             if (routine != null && ReferenceEquals(routine.m_owner, owner))
             {
                 StopTree(routine);
-            }
-        }
-
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            for (int i = 0; i < s_coroutines.Count; i++)
-            {
-                Coroutine co = s_coroutines[i];
-                if (!co.m_done && ReferenceEquals(co.m_owner, owner) && ReferenceEquals(co.m_routine, routine))
-                {
-                    StopTree(co);
-                }
             }
         }
 
@@ -449,19 +395,6 @@ namespace UnityEngine
                     s_invokesDirty = true;
                 }
             }
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string methodName)
-        {
-            for (int i = 0; i < s_invokes.Count; i++)
-            {
-                InvokeEntry e = s_invokes[i];
-                if (!e.Cancelled && ReferenceEquals(e.Owner, owner) && (methodName == null || e.Method == methodName))
-                {
-                    return true;
-                }
-            }
-            return false;
         }
 
         internal static void RunInvokes()

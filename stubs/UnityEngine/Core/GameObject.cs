@@ -38,18 +38,6 @@ namespace UnityEngine
             m_activeInHierarchy = true;
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            if (components == null)
-            {
-                return;
-            }
-            foreach (Type t in components)
-            {
-                AddComponent(t);
-            }
-        }
-
         // Clone path: no activation yet (the cloner activates the finished hierarchy).
         internal GameObject(string name, bool inactiveShell)
         {
@@ -60,7 +48,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return m_transform; } }
-        public GameObject gameObject { get { return this; } }
 
         public int layer
         {
@@ -177,12 +164,6 @@ namespace UnityEngine
             {
                 return null;
             }
-            foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-            {
-                EnsureComponent(req.m_Type0);
-                EnsureComponent(req.m_Type1);
-                EnsureComponent(req.m_Type2);
-            }
             Component c;
             try
             {
@@ -199,14 +180,6 @@ namespace UnityEngine
                 c.OnHierarchyActivated();
             }
             return c;
-        }
-
-        void EnsureComponent(Type t)
-        {
-            if (t != null && t != typeof(Transform) && GetComponent(t) == null)
-            {
-                AddComponent(t);
-            }
         }
 
         // Cloner path: attach without messages.
@@ -243,24 +216,6 @@ namespace UnityEngine
             return default(T);
         }
 
-        public Component GetComponent(Type type)
-        {
-            for (int i = 0; i < m_components.Count; i++)
-            {
-                if (type.IsInstanceOfType(m_components[i]))
-                {
-                    return m_components[i];
-                }
-            }
-            return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -278,24 +233,6 @@ namespace UnityEngine
                     results.Add(t);
                 }
             }
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            for (int i = 0; i < m_components.Count; i++)
-            {
-                if (type.IsInstanceOfType(m_components[i]))
-                {
-                    list.Add(m_components[i]);
-                }
-            }
-            return list.ToArray();
-        }
-
-        public T GetComponentInChildren<T>()
-        {
-            return GetComponentInChildren<T>(false);
         }
 
         public T GetComponentInChildren<T>(bool includeInactive)
@@ -326,50 +263,11 @@ namespace UnityEngine
             return default(T);
         }
 
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            if (!includeInactive && !m_activeInHierarchy)
-            {
-                return null;
-            }
-            Component own = GetComponent(type);
-            if (own != null)
-            {
-                return own;
-            }
-            List<Transform> children = m_transform.m_children;
-            for (int i = 0; i < children.Count; i++)
-            {
-                Component found = children[i].m_gameObject.GetComponentInChildren(type, includeInactive);
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInChildren<T>()
-        {
-            return GetComponentsInChildren<T>(false);
-        }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             CollectInChildren(this, includeInactive, list);
             return list.ToArray();
-        }
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
-        {
-            result.Clear();
-            CollectInChildren(this, includeInactive, result);
-        }
-
-        public void GetComponentsInChildren<T>(List<T> result)
-        {
-            GetComponentsInChildren(false, result);
         }
 
         static void CollectInChildren<T>(GameObject go, bool includeInactive, List<T> into)
@@ -390,14 +288,6 @@ namespace UnityEngine
             {
                 CollectInChildren(children[i].m_gameObject, includeInactive, into);
             }
-        }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            CollectInChildren(this, includeInactive, list);
-            list.RemoveAll(c => !type.IsInstanceOfType(c));
-            return list.ToArray();
         }
 
         public T GetComponentInParent<T>()
@@ -423,114 +313,7 @@ namespace UnityEngine
             return default(T);
         }
 
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-        {
-            for (Transform t = m_transform; (object)t != null; t = t.m_parent)
-            {
-                GameObject go = t.m_gameObject;
-                if (!includeInactive && !go.m_activeInHierarchy)
-                {
-                    continue;
-                }
-                Component found = go.GetComponent(type);
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = m_transform; (object)t != null; t = t.m_parent)
-            {
-                GameObject go = t.m_gameObject;
-                if (!includeInactive && !go.m_activeInHierarchy)
-                {
-                    continue;
-                }
-                for (int i = 0; i < go.m_components.Count; i++)
-                {
-                    if (go.m_components[i] is T c)
-                    {
-                        list.Add(c);
-                    }
-                }
-            }
-            return list.ToArray();
-        }
-
-        // ---- finding and primitives -----------------------------------------------------------
-
-        // Active objects only; "a/b/c" matches an object c whose parent is b whose parent is a
-        // (a leading '/' requires a to be a root).
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name))
-            {
-                return null;
-            }
-            bool rooted = name[0] == '/';
-            string[] parts = name.Trim('/').Split('/');
-            string last = parts[parts.Length - 1];
-            int slots = RegistrySlotCount;
-            for (int i = 0; i < slots; i++)
-            {
-                if (!(RegistrySlot(i) is GameObject go) || go.m_destroyed || !go.m_activeInHierarchy || go.m_name != last)
-                {
-                    continue;
-                }
-                Transform t = go.m_transform;
-                bool match = true;
-                for (int p = parts.Length - 2; p >= 0; p--)
-                {
-                    t = t.m_parent;
-                    if ((object)t == null || t.m_gameObject.m_name != parts[p])
-                    {
-                        match = false;
-                        break;
-                    }
-                }
-                if (match && rooted && (object)t.m_parent != null)
-                {
-                    match = false;
-                }
-                if (match)
-                {
-                    return go;
-                }
-            }
-            return null;
-        }
-
-        public static GameObject FindWithTag(string tag)
-        {
-            int slots = RegistrySlotCount;
-            for (int i = 0; i < slots; i++)
-            {
-                if (RegistrySlot(i) is GameObject go && !go.m_destroyed && go.m_activeInHierarchy && go.m_tag == tag)
-                {
-                    return go;
-                }
-            }
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            int slots = RegistrySlotCount;
-            for (int i = 0; i < slots; i++)
-            {
-                if (RegistrySlot(i) is GameObject go && !go.m_destroyed && go.m_activeInHierarchy && go.m_tag == tag)
-                {
-                    list.Add(go);
-                }
-            }
-            return list.ToArray();
-        }
+        // ---- primitives -----------------------------------------------------------------------
 
         // Cube: MeshFilter + MeshRenderer + BoxCollider of size 1. The presentation types (MeshFilter,
         // MeshRenderer, Mesh) are looked up by name so the core builds on its own.

@@ -1,11 +1,9 @@
-// Stand-in for Unity's UnityEngine.LayerMask: a 32-bit layer mask with Valheim's layer name table.
+// Stand-in for Unity's UnityEngine.LayerMask: layer names to numbers and masks, with Valheim's layer name table.
 namespace UnityEngine
 {
     public struct LayerMask
     {
         static readonly string[] s_names = BuildNames();
-
-        int m_Mask;
 
         static string[] BuildNames()
         {
@@ -42,26 +40,6 @@ namespace UnityEngine
             n[28] = "vehicle";
             n[29] = "smoke";
             return n;
-        }
-
-        public int value { get { return m_Mask; } set { m_Mask = value; } }
-
-        public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
-
-        public static implicit operator LayerMask(int intVal)
-        {
-            LayerMask m;
-            m.m_Mask = intVal;
-            return m;
-        }
-
-        public static string LayerToName(int layer)
-        {
-            if (layer < 0 || layer >= 32)
-            {
-                return "";
-            }
-            return s_names[layer];
         }
 
         public static int NameToLayer(string layerName)

@@ -55,7 +55,7 @@ namespace UnityEngine
             return t;
         }
 
-        // For Invoke/InvokeRepeating: any parameterless method by name (null when missing).
+        // For InvokeRepeating: any parameterless method by name (null when missing).
         public static Action<MonoBehaviour> ByName(Type type, string methodName)
         {
             if (!s_byName.TryGetValue(type, out Dictionary<string, Action<MonoBehaviour>> map))

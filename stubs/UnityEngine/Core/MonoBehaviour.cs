@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.MonoBehaviour: the script base class. Gets its messages from the
-// frame loop (StandInEngine), runs coroutines and Invoke/InvokeRepeating by method name.
+// frame loop (StandInEngine), runs coroutines and InvokeRepeating by method name.
 using System;
 using System.Collections;
 
@@ -7,8 +7,6 @@ namespace UnityEngine
 {
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
-
         internal MessageTable Messages
         {
             get
@@ -103,38 +101,12 @@ namespace UnityEngine
             return Scheduler.Start(this, routine);
         }
 
-        public Coroutine StartCoroutine(string methodName)
-        {
-            System.Reflection.MethodInfo m = MessageTable.FindMethod(GetType(), methodName);
-            if (m == null || !typeof(IEnumerator).IsAssignableFrom(m.ReturnType))
-            {
-                StandInEngine.Log("Coroutine '" + methodName + "' couldn't be started!");
-                return null;
-            }
-            return StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
-
         public void StopCoroutine(Coroutine routine)
         {
             Scheduler.Stop(this, routine);
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            Scheduler.Stop(this, routine);
-        }
-
-        public void StopAllCoroutines()
-        {
-            Scheduler.StopAllCoroutines(this);
-        }
-
         // ---- invokes --------------------------------------------------------------------------
-
-        public void Invoke(string methodName, float time)
-        {
-            Scheduler.AddInvoke(this, methodName, time, -1f);
-        }
 
         public void InvokeRepeating(string methodName, float time, float repeatRate)
         {
@@ -143,31 +115,6 @@ namespace UnityEngine
                 throw new UnityException("Invoke repeat rate has to be larger than 0.00001F)");
             }
             Scheduler.AddInvoke(this, methodName, time, repeatRate);
-        }
-
-        public void CancelInvoke()
-        {
-            Scheduler.CancelInvoke(this, null);
-        }
-
-        public void CancelInvoke(string methodName)
-        {
-            Scheduler.CancelInvoke(this, methodName ?? "");
-        }
-
-        public bool IsInvoking()
-        {
-            return Scheduler.IsInvoking(this, null);
-        }
-
-        public bool IsInvoking(string methodName)
-        {
-            return Scheduler.IsInvoking(this, methodName ?? "");
-        }
-
-        public static void print(object message)
-        {
-            Debug.Log(message);
         }
     }
 }

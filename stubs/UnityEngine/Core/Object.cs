@@ -13,12 +13,6 @@ namespace UnityEngine
         InstanceID = 1
     }
 
-    public enum FindObjectsInactive
-    {
-        Exclude = 0,
-        Include = 1
-    }
-
     public class Object
     {
         static int s_nextInstanceId;
@@ -228,31 +222,6 @@ namespace UnityEngine
 
         // ---- instantiation --------------------------------------------------------------------
 
-        public static Object Instantiate(Object original)
-        {
-            return InstantiateCore(original, null, false, false, Vector3.zero, Quaternion.identity);
-        }
-
-        public static Object Instantiate(Object original, Transform parent)
-        {
-            return InstantiateCore(original, parent, false, false, Vector3.zero, Quaternion.identity);
-        }
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-        {
-            return InstantiateCore(original, parent, instantiateInWorldSpace, false, Vector3.zero, Quaternion.identity);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-        {
-            return InstantiateCore(original, null, true, true, position, rotation);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            return InstantiateCore(original, parent, true, true, position, rotation);
-        }
-
         public static T Instantiate<T>(T original) where T : Object
         {
             return (T)InstantiateCore(original, null, false, false, Vector3.zero, Quaternion.identity);
@@ -271,11 +240,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             return (T)InstantiateCore(original, null, true, true, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)InstantiateCore(original, parent, true, true, position, rotation);
         }
 
         static Object InstantiateCore(Object original, Transform parent, bool worldSpace, bool placed, Vector3 position, Quaternion rotation)
@@ -332,50 +296,13 @@ namespace UnityEngine
             return FindAll<T>(false);
         }
 
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-        {
-            return FindAll<T>(findObjectsInactive == FindObjectsInactive.Include);
-        }
-
         // Not in Unity without a sort mode; kept for callers written against the team contract.
         public static T[] FindObjectsByType<T>() where T : Object
         {
             return FindAll<T>(false);
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Object { return FindAll<T>(false); }
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object { return FindAll<T>(includeInactive); }
         public static T FindObjectOfType<T>() where T : Object { return FindFirst<T>(false); }
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object { return FindFirst<T>(includeInactive); }
-        public static T FindFirstObjectByType<T>() where T : Object { return FindFirst<T>(false); }
-        public static T FindAnyObjectByType<T>() where T : Object { return FindFirst<T>(false); }
-
-        public static Object FindObjectOfType(Type type)
-        {
-            for (int i = 0; i < s_live.Count; i++)
-            {
-                Object o = s_live[i];
-                if ((object)o != null && type.IsInstanceOfType(o) && IsFindable(o, false))
-                {
-                    return o;
-                }
-            }
-            return null;
-        }
-
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            var result = new List<Object>();
-            for (int i = 0; i < s_live.Count; i++)
-            {
-                Object o = s_live[i];
-                if ((object)o != null && type.IsInstanceOfType(o) && IsFindable(o, false))
-                {
-                    result.Add(o);
-                }
-            }
-            return result.ToArray();
-        }
 
         internal static T[] FindAll<T>(bool includeInactive) where T : Object
         {

@@ -110,7 +110,6 @@ namespace UnityEngine
             {
                 Time.s_frameCount++;
                 double scaled = (double)FrameTime * Time.timeScale;
-                Time.s_unscaledDeltaTime = FrameTime;
                 Time.s_unscaledTime += FrameTime;
                 Time.s_realtime += FrameTime;
                 Time.s_deltaTime = (float)scaled;
@@ -384,7 +383,6 @@ namespace UnityEngine
                     }
                 }
             }
-            Time.s_levelLoadTime = Time.s_time;
             CompactLists();
             Scheduler.Compact();
             Physics.Compact();

@@ -170,11 +170,7 @@ namespace UnityEngine
             return names;
         }
 
-        public bool Contains(string name) => Match(name, typeof(Object)) != null;
-
         public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
-
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
 
         public Object LoadAsset(string name, Type type)
         {
@@ -182,30 +178,6 @@ namespace UnityEngine
             if (type == null) { throw new ArgumentNullException(nameof(type)); }
             Entry e = Match(name, type);
             return e != null ? Load(e) : null;
-        }
-
-        public T[] LoadAllAssets<T>() where T : Object
-        {
-            var all = new List<T>();
-            foreach (Entry e in _entries)
-            {
-                if (typeof(T).IsAssignableFrom(TypeOf(e)) && Load(e) is T t) { all.Add(t); }
-            }
-            return all.ToArray();
-        }
-
-        public Object[] LoadAllAssets() => LoadAllAssets<Object>();
-
-        /// <summary>Frees the bundle; with true, the assets loaded from it are destroyed too.</summary>
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            foreach (Entry e in _entries)
-            {
-                if (unloadAllLoadedObjects && e.Loaded != null) { DestroyImmediate(e.Loaded); }
-                e.Loaded = null;
-            }
-            _entries.Clear();
-            DestroyImmediate(this);
         }
 
         Entry Match(string name, Type type)

@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.Material: a property bag on a Shader. Values are kept per
-// property id (floats, colours/vectors, textures with their scale and offset, float arrays);
+// property id (floats, colours/vectors, texture scale and offset, float arrays);
 // a property the material never set reads as the shader's declared default. Keywords and the
 // render queue (default: the shader's) are kept too. Nothing is drawn.
 using System;
@@ -12,7 +12,6 @@ namespace UnityEngine
         Shader _shader;
         readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
         readonly Dictionary<int, Vector4> _vectors = new Dictionary<int, Vector4>();   // colours are kept as vectors, as Unity does
-        readonly Dictionary<int, Texture> _textures = new Dictionary<int, Texture>();
         readonly Dictionary<int, Vector4> _scaleOffset = new Dictionary<int, Vector4>(); // (scale.x, scale.y, offset.x, offset.y)
         readonly Dictionary<int, float[]> _floatArrays = new Dictionary<int, float[]>();
         readonly List<string> _keywords = new List<string>();
@@ -40,7 +39,6 @@ namespace UnityEngine
         public Shader shader
         {
             get => _shader;
-            set => _shader = value;
         }
 
         public int renderQueue
@@ -56,31 +54,6 @@ namespace UnityEngine
             set => SetColor("_Color", value);
         }
 
-        public Texture mainTexture
-        {
-            get => GetTexture("_MainTex");
-            set => SetTexture("_MainTex", value);
-        }
-
-        public Vector2 mainTextureScale
-        {
-            get => GetTextureScale("_MainTex");
-            set => SetTextureScale("_MainTex", value);
-        }
-
-        public Vector2 mainTextureOffset
-        {
-            get => GetTextureOffset("_MainTex");
-            set => SetTextureOffset("_MainTex", value);
-        }
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            if (mat == null) { throw new ArgumentNullException(nameof(mat)); }
-            _floats.Clear(); _vectors.Clear(); _textures.Clear(); _scaleOffset.Clear(); _floatArrays.Clear(); _keywords.Clear();
-            CopyFrom(mat);
-        }
-
         // Instantiate(material) is the copy constructor.
         internal override Object InstantiateAsset() => new Material(this);
 
@@ -88,7 +61,6 @@ namespace UnityEngine
         {
             foreach (var kv in s._floats) { _floats[kv.Key] = kv.Value; }
             foreach (var kv in s._vectors) { _vectors[kv.Key] = kv.Value; }
-            foreach (var kv in s._textures) { _textures[kv.Key] = kv.Value; }
             foreach (var kv in s._scaleOffset) { _scaleOffset[kv.Key] = kv.Value; }
             foreach (var kv in s._floatArrays) { _floatArrays[kv.Key] = (float[])kv.Value.Clone(); }
             _keywords.AddRange(s._keywords);
@@ -103,7 +75,7 @@ namespace UnityEngine
         public bool HasProperty(int nameID)
         {
             if (_shader != null && _shader.Declared(nameID) != null) { return true; }
-            return _floats.ContainsKey(nameID) || _vectors.ContainsKey(nameID) || _textures.ContainsKey(nameID)
+            return _floats.ContainsKey(nameID) || _vectors.ContainsKey(nameID)
                 || _scaleOffset.ContainsKey(nameID) || _floatArrays.ContainsKey(nameID);
         }
 
@@ -122,9 +94,6 @@ namespace UnityEngine
 
         // Unity keeps SetInt values as floats.
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
 
         public void SetFloatArray(string name, float[] values) => SetFloatArray(Shader.PropertyToID(name), values);
         public void SetFloatArray(int nameID, float[] values)
@@ -138,7 +107,6 @@ namespace UnityEngine
             }
             _floatArrays[nameID] = (float[])values.Clone();
         }
-        public void SetFloatArray(string name, List<float> values) => SetFloatArray(name, values.ToArray());
 
         public float[] GetFloatArray(string name) => GetFloatArray(Shader.PropertyToID(name));
         public float[] GetFloatArray(int nameID) => _floatArrays.TryGetValue(nameID, out float[] v) ? (float[])v.Clone() : null;
@@ -160,11 +128,6 @@ namespace UnityEngine
         public Vector4 GetVector(int nameID) => _vectors.TryGetValue(nameID, out Vector4 v) ? v : Default(nameID);
 
         // ------------------------------------------------------------ textures
-
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public void SetTexture(int nameID, Texture value) { _textures[nameID] = value; }
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => _textures.TryGetValue(nameID, out Texture t) ? t : null;
 
         Vector4 ScaleOffset(int id) => _scaleOffset.TryGetValue(id, out Vector4 so) ? so : new Vector4(1f, 1f, 0f, 0f);
 
@@ -201,12 +164,6 @@ namespace UnityEngine
         public string[] shaderKeywords
         {
             get => _keywords.ToArray();
-            set
-            {
-                _keywords.Clear();
-                if (value == null) { return; }
-                foreach (string k in value) { EnableKeyword(k); }
-            }
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Unity's UnityEngine.Mesh: vertex positions, normals, uvs and colours, triangle
 // lists per sub-mesh and local bounds, with Unity's checks (a channel must match the vertex
-// count, indices must be in range) and real RecalculateBounds/RecalculateNormals. UnitCube()
+// count, indices must be in range) and a real RecalculateBounds. UnitCube()
 // is the mesh GameObject.CreatePrimitive(Cube) puts in its MeshFilter. Nothing is uploaded.
 using System;
 using System.Collections.Generic;
@@ -16,32 +16,16 @@ namespace UnityEngine
         readonly List<int[]> _subMeshes = new List<int[]> { new int[0] };
         Bounds _bounds;
 
-        /// <summary>The MeshFilter whose .mesh made this copy; lets it hand the same copy out again.</summary>
-        internal Object InstanceOwner;
-
         public Mesh()
         {
             name = "";
         }
 
-        public bool isReadable => true;
         public int vertexCount => _vertices.Length;
 
         public Bounds bounds
         {
             get => _bounds;
-            set => _bounds = value;
-        }
-
-        public int subMeshCount
-        {
-            get => _subMeshes.Count;
-            set
-            {
-                if (value < 0) { throw new ArgumentOutOfRangeException(nameof(value)); }
-                while (_subMeshes.Count < value) { _subMeshes.Add(new int[0]); }
-                while (_subMeshes.Count > value) { _subMeshes.RemoveAt(_subMeshes.Count - 1); }
-            }
         }
 
         // ------------------------------------------------------------ vertex channels
@@ -70,39 +54,13 @@ namespace UnityEngine
             set { if (Fits(value, "colors32")) { _colors = (Color32[])value.Clone(); } }
         }
 
-        public Color[] colors
-        {
-            get
-            {
-                var r = new Color[_colors.Length];
-                for (int i = 0; i < r.Length; i++) { r[i] = ToColor(_colors[i]); }
-                return r;
-            }
-            set
-            {
-                if (!Fits(value, "colors")) { return; }
-                var c = new Color32[value.Length];
-                for (int i = 0; i < c.Length; i++) { c[i] = ToColor32(value[i]); }
-                _colors = c;
-            }
-        }
-
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
-        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
-        public void SetColors(Color32[] inColors) => colors32 = inColors;
-
         public void SetUVs(int channel, List<Vector2> uvs)
         {
             // Only the first uv channel is kept; the others have no reader here.
             if (channel == 0) { uv = uvs.ToArray(); }
         }
-
-        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(_vertices); }
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(_normals); }
-        public void GetColors(List<Color32> colors) { colors.Clear(); colors.AddRange(_colors); }
 
         void SetVertexArray(Vector3[] v)
         {
@@ -153,12 +111,6 @@ namespace UnityEngine
             }
         }
 
-        public int[] GetTriangles(int submesh)
-        {
-            if (submesh < 0 || submesh >= _subMeshes.Count) { throw new IndexOutOfRangeException("Failed getting triangles. Submesh index is out of bounds."); }
-            return (int[])_subMeshes[submesh].Clone();
-        }
-
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
         {
             if (submesh < 0 || submesh >= _subMeshes.Count)
@@ -205,8 +157,6 @@ namespace UnityEngine
             _bounds = new Bounds(new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, 0f));
         }
 
-        public void MarkDynamic() { }
-
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0)
@@ -223,33 +173,7 @@ namespace UnityEngine
             _bounds = new Bounds((min + max) * 0.5f, max - min);
         }
 
-        /// <summary>Each vertex normal is the normalised sum of the normals of the triangles that use it.</summary>
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_vertices.Length];
-            foreach (int[] t in _subMeshes)
-            {
-                for (int i = 0; i + 2 < t.Length; i += 3)
-                {
-                    Vector3 a = _vertices[t[i]], b = _vertices[t[i + 1]], c = _vertices[t[i + 2]];
-                    Vector3 face = Vector3.Cross(b - a, c - a);
-                    float len = face.magnitude;
-                    if (len <= 0f) { continue; }
-                    face = face / len;
-                    n[t[i]] = n[t[i]] + face;
-                    n[t[i + 1]] = n[t[i + 1]] + face;
-                    n[t[i + 2]] = n[t[i + 2]] + face;
-                }
-            }
-            for (int i = 0; i < n.Length; i++)
-            {
-                float len = n[i].magnitude;
-                n[i] = len > 0f ? n[i] / len : new Vector3(0f, 0f, 0f);
-            }
-            _normals = n;
-        }
-
-        /// <summary>A copy with every channel and sub-mesh (MeshFilter.mesh and Instantiate use it).</summary>
+        /// <summary>A copy with every channel and sub-mesh (Instantiate uses it).</summary>
         internal Mesh Copy(string copyName)
         {
             var m = new Mesh { name = copyName };
@@ -265,10 +189,6 @@ namespace UnityEngine
 
         // Instantiate(mesh) copies every channel.
         internal override Object InstantiateAsset() => Copy(name);
-
-        static Color ToColor(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-        static Color32 ToColor32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
-        static byte B(float v) => (byte)Math.Round(Math.Clamp(v, 0f, 1f) * 255f);
 
         // ------------------------------------------------------------ the primitive cube
 

@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.Rendering enums: the blend factors, graphics device types,
-// render queues, shader property types/flags and shadow modes that materials, shaders, renderers
+// render queues, shader property types and shadow modes that materials, shaders, renderers
 // and SystemInfo hand out here. Values follow Unity's documented numbers.
 using System;
 
@@ -49,21 +49,6 @@ namespace UnityEngine.Rendering
         Range = 3,
         Texture = 4,
         Int = 5
-    }
-
-    [Flags]
-    public enum ShaderPropertyFlags
-    {
-        None = 0,
-        HideInInspector = 1,
-        PerRendererData = 2,
-        NoScaleOffset = 4,
-        Normal = 8,
-        HDR = 16,
-        Gamma = 32,
-        NonModifiableTextureData = 64,
-        MainTexture = 128,
-        MainColor = 256
     }
 
     public enum ShadowCastingMode

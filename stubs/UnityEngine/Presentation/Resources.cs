@@ -17,16 +17,5 @@ namespace UnityEngine
             }
             return found.ToArray();
         }
-
-        public static Object[] FindObjectsOfTypeAll(Type type)
-        {
-            if (type == null) { throw new ArgumentNullException(nameof(type)); }
-            var found = new List<Object>();
-            foreach (Object o in Object.AllLive())
-            {
-                if (type.IsInstanceOfType(o)) { found.Add(o); }
-            }
-            return found.ToArray();
-        }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.Shader: a named list of declared properties (name, type,
-// flags, default, range) and a default render queue. There is no GPU code: Find builds shaders
+// default) and a default render queue. There is no GPU code: Find builds shaders
 // from a small table of the ones the game and the mods ask for ("Standard", "Custom/Water",
 // "Custom/Piece", "Custom/Tar", "TextMeshPro/Distance Field", "Sprites/Default", ...), and a
 // bundle may define more. PropertyToID hands out one stable id per property name.
@@ -17,9 +17,7 @@ namespace UnityEngine
             public string Name;
             public int Id;
             public ShaderPropertyType Type;
-            public ShaderPropertyFlags Flags;
             public Vector4 Default;
-            public Vector2 Range;
         }
 
         readonly List<Prop> _props = new List<Prop>();
@@ -39,12 +37,7 @@ namespace UnityEngine
 
         public int GetPropertyCount() => _props.Count;
         public string GetPropertyName(int propertyIndex) => At(propertyIndex).Name;
-        public int GetPropertyNameId(int propertyIndex) => At(propertyIndex).Id;
         public ShaderPropertyType GetPropertyType(int propertyIndex) => At(propertyIndex).Type;
-        public ShaderPropertyFlags GetPropertyFlags(int propertyIndex) => At(propertyIndex).Flags;
-        public float GetPropertyDefaultFloatValue(int propertyIndex) => At(propertyIndex).Default.x;
-        public Vector4 GetPropertyDefaultVectorValue(int propertyIndex) => At(propertyIndex).Default;
-        public Vector2 GetPropertyRangeLimits(int propertyIndex) => At(propertyIndex).Range;
 
         public int FindPropertyIndex(string propertyName)
         {
@@ -92,16 +85,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The name behind an id from PropertyToID, null for an id never handed out.</summary>
-        internal static string NameOfId(int id)
-        {
-            lock (IdLock)
-            {
-                int i = id - FirstId;
-                return i >= 0 && i < IdNames.Count ? IdNames[i] : null;
-            }
-        }
-
         // ------------------------------------------------------------ the loaded shaders
 
         static readonly Dictionary<string, Shader> Loaded = new Dictionary<string, Shader>();
@@ -144,41 +127,40 @@ namespace UnityEngine
             if (FindPropertyIndex(propName) < 0) { Add(propName, type, def); }
         }
 
-        Shader Add(string propName, ShaderPropertyType type, Vector4 def, ShaderPropertyFlags flags = ShaderPropertyFlags.None, float min = 0f, float max = 0f)
+        Shader Add(string propName, ShaderPropertyType type, Vector4 def)
         {
-            _props.Add(new Prop { Name = propName, Id = PropertyToID(propName), Type = type, Flags = flags, Default = def, Range = new Vector2(min, max) });
+            _props.Add(new Prop { Name = propName, Id = PropertyToID(propName), Type = type, Default = def });
             return this;
         }
 
-        Shader Col(string n, float r, float g, float b, float a, ShaderPropertyFlags f = ShaderPropertyFlags.None) => Add(n, ShaderPropertyType.Color, new Vector4(r, g, b, a), f);
+        Shader Col(string n, float r, float g, float b, float a) => Add(n, ShaderPropertyType.Color, new Vector4(r, g, b, a));
         Shader Vec(string n, float x, float y, float z, float w) => Add(n, ShaderPropertyType.Vector, new Vector4(x, y, z, w));
-        Shader Flt(string n, float v, ShaderPropertyFlags f = ShaderPropertyFlags.None) => Add(n, ShaderPropertyType.Float, new Vector4(v, 0f, 0f, 0f), f);
-        Shader Rng(string n, float v, float min, float max, ShaderPropertyFlags f = ShaderPropertyFlags.None) => Add(n, ShaderPropertyType.Range, new Vector4(v, 0f, 0f, 0f), f, min, max);
-        Shader Tex(string n, ShaderPropertyFlags f = ShaderPropertyFlags.None) => Add(n, ShaderPropertyType.Texture, new Vector4(0f, 0f, 0f, 0f), f);
+        Shader Flt(string n, float v) => Add(n, ShaderPropertyType.Float, new Vector4(v, 0f, 0f, 0f));
+        Shader Rng(string n, float v) => Add(n, ShaderPropertyType.Range, new Vector4(v, 0f, 0f, 0f));
+        Shader Tex(string n) => Add(n, ShaderPropertyType.Texture, new Vector4(0f, 0f, 0f, 0f));
 
         // The table of shaders that exist in this stand-in.
         static Shader Build(string name)
         {
-            const ShaderPropertyFlags Hide = ShaderPropertyFlags.HideInInspector;
             switch (name)
             {
                 case "Standard":
                     return new Shader(name, (int)RenderQueue.Geometry)
-                        .Col("_Color", 1f, 1f, 1f, 1f, ShaderPropertyFlags.MainColor)
-                        .Tex("_MainTex", ShaderPropertyFlags.MainTexture)
-                        .Rng("_Cutoff", 0.5f, 0f, 1f)
-                        .Rng("_Glossiness", 0.5f, 0f, 1f)
-                        .Rng("_GlossMapScale", 1f, 0f, 1f)
-                        .Rng("_Metallic", 0f, 0f, 1f, ShaderPropertyFlags.Gamma)
+                        .Col("_Color", 1f, 1f, 1f, 1f)
+                        .Tex("_MainTex")
+                        .Rng("_Cutoff", 0.5f)
+                        .Rng("_Glossiness", 0.5f)
+                        .Rng("_GlossMapScale", 1f)
+                        .Rng("_Metallic", 0f)
                         .Tex("_MetallicGlossMap")
                         .Flt("_BumpScale", 1f)
-                        .Tex("_BumpMap", ShaderPropertyFlags.Normal)
-                        .Col("_EmissionColor", 0f, 0f, 0f, 1f, ShaderPropertyFlags.HDR)
+                        .Tex("_BumpMap")
+                        .Col("_EmissionColor", 0f, 0f, 0f, 1f)
                         .Tex("_EmissionMap")
-                        .Flt("_Mode", 0f, Hide)
-                        .Flt("_SrcBlend", 1f, Hide)
-                        .Flt("_DstBlend", 0f, Hide)
-                        .Flt("_ZWrite", 1f, Hide);
+                        .Flt("_Mode", 0f)
+                        .Flt("_SrcBlend", 1f)
+                        .Flt("_DstBlend", 0f)
+                        .Flt("_ZWrite", 1f);
                 case "Custom/Water":
                     // The game's ocean surface. _depth is a float array set by script, not a
                     // declared property.
@@ -186,51 +168,49 @@ namespace UnityEngine
                         .Col("_SurfaceColor", 0.18f, 0.42f, 0.5f, 0.8f)
                         .Col("_Absorption", 0.35f, 0.12f, 0.06f, 1f)
                         .Col("_ScatterColor", 0.04f, 0.24f, 0.28f, 1f)
-                        .Col("_Emission", 0f, 0f, 0f, 1f, ShaderPropertyFlags.HDR)
+                        .Col("_Emission", 0f, 0f, 0f, 1f)
                         .Col("_FoamColor", 0.9f, 0.95f, 1f, 1f)
-                        .Rng("_Glossiness", 0.95f, 0f, 1f)
-                        .Rng("_Refraction", 0.3f, 0f, 1f)
+                        .Rng("_Glossiness", 0.95f)
+                        .Rng("_Refraction", 0.3f)
                         .Flt("_WaveScale", 1f)
                         .Vec("_WaveSpeed", 0.6f, 0.4f, 0f, 0f)
-                        .Tex("_NormalTex", ShaderPropertyFlags.Normal)
+                        .Tex("_NormalTex")
                         .Tex("_FoamTex")
                         .Flt("_UseGlobalWind", 1f)
-                        .Flt("_WaterTime", 0f, Hide);
+                        .Flt("_WaterTime", 0f);
                 case "Custom/Piece":
                     return new Shader(name, (int)RenderQueue.Geometry)
-                        .Col("_Color", 1f, 1f, 1f, 1f, ShaderPropertyFlags.MainColor)
-                        .Tex("_MainTex", ShaderPropertyFlags.MainTexture)
-                        .Tex("_BumpMap", ShaderPropertyFlags.Normal)
-                        .Rng("_Glossiness", 0.2f, 0f, 1f)
-                        .Rng("_Metallic", 0f, 0f, 1f)
-                        .Col("_EmissionColor", 0f, 0f, 0f, 1f, ShaderPropertyFlags.HDR);
+                        .Col("_Color", 1f, 1f, 1f, 1f)
+                        .Tex("_MainTex")
+                        .Tex("_BumpMap")
+                        .Rng("_Glossiness", 0.2f)
+                        .Rng("_Metallic", 0f)
+                        .Col("_EmissionColor", 0f, 0f, 0f, 1f);
                 case "Custom/Tar":
                     return new Shader(name, (int)RenderQueue.Geometry)
-                        .Col("_Color", 0.05f, 0.04f, 0.03f, 1f, ShaderPropertyFlags.MainColor)
-                        .Tex("_MainTex", ShaderPropertyFlags.MainTexture)
-                        .Tex("_BumpMap", ShaderPropertyFlags.Normal)
+                        .Col("_Color", 0.05f, 0.04f, 0.03f, 1f)
+                        .Tex("_MainTex")
+                        .Tex("_BumpMap")
                         .Flt("_BumpScale", 1f)
-                        .Rng("_Glossiness", 0.8f, 0f, 1f)
-                        .Rng("_Metallic", 0f, 0f, 1f);
+                        .Rng("_Glossiness", 0.8f)
+                        .Rng("_Metallic", 0f);
                 case "TextMeshPro/Distance Field":
                     return new Shader(name, (int)RenderQueue.Transparent)
                         .Col("_FaceColor", 1f, 1f, 1f, 1f)
-                        .Rng("_FaceDilate", 0f, -1f, 1f)
+                        .Rng("_FaceDilate", 0f)
                         .Col("_OutlineColor", 0f, 0f, 0f, 1f)
-                        .Rng("_OutlineWidth", 0f, 0f, 1f)
-                        .Rng("_OutlineSoftness", 0f, 0f, 1f)
+                        .Rng("_OutlineWidth", 0f)
+                        .Rng("_OutlineSoftness", 0f)
                         .Col("_UnderlayColor", 0f, 0f, 0f, 0.5f)
-                        .Tex("_MainTex", ShaderPropertyFlags.MainTexture)
+                        .Tex("_MainTex")
                         .Flt("_GradientScale", 5f)
-                        .Rng("_WeightNormal", 0f, 0f, 1f)
-                        .Rng("_WeightBold", 0.5f, 0f, 1f)
+                        .Rng("_WeightNormal", 0f)
+                        .Rng("_WeightBold", 0.5f)
                         .Flt("_ScaleRatioA", 1f);
                 case "Sprites/Default":
-                case "UI/Default":
-                case "Particles/Standard Unlit":
                     return new Shader(name, (int)RenderQueue.Transparent)
-                        .Tex("_MainTex", ShaderPropertyFlags.MainTexture)
-                        .Col("_Color", 1f, 1f, 1f, 1f, ShaderPropertyFlags.MainColor);
+                        .Tex("_MainTex")
+                        .Col("_Color", 1f, 1f, 1f, 1f);
                 default:
                     return null;
             }

@@ -21,7 +21,6 @@ namespace TMPro
                 if (_material == null) { _material = DefaultMaterial(); }
                 return _material;
             }
-            set => _material = value;
         }
 
         protected virtual Material DefaultMaterial() => null;
@@ -37,8 +36,6 @@ namespace TMPro
 
     public class TMP_FontAsset : TMP_Asset
     {
-        public List<TMP_FontAsset> fallbackFontAssetTable = new List<TMP_FontAsset>();
-
         protected override Material DefaultMaterial()
         {
             Shader sdf = Shader.Find("TextMeshPro/Distance Field");
@@ -48,7 +45,6 @@ namespace TMPro
 
     public class TMP_SpriteAsset : TMP_Asset
     {
-        public Texture spriteSheet;
         public List<TMP_SpriteCharacter> spriteCharacterTable = new List<TMP_SpriteCharacter>();
 
         protected override Material DefaultMaterial()
@@ -60,16 +56,5 @@ namespace TMPro
 
     public class TMP_SpriteCharacter
     {
-        public TMP_SpriteCharacter() { }
-
-        public TMP_SpriteCharacter(uint unicode, string name)
-        {
-            this.unicode = unicode;
-            this.name = name;
-        }
-
-        public uint unicode { get; set; }
-        public string name { get; set; }
-        public uint glyphIndex { get; set; }
     }
 }

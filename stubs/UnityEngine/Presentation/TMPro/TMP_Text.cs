@@ -1,9 +1,7 @@
-// Stand-in for TextMesh Pro's text components (TMPro.TMP_Text, TextMeshPro, TextMeshProUGUI)
-// and their enums: the text, font, font materials, sizes, auto-sizing, rich-text flag, style,
-// alignment and colour a label holds. fontMaterial gives the label its own copy of the font's
-// material, as TMP does; GetParsedText strips rich-text tags. No glyphs are laid out or drawn.
-using System;
-using System.Text.RegularExpressions;
+// Stand-in for TextMesh Pro's text components (TMPro.TMP_Text, TextMeshPro) and their alignment
+// enum: the text, font, font materials, sizes, auto-sizing, rich-text flag, alignment and colour a
+// label holds. fontMaterial gives the label its own copy of the font's material, as TMP does. No
+// glyphs are laid out or drawn.
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -25,26 +23,8 @@ namespace TMPro
         BottomJustified = 1032
     }
 
-    [Flags]
-    public enum FontStyles
-    {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        Underline = 4,
-        LowerCase = 8,
-        UpperCase = 16,
-        SmallCaps = 32,
-        Strikethrough = 64,
-        Superscript = 128,
-        Subscript = 256,
-        Highlight = 512
-    }
-
     public abstract class TMP_Text : Graphic
     {
-        static readonly Regex Tag = new Regex("<[^<>]+>", RegexOptions.Compiled);
-
         string _text = "";
         TMP_FontAsset _font;
         Material _sharedMaterial;
@@ -55,11 +35,6 @@ namespace TMPro
             get => _text;
             set => _text = value ?? "";
         }
-
-        public void SetText(string sourceText) => text = sourceText;
-
-        /// <summary>The text without rich-text tags (when rich text is on), as it would show.</summary>
-        public string GetParsedText() => richText ? Tag.Replace(_text, "") : _text;
 
         /// <summary>Setting a font makes its material the label's shared material and drops the label's own copy.</summary>
         public TMP_FontAsset font
@@ -77,11 +52,6 @@ namespace TMPro
         public Material fontSharedMaterial
         {
             get => _sharedMaterial != null ? _sharedMaterial : (_font != null ? _font.material : null);
-            set
-            {
-                _sharedMaterial = value;
-                _instanceMaterial = null;
-            }
         }
 
         /// <summary>This label's own copy of its font material ("name (Instance)"), made on first use.</summary>
@@ -96,11 +66,6 @@ namespace TMPro
                 _instanceMaterial.InstanceOwner = this;
                 return _instanceMaterial;
             }
-            set
-            {
-                _instanceMaterial = value;
-                if (value != null) { value.InstanceOwner = this; }
-            }
         }
 
         public float fontSize { get; set; } = 36f;
@@ -108,16 +73,7 @@ namespace TMPro
         public float fontSizeMax { get; set; } = 72f;
         public bool enableAutoSizing { get; set; }
         public bool richText { get; set; } = true;
-        public bool enableWordWrapping { get; set; } = true;
-        public float characterSpacing { get; set; }
-        public FontStyles fontStyle { get; set; } = FontStyles.Normal;
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
-
-        public float alpha
-        {
-            get => color.a;
-            set { Color c = color; c.a = value; color = c; }
-        }
 
         // A new label takes the project's default font, as TMP does.
         protected virtual void Awake()
@@ -128,11 +84,6 @@ namespace TMPro
 
     /// <summary>A 3D text in the world (signs).</summary>
     public class TextMeshPro : TMP_Text
-    {
-    }
-
-    /// <summary>A text on a uGUI canvas.</summary>
-    public class TextMeshProUGUI : TMP_Text
     {
     }
 }

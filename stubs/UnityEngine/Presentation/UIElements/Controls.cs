@@ -1,5 +1,5 @@
 // Stand-in for Unity's UI Toolkit controls (UnityEngine.UIElements): TextElement, Label, Button,
-// BaseField<T> with TextField, Toggle, Slider and SliderInt, and ScrollView. They hold the state
+// BaseField<T> with TextField, Toggle and Slider, and ScrollView. They hold the state
 // a user would change (text, value, range) and raise the same callbacks: setting a field's value
 // to something new sends ChangeEvent<T>. Button.Click() is stand-in only: it does what a pointer
 // click does (nothing on a disabled button, else the clicked callbacks, then a ClickEvent).
@@ -19,7 +19,6 @@ namespace UnityEngine.UIElements
         }
 
         public bool enableRichText { get; set; } = true;
-        public bool displayTooltipWhenElided { get; set; } = true;
     }
 
     public class Label : TextElement
@@ -50,25 +49,10 @@ namespace UnityEngine.UIElements
     {
         Clickable _clickable;
 
-        public Button() : this(null) { }
-
         public Button(Action clickEvent)
         {
             AddToClassList("unity-button");
-            focusable = true;
             _clickable = new Clickable(clickEvent);
-        }
-
-        public Clickable clickable
-        {
-            get => _clickable;
-            set => _clickable = value ?? new Clickable(null);
-        }
-
-        public event Action clicked
-        {
-            add => _clickable.clicked += value;
-            remove => _clickable.clicked -= value;
         }
 
         /// <summary>Stand-in only: a pointer click on the button.</summary>
@@ -87,14 +71,11 @@ namespace UnityEngine.UIElements
 
         protected BaseField(string label)
         {
-            focusable = true;
             _labelElement = new Label(label ?? "");
             _labelElement.AddToClassList("unity-base-field__label");
             AddToClassList("unity-base-field");
             hierarchy.Add(_labelElement);
         }
-
-        public Label labelElement => _labelElement;
 
         public string label
         {
@@ -128,15 +109,11 @@ namespace UnityEngine.UIElements
 
         public TextField() : this(null) { }
         public TextField(string label) : this(label, -1, false, false, '*') { }
-        public TextField(int maxLength, bool multiline, bool isPasswordField, char maskChar) : this(null, maxLength, multiline, isPasswordField, maskChar) { }
 
         public TextField(string label, int maxLength, bool multiline, bool isPasswordField, char maskChar) : base(label)
         {
             AddToClassList("unity-text-field");
             _maxLength = maxLength;
-            this.multiline = multiline;
-            this.isPasswordField = isPasswordField;
-            this.maskChar = maskChar;
             SetValueWithoutNotify("");
         }
 
@@ -152,16 +129,6 @@ namespace UnityEngine.UIElements
         }
 
         public bool isDelayed { get; set; }
-        public bool multiline { get; set; }
-        public bool isPasswordField { get; set; }
-        public bool isReadOnly { get; set; }
-        public char maskChar { get; set; }
-
-        public string text
-        {
-            get => value;
-            set => this.value = value;
-        }
 
         internal override string Coerce(string v)
         {
@@ -178,9 +145,6 @@ namespace UnityEngine.UIElements
         {
             AddToClassList("unity-toggle");
         }
-
-        /// <summary>The text beside the check mark.</summary>
-        public string text { get; set; } = "";
     }
 
     public abstract class BaseSlider<TValueType> : BaseField<TValueType> where TValueType : IComparable<TValueType>
@@ -193,8 +157,6 @@ namespace UnityEngine.UIElements
             AddToClassList("unity-base-slider");
             _low = start;
             _high = end;
-            this.direction = direction;
-            this.pageSize = pageSize;
             SetValueWithoutNotify(start);
         }
 
@@ -219,11 +181,6 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public SliderDirection direction { get; set; }
-        public float pageSize { get; set; }
-        public bool showInputField { get; set; }
-        public bool inverted { get; set; }
-
         internal override TValueType Coerce(TValueType v)
         {
             TValueType min = _low.CompareTo(_high) <= 0 ? _low : _high;
@@ -237,24 +194,11 @@ namespace UnityEngine.UIElements
     public class Slider : BaseSlider<float>
     {
         public Slider() : this(null, 0f, 10f) { }
-        public Slider(float start, float end, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0f) : this(null, start, end, direction, pageSize) { }
 
         public Slider(string label, float start = 0f, float end = 10f, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0f)
             : base(label, start, end, direction, pageSize)
         {
             AddToClassList("unity-slider");
-        }
-    }
-
-    public class SliderInt : BaseSlider<int>
-    {
-        public SliderInt() : this(null, 0, 10) { }
-        public SliderInt(int start, int end, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0f) : this(null, start, end, direction, pageSize) { }
-
-        public SliderInt(string label, int start = 0, int end = 10, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0f)
-            : base(label, start, end, direction, pageSize)
-        {
-            AddToClassList("unity-slider-int");
         }
     }
 
@@ -268,18 +212,12 @@ namespace UnityEngine.UIElements
         public ScrollView(ScrollViewMode scrollViewMode)
         {
             AddToClassList("unity-scroll-view");
-            mode = scrollViewMode;
             _viewport = new VisualElement { name = "unity-content-viewport" };
             _content = new VisualElement { name = "unity-content-container" };
             _viewport.hierarchy.Add(_content);
             hierarchy.Add(_viewport);
         }
 
-        public ScrollViewMode mode { get; set; }
-        public VisualElement contentViewport => _viewport;
         public override VisualElement contentContainer => _content;
-        public Vector2 scrollOffset { get; set; }
-        public ScrollerVisibility horizontalScrollerVisibility { get; set; }
-        public ScrollerVisibility verticalScrollerVisibility { get; set; }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Unity's UI Toolkit style values and enums (UnityEngine.UIElements): StyleColor,
-// StyleFloat, StyleInt, StyleLength, StyleEnum<T>, Length and StyleKeyword with their implicit
+// StyleFloat, StyleLength, StyleEnum<T>, Length and StyleKeyword with their implicit
 // conversions, and the layout enums. They only carry what a style was set to; no layout is done.
 using System;
 using System.Collections.Generic;
@@ -13,14 +13,7 @@ namespace UnityEngine.UIElements
     public enum Justify { FlexStart = 0, Center = 1, FlexEnd = 2, SpaceBetween = 3, SpaceAround = 4, SpaceEvenly = 5 }
     public enum Wrap { NoWrap = 0, Wrap = 1, WrapReverse = 2 }
     public enum WhiteSpace { Normal = 0, NoWrap = 1 }
-    public enum Position { Relative = 0, Absolute = 1 }
-    public enum DisplayStyle { Flex = 0, None = 1 }
-    public enum Overflow { Visible = 0, Hidden = 1 }
-    public enum Visibility { Visible = 0, Hidden = 1 }
-    public enum TextOverflow { Clip = 0, Ellipsis = 1 }
-    public enum PickingMode { Position = 0, Ignore = 1 }
     public enum ScrollViewMode { Vertical = 0, Horizontal = 1, VerticalAndHorizontal = 2 }
-    public enum ScrollerVisibility { Auto = 0, AlwaysVisible = 1, Hidden = 2 }
     public enum SliderDirection { Horizontal = 0, Vertical = 1 }
 
     public struct Length : IEquatable<Length>
@@ -36,10 +29,6 @@ namespace UnityEngine.UIElements
             this.unit = unit;
         }
 
-        public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
-
-        public static implicit operator Length(float value) => new Length(value);
-
         public bool Equals(Length other) => value == other.value && unit == other.unit;
         public override bool Equals(object obj) => obj is Length l && Equals(l);
         public override int GetHashCode() => HashCode.Combine(value, unit);
@@ -54,16 +43,12 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword;
 
         public StyleColor(Color v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleColor(StyleKeyword keyword) { value = default(Color); this.keyword = keyword; }
 
         public static implicit operator StyleColor(Color v) => new StyleColor(v);
-        public static implicit operator StyleColor(StyleKeyword keyword) => new StyleColor(keyword);
 
         public bool Equals(StyleColor other) => keyword == other.keyword && value.r == other.value.r && value.g == other.value.g && value.b == other.value.b && value.a == other.value.a;
         public override bool Equals(object obj) => obj is StyleColor s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value.r, value.g, value.b, value.a, keyword);
-        public static bool operator ==(StyleColor a, StyleColor b) => a.Equals(b);
-        public static bool operator !=(StyleColor a, StyleColor b) => !a.Equals(b);
         public override string ToString() => keyword != StyleKeyword.Undefined ? keyword.ToString() : value.ToString();
     }
 
@@ -73,35 +58,12 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword;
 
         public StyleFloat(float v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleFloat(StyleKeyword keyword) { value = 0f; this.keyword = keyword; }
 
         public static implicit operator StyleFloat(float v) => new StyleFloat(v);
-        public static implicit operator StyleFloat(StyleKeyword keyword) => new StyleFloat(keyword);
 
         public bool Equals(StyleFloat other) => value == other.value && keyword == other.keyword;
         public override bool Equals(object obj) => obj is StyleFloat s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
-        public static bool operator ==(StyleFloat a, StyleFloat b) => a.Equals(b);
-        public static bool operator !=(StyleFloat a, StyleFloat b) => !a.Equals(b);
-        public override string ToString() => keyword != StyleKeyword.Undefined ? keyword.ToString() : value.ToString();
-    }
-
-    public struct StyleInt : IEquatable<StyleInt>
-    {
-        public int value;
-        public StyleKeyword keyword;
-
-        public StyleInt(int v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleInt(StyleKeyword keyword) { value = 0; this.keyword = keyword; }
-
-        public static implicit operator StyleInt(int v) => new StyleInt(v);
-        public static implicit operator StyleInt(StyleKeyword keyword) => new StyleInt(keyword);
-
-        public bool Equals(StyleInt other) => value == other.value && keyword == other.keyword;
-        public override bool Equals(object obj) => obj is StyleInt s && Equals(s);
-        public override int GetHashCode() => HashCode.Combine(value, keyword);
-        public static bool operator ==(StyleInt a, StyleInt b) => a.Equals(b);
-        public static bool operator !=(StyleInt a, StyleInt b) => !a.Equals(b);
         public override string ToString() => keyword != StyleKeyword.Undefined ? keyword.ToString() : value.ToString();
     }
 
@@ -112,17 +74,12 @@ namespace UnityEngine.UIElements
 
         public StyleLength(float v) : this(new Length(v)) { }
         public StyleLength(Length v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleLength(StyleKeyword keyword) { value = default(Length); this.keyword = keyword; }
 
         public static implicit operator StyleLength(float v) => new StyleLength(v);
-        public static implicit operator StyleLength(Length v) => new StyleLength(v);
-        public static implicit operator StyleLength(StyleKeyword keyword) => new StyleLength(keyword);
 
         public bool Equals(StyleLength other) => value == other.value && keyword == other.keyword;
         public override bool Equals(object obj) => obj is StyleLength s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
-        public static bool operator ==(StyleLength a, StyleLength b) => a.Equals(b);
-        public static bool operator !=(StyleLength a, StyleLength b) => !a.Equals(b);
         public override string ToString() => keyword != StyleKeyword.Undefined ? keyword.ToString() : value.ToString();
     }
 
@@ -132,16 +89,12 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword;
 
         public StyleEnum(T v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleEnum(StyleKeyword keyword) { value = default(T); this.keyword = keyword; }
 
         public static implicit operator StyleEnum<T>(T v) => new StyleEnum<T>(v);
-        public static implicit operator StyleEnum<T>(StyleKeyword keyword) => new StyleEnum<T>(keyword);
 
         public bool Equals(StyleEnum<T> other) => EqualityComparer<T>.Default.Equals(value, other.value) && keyword == other.keyword;
         public override bool Equals(object obj) => obj is StyleEnum<T> s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
-        public static bool operator ==(StyleEnum<T> a, StyleEnum<T> b) => a.Equals(b);
-        public static bool operator !=(StyleEnum<T> a, StyleEnum<T> b) => !a.Equals(b);
         public override string ToString() => keyword != StyleKeyword.Undefined ? keyword.ToString() : value.ToString();
     }
 }

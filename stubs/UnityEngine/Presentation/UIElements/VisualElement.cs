@@ -24,27 +24,17 @@ namespace UnityEngine.UIElements
         public string name { get; set; }
         public object userData { get; set; }
         public string tooltip { get; set; } = "";
-        public PickingMode pickingMode { get; set; } = PickingMode.Position;
 
         /// <summary>The element's inline style, as set by code.</summary>
         public IStyle style => _style;
 
-        public bool visible
-        {
-            get => _style.visibility.keyword != StyleKeyword.Undefined || _style.visibility.value != Visibility.Hidden;
-            set => _style.visibility = value ? Visibility.Visible : Visibility.Hidden;
-        }
-
         // ------------------------------------------------------------ enabled
-
-        public bool enabledSelf => _enabledSelf;
 
         public bool enabledInHierarchy => _enabledSelf && (_parent == null || _parent.enabledInHierarchy);
 
         public void SetEnabled(bool value) { _enabledSelf = value; }
 
         internal override bool AcceptsPointer => enabledInHierarchy;
-        internal override bool CanFocus => focusable && enabledInHierarchy;
 
         // ------------------------------------------------------------ tree
 
@@ -53,7 +43,7 @@ namespace UnityEngine.UIElements
 
         internal override CallbackEventHandler ParentHandler => _parent;
 
-        /// <summary>Where Add, Insert, Clear, Children and the indexer act: this element unless it has a content area.</summary>
+        /// <summary>Where Add, Insert, Clear, childCount, IndexOf and Children act: this element unless it has a content area.</summary>
         public virtual VisualElement contentContainer => this;
 
         public Hierarchy hierarchy => new Hierarchy(this);
@@ -64,7 +54,6 @@ namespace UnityEngine.UIElements
             readonly VisualElement _owner;
             internal Hierarchy(VisualElement owner) { _owner = owner; }
 
-            public VisualElement parent => _owner._parent;
             public int childCount => _owner._children.Count;
             public VisualElement this[int key] => _owner._children[key];
             public void Add(VisualElement child) => Insert(_owner._children.Count, child);
@@ -95,30 +84,17 @@ namespace UnityEngine.UIElements
                 child._parent = null;
             }
 
-            public void RemoveAt(int index)
-            {
-                if (index < 0 || index >= _owner._children.Count) { throw new ArgumentOutOfRangeException(nameof(index)); }
-                Remove(_owner._children[index]);
-            }
-
             public void Clear()
             {
                 foreach (VisualElement c in _owner._children) { c._parent = null; }
                 _owner._children.Clear();
             }
-
-            public int IndexOf(VisualElement element) => _owner._children.IndexOf(element);
-            public IEnumerable<VisualElement> Children() => _owner._children.ToArray();
         }
 
         public void Add(VisualElement child) => contentContainer.hierarchy.Add(child);
         public void Insert(int index, VisualElement element) => contentContainer.hierarchy.Insert(index, element);
-        public void Remove(VisualElement element) => contentContainer.hierarchy.Remove(element);
-        public void RemoveAt(int index) => contentContainer.hierarchy.RemoveAt(index);
         public void Clear() => contentContainer.hierarchy.Clear();
         public int childCount => contentContainer._children.Count;
-        public VisualElement this[int key] => contentContainer._children[key];
-        public VisualElement ElementAt(int index) => this[index];
         public int IndexOf(VisualElement element) => contentContainer._children.IndexOf(element);
         public IEnumerable<VisualElement> Children() => contentContainer._children.ToArray();
 
@@ -127,33 +103,6 @@ namespace UnityEngine.UIElements
             if (_parent != null) { _parent.hierarchy.Remove(this); }
         }
 
-        /// <summary>True if the element is this one or lies anywhere under it.</summary>
-        public bool Contains(VisualElement child)
-        {
-            for (VisualElement a = child; a != null; a = a._parent)
-            {
-                if (ReferenceEquals(a, this)) { return true; }
-            }
-            return false;
-        }
-
-        public void BringToFront()
-        {
-            if (_parent == null) { return; }
-            _parent._children.Remove(this);
-            _parent._children.Add(this);
-        }
-
-        public void SendToBack()
-        {
-            if (_parent == null) { return; }
-            _parent._children.Remove(this);
-            _parent._children.Insert(0, this);
-        }
-
-        /// <summary>Nothing is drawn, so there is nothing to repaint.</summary>
-        public void MarkDirtyRepaint() { }
-
         // ------------------------------------------------------------ classes
 
         public void AddToClassList(string className)
@@ -161,18 +110,7 @@ namespace UnityEngine.UIElements
             if (!string.IsNullOrEmpty(className) && !_classes.Contains(className)) { _classes.Add(className); }
         }
 
-        public void RemoveFromClassList(string className) { _classes.Remove(className); }
-        public void ClearClassList() { _classes.Clear(); }
         public bool ClassListContains(string cls) => _classes.Contains(cls);
-        public IEnumerable<string> GetClasses() => _classes.ToArray();
-
-        public void EnableInClassList(string className, bool enable)
-        {
-            if (enable) { AddToClassList(className); }
-            else { RemoveFromClassList(className); }
-        }
-
-        public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
 
         public override string ToString() => GetType().Name + " " + name;
     }
@@ -191,8 +129,6 @@ namespace UnityEngine.UIElements
             }
             return null;
         }
-
-        public static VisualElement Q(this VisualElement e, string name = null, params string[] classes) => e.Q<VisualElement>(name, classes);
 
         static bool Matches(VisualElement e, string name, string[] classes)
         {

@@ -21,7 +21,6 @@ namespace KydlCore.Features.Hub.Contracts
         public readonly string ModGuid;
         public readonly string Id;
         public string Title { get; internal set; }
-        public int Order { get; internal set; }
         public float AutoRefreshSeconds { get; internal set; }
         internal Func<KyPage> Builder;
 
@@ -158,9 +157,6 @@ namespace KydlCore.Features.Hub.Contracts
 
         public static KyTab Shown { get; private set; }
 
-        // Tabs in menu order: by Order, then in the order they were added.
-        public static IReadOnlyList<KyTab> Tabs => TabList.Select((t, i) => new { t, i }).OrderBy(x => x.t.Order).ThenBy(x => x.i).Select(x => x.t).ToList();
-
         public static event Action<string, string> TabShown
         {
             add { _tabShown += value; }
@@ -182,7 +178,6 @@ namespace KydlCore.Features.Hub.Contracts
             }
             tab.Title = title ?? id;
             tab.Builder = build;
-            tab.Order = order;
             tab.AutoRefreshSeconds = autoRefreshSeconds;
             return tab;
         }
@@ -191,7 +186,6 @@ namespace KydlCore.Features.Hub.Contracts
         public static KyTab Find(string id) => TabList.FirstOrDefault(t => t.Id == id);
 
         public static bool Show(string id) => Show(Find(id));
-        public static bool Show(string modGuid, string id) => Show(Find(modGuid, id));
 
         // The listeners hear first (a mod asks for fresh data there), then the page is built.
         private static bool Show(KyTab tab)
@@ -215,11 +209,6 @@ namespace KydlCore.Features.Hub.Contracts
                 _driver.AddComponent<KyHubDriver>();
             }
             return true;
-        }
-
-        public static void Hide()
-        {
-            Shown = null;
         }
 
         // Every frame: the shown tab's auto refresh.

@@ -56,8 +56,6 @@ namespace KydlCore.Features.Hub.Contracts
 
         public static IReadOnlyList<KyWindow> Windows => OpenList.ToList();
 
-        public static KyWindow Find(string id) => OpenList.LastOrDefault(w => w.Id == id);
-
         // Null when there is nothing to show.
         public static KyWindow Open(string modGuid, string id, VisualElement content, Action onClosed)
         {

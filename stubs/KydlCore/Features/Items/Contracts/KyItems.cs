@@ -30,7 +30,6 @@ namespace KydlCore.Features.Items.Contracts
     public class KyRecipe
     {
         public KyResource[] Resources = new KyResource[0];
-        public string CraftingStation = "";
     }
 
     public class KyContribution
@@ -58,17 +57,6 @@ namespace KydlCore.Features.Items.Contracts
 
         // Registered pieces, in contribution order; the host selects a build piece from here.
         public static readonly List<GameObject> BuildMenu = new List<GameObject>();
-
-        public static IEnumerable<KyContribution> Contributions => new List<KyContribution>(ById.Values);
-
-        public static KyContribution Find(string idOrPrefabName)
-        {
-            if (idOrPrefabName == null) return null;
-            if (ById.TryGetValue(idOrPrefabName, out var c)) return c;
-            foreach (var other in ById.Values)
-                if (other.Prefab != null && other.Prefab.name == idOrPrefabName) return other;
-            return null;
-        }
 
         public static KyResult Contribute(KyContribution c)
         {
