@@ -18,9 +18,7 @@ public class Localization
         AddWord("msg_invalidplacement", "Invalid placement");
         AddWord("msg_missingrequirement", "Missing requirement");
         AddWord("piece_sign", "Sign");
-        AddWord("piece_sign_input", "Write");
         AddWord("piece_portal", "Portal");
-        AddWord("piece_portal_tag", "Set tag");
         AddWord("piece_use", "Use");
         AddWord("player", "Player");
     }

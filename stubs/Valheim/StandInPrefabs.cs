@@ -126,7 +126,7 @@ public static class StandInPrefabs
         Piece piece = go.AddComponent<Piece>();
         piece.m_name = "$piece_sign";
         piece.m_description = "A board to write on.";
-        Sign sign = go.AddComponent<Sign>();
+        go.AddComponent<Sign>();
         Box(go, "board", WoodMaterial, new Vector3(1f, 0.55f, 0.05f), Vector3.zero);
         GameObject text = Child(go, "Text");
         text.transform.localPosition = new Vector3(0f, 0f, -0.03f);
@@ -138,7 +138,6 @@ public static class StandInPrefabs
         tmp.fontSizeMax = 8f;
         tmp.enableAutoSizing = true;
         tmp.alignment = TextAlignmentOptions.Center;
-        sign.m_textWidget = tmp;
         return go;
     }
 

@@ -122,7 +122,6 @@ public class ZDO
 public static class ZDOVars
 {
     public static readonly int s_tag = "tag".GetStableHashCode();
-    public static readonly int s_text = "text".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_spawnPoint = "spawnpoint".GetStableHashCode();
     public static readonly int s_liquidData = "LiquidData".GetStableHashCode();
