@@ -46,7 +46,7 @@ namespace WaterAndTarPools.Tests
             using (var g = new Game())
             {
                 TwoNamedPools(g);
-                var page = g.Run("hub pools");
+                var page = g.Run("hub Pools");
                 Assert.Contains("2 pool(s)\n[Refresh]", page);
                 // Sorted by name; the nameless sign's pool is not listed.
                 Assert.Contains("Alpha</color> | Position 12, 4 (height 40) | No portal in this world | [Default (Game water) ▾]\n"

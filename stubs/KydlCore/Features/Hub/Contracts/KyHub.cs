@@ -183,7 +183,9 @@ namespace KydlCore.Features.Hub.Contracts
         }
 
         public static KyTab Find(string modGuid, string id) => TabList.FirstOrDefault(t => t.ModGuid == modGuid && t.Id == id);
-        public static KyTab Find(string id) => TabList.FirstOrDefault(t => t.Id == id);
+        // By id, else as the hub shows it: its title (or id) in any letter case.
+        public static KyTab Find(string id) => TabList.FirstOrDefault(t => t.Id == id)
+            ?? TabList.FirstOrDefault(t => string.Equals(t.Title, id, StringComparison.OrdinalIgnoreCase) || string.Equals(t.Id, id, StringComparison.OrdinalIgnoreCase));
 
         public static bool Show(string id) => Show(Find(id));
 
