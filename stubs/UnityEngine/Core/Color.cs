@@ -98,16 +98,7 @@ namespace UnityEngine
 
         public string ToString(string format, IFormatProvider formatProvider)
         {
-            if (string.IsNullOrEmpty(format))
-            {
-                format = "F3";
-            }
-            if (formatProvider == null)
-            {
-                formatProvider = CultureInfo.InvariantCulture.NumberFormat;
-            }
-            return "RGBA(" + r.ToString(format, formatProvider) + ", " + g.ToString(format, formatProvider) + ", "
-                + b.ToString(format, formatProvider) + ", " + a.ToString(format, formatProvider) + ")";
+            return StandInFormat.Join("RGBA(", ", ", ")", format, "F3", formatProvider, r, g, b, a);
         }
     }
 

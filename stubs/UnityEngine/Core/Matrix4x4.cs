@@ -1,7 +1,6 @@
 // Stand-in for Unity's UnityEngine.Matrix4x4: a column-vector 4x4 matrix (m<row><col>) with TRS,
 // products, point transforms and a general inverse.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -184,22 +183,10 @@ namespace UnityEngine
 
         public string ToString(string format, IFormatProvider formatProvider)
         {
-            if (string.IsNullOrEmpty(format))
-            {
-                format = "F5";
-            }
-            if (formatProvider == null)
-            {
-                formatProvider = CultureInfo.InvariantCulture.NumberFormat;
-            }
             var sb = new System.Text.StringBuilder();
             for (int r = 0; r < 4; r++)
             {
-                for (int c = 0; c < 4; c++)
-                {
-                    sb.Append(this[r, c].ToString(format, formatProvider));
-                    sb.Append(c < 3 ? "\t" : "\n");
-                }
+                sb.Append(StandInFormat.Join("", "\t", "\n", format, "F5", formatProvider, this[r, 0], this[r, 1], this[r, 2], this[r, 3]));
             }
             return sb.ToString();
         }

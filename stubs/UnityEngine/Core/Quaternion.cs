@@ -1,7 +1,6 @@
 // Stand-in for Unity's UnityEngine.Quaternion: unit quaternion rotations in degrees, Euler angles in
 // Unity's Z-then-X-then-Y order.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -142,16 +141,7 @@ namespace UnityEngine
 
         public string ToString(string format, IFormatProvider formatProvider)
         {
-            if (string.IsNullOrEmpty(format))
-            {
-                format = "F5";
-            }
-            if (formatProvider == null)
-            {
-                formatProvider = CultureInfo.InvariantCulture.NumberFormat;
-            }
-            return "(" + x.ToString(format, formatProvider) + ", " + y.ToString(format, formatProvider) + ", "
-                + z.ToString(format, formatProvider) + ", " + w.ToString(format, formatProvider) + ")";
+            return StandInFormat.Join("(", ", ", ")", format, "F5", formatProvider, x, y, z, w);
         }
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for Unity's UnityEngine.Vector2: 2D vector maths, ToString like Unity 2022 ("(1.00, 2.00)").
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -39,15 +38,7 @@ namespace UnityEngine
 
         public string ToString(string format, IFormatProvider formatProvider)
         {
-            if (string.IsNullOrEmpty(format))
-            {
-                format = "F2";
-            }
-            if (formatProvider == null)
-            {
-                formatProvider = CultureInfo.InvariantCulture.NumberFormat;
-            }
-            return "(" + x.ToString(format, formatProvider) + ", " + y.ToString(format, formatProvider) + ")";
+            return StandInFormat.Join("(", ", ", ")", format, "F2", formatProvider, x, y);
         }
     }
 }

@@ -130,15 +130,32 @@ namespace UnityEngine
 
         public string ToString(string format, IFormatProvider formatProvider)
         {
+            return StandInFormat.Join("(", ", ", ")", format, "F2", formatProvider, x, y, z);
+        }
+    }
+
+    // The ToString(format, provider) of the vector, quaternion, colour and matrix types: each
+    // component in the format (the type's default when none is given), with the invariant culture
+    // unless a provider is given.
+    internal static class StandInFormat
+    {
+        internal static string Join(string open, string separator, string close, string format, string defaultFormat,
+            IFormatProvider provider, params float[] parts)
+        {
             if (string.IsNullOrEmpty(format))
             {
-                format = "F2";
+                format = defaultFormat;
             }
-            if (formatProvider == null)
+            if (provider == null)
             {
-                formatProvider = CultureInfo.InvariantCulture.NumberFormat;
+                provider = CultureInfo.InvariantCulture.NumberFormat;
             }
-            return "(" + x.ToString(format, formatProvider) + ", " + y.ToString(format, formatProvider) + ", " + z.ToString(format, formatProvider) + ")";
+            var text = new string[parts.Length];
+            for (int i = 0; i < parts.Length; i++)
+            {
+                text[i] = parts[i].ToString(format, provider);
+            }
+            return open + string.Join(separator, text) + close;
         }
     }
 }

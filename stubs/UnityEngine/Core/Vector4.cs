@@ -1,7 +1,6 @@
 // Stand-in for Unity's UnityEngine.Vector4: 4D vector (shader vectors, matrix columns) with the
 // implicit conversion to Vector3.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -41,16 +40,7 @@ namespace UnityEngine
 
         public string ToString(string format, IFormatProvider formatProvider)
         {
-            if (string.IsNullOrEmpty(format))
-            {
-                format = "F2";
-            }
-            if (formatProvider == null)
-            {
-                formatProvider = CultureInfo.InvariantCulture.NumberFormat;
-            }
-            return "(" + x.ToString(format, formatProvider) + ", " + y.ToString(format, formatProvider) + ", "
-                + z.ToString(format, formatProvider) + ", " + w.ToString(format, formatProvider) + ")";
+            return StandInFormat.Join("(", ", ", ")", format, "F2", formatProvider, x, y, z, w);
         }
     }
 }
