@@ -253,9 +253,10 @@ namespace WaterAndTarPools.Signs
             if (Convert.ToInt32(FStatus.GetValue(p)) != StatusValid) { _blocked = 0; return StatusValid; }
 
             Vector3 at = g.transform.position;
-            // The pool search reruns only when the ghost has moved more than 0.1 m (the squared
-            // distance exceeds 0.01). Otherwise the cached distance and sign are reused.
-            if ((at - _lastAt).sqrMagnitude > 0.01f)
+            // The pool search reruns when the ghost has moved more than 0.1 m (the squared
+            // distance exceeds 0.01), or when the nearby pool had no sign, since one may have been
+            // placed since. Otherwise the cached distance and sign are reused.
+            if ((at - _lastAt).sqrMagnitude > 0.01f || (_lastDist >= 0f && _taken == null))
             {
                 _lastAt = at;
                 float wasDist = _lastDist;

@@ -45,9 +45,9 @@ namespace WaterAndTarPools.Signs
             // own reason.
             if (Convert.ToInt32(FStatus.GetValue(p)) != StatusValid) { _blocked = 0; return 0; }    // the game refused it already
             var g = ghost.transform.position;
-            // Searches again only after a move of more than 0.1 m (squared 0.01). A sign placed
-            // meanwhile is seen after the next move.
-            if ((g - _lastAt).sqrMagnitude > 0.01f)
+            // Searches again after a move of more than 0.1 m (squared 0.01), or while the pool near
+            // it has no sign, so a sign placed meanwhile is seen at once.
+            if ((g - _lastAt).sqrMagnitude > 0.01f || (_lastDist >= 0f && _taken == null))
             {
                 _lastAt = g;
                 var was = _lastDist;

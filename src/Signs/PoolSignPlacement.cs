@@ -2,7 +2,7 @@
  * Check inspects the local player's placement ghost. When the ghost holds a PoolSign and the game
  * already rates it valid, Check searches for a pool within 5 m and overrides the verdict through
  * reflected Player members. The search result is cached in _lastAt, _lastDist and _taken and
- * redone only when the ghost moves. _blocked carries the refusal kind from Check to Tell, so Tell
+ * redone when the ghost moves or while the pool near it has no sign. _blocked carries the refusal kind from Check to Tell, so Tell
  * speaks only after a Check that refused.
  */
 using System;
@@ -72,11 +72,12 @@ namespace WaterAndTarPools.Signs
 			// gives a pool reason for them.
 			if (status != StatusValid) { _blocked = 0; if (RuleLog.IsOn()) ModLog.Verbose($"PoolSignPlacement.Check: returns 0 (line 38) - inputs (p={p})"); return 0; }  // some other reason
 
-			// The pool search runs again only when the ghost has moved.
+			// The pool search runs again when the ghost has moved, or when the pool near it had no
+			// sign, since one may have been placed since.
 			var at = ghost.transform.position;
 			// A squared distance of 0.01 means a move of more than 0.1 m. _lastAt starts at
 			// float.MaxValue, so the first call always searches.
-			if ((at - _lastAt).sqrMagnitude > 0.01f)
+			if ((at - _lastAt).sqrMagnitude > 0.01f || (_lastDist >= 0f && _taken == null))
 			{
 				_lastAt = at;
 				float lastDist = _lastDist;

@@ -51,6 +51,10 @@ namespace WaterAndTarPools.Tests
                 var sign = UnityEngine.Object.FindObjectOfType<PoolSign>();
                 Assert.Contains(sign.GetComponentsInChildren<BoxCollider>(), c => c.name.StartsWith("post"));
 
+                // A second click with the ghost where it stood is refused too.
+                said = g.Run("build DTP_PoolSign");
+                Assert.Contains("[message] This pool has a sign already (one sign per pool)", said);
+
                 said = g.Run("aim 10 38 0", "build DTP_PoolSign");
                 Assert.Contains("[message] This pool has a sign already (one sign per pool)", said);
                 Assert.Contains("not placed: Invalid", said);
