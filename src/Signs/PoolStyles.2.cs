@@ -90,8 +90,8 @@ namespace WaterAndTarPools.Signs
                 }
                 ModLog.Verbose("PoolStyles: " + Mine.Count + " personal pool style(s) loaded from " + file);
             }
-            catch (IOException ex) { ModLog.Warn("PoolStyles: could not read " + file + ": " + ex.Message); }
-            catch (UnauthorizedAccessException ex) { ModLog.Warn("PoolStyles: no permission to read " + file + ": " + ex.Message); }
+            catch (IOException ex) { _loadedFor = null; ModLog.Warn("PoolStyles: could not read " + file + ": " + ex.Message); }
+            catch (UnauthorizedAccessException ex) { _loadedFor = null; ModLog.Warn("PoolStyles: no permission to read " + file + ": " + ex.Message); }
         }
         /// <summary>This PC's own choice for a sign id, when it has one.</summary>
         internal static WaterStyleOption? MineFor(string signId)
@@ -112,6 +112,7 @@ namespace WaterAndTarPools.Signs
             string file = FileFor();
             try
             {
+                if (_loadedFor != file) throw new IOException("existing styles could not be read, not overwriting");
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 var lines = new System.Collections.Generic.List<string>();
                 foreach (KeyValuePair<string, WaterStyleOption> kv in Mine) lines.Add(kv.Key + "=" + kv.Value);

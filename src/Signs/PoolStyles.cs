@@ -110,8 +110,8 @@ namespace WaterAndTarPools.Signs
 		{
 			string file = FileFor();
 			// Keyed by path, so joining another world reloads and repeated calls do nothing.
-			// _loadedFor is set before reading, so a failed read is not retried and leaves Mine
-			// empty.
+			// _loadedFor is set before reading and cleared again if the read fails, so a failed
+			// read is retried on the next call.
 			if (_loadedFor == file) { if (RuleLog.IsOn()) ModLog.Every("PoolStyles.Load:76", 2d, "PoolStyles.Load: returns (line 76) - when _loadedFor == file: _loadedFor=" + _loadedFor + ", file=" + file); return; }
 
 			_loadedFor = file;
@@ -132,8 +132,8 @@ namespace WaterAndTarPools.Signs
 				}
 				ModLog.Verbose("PoolStyles: " + Mine.Count + " personal pool style(s) loaded from " + file);
 			}
-			catch (IOException e) { ModLog.Warn("PoolStyles: could not read " + file + ": " + e.Message); }
-			catch (UnauthorizedAccessException e) { ModLog.Warn("PoolStyles: no permission to read " + file + ": " + e.Message); }
+			catch (IOException e) { _loadedFor = null; ModLog.Warn("PoolStyles: could not read " + file + ": " + e.Message); }
+			catch (UnauthorizedAccessException e) { _loadedFor = null; ModLog.Warn("PoolStyles: no permission to read " + file + ": " + e.Message); }
 		}
 
 		/// <summary>This player's own style for a sign's pool, or null when none is set.</summary>
@@ -155,6 +155,7 @@ namespace WaterAndTarPools.Signs
 			string file = FileFor();
 			try
 			{
+				if (_loadedFor != file) throw new IOException("existing styles could not be read, not overwriting");
 				Directory.CreateDirectory(Path.GetDirectoryName(file));
 				var lines = new List<string>();
 				// The whole file is rewritten from Mine, so after a successful save the file

@@ -137,6 +137,27 @@ namespace WaterAndTarPools.Tests
             }
         }
 
+        // Styles kept while the file could not be read are not lost by the next choice.
+        [Fact]
+        public void MyStyle_FileInUseAtFirstRead_KeepsItsLines()
+        {
+            using (var g = new Game())
+            {
+                var dir = Path.Combine(g.ConfigDir, "WaterAndTarPools.PoolStyles");
+                var file = Path.Combine(dir, "StandIn_" + ZNet.World.m_uid + ".txt");
+                Directory.CreateDirectory(dir);
+                File.WriteAllLines(file, new[] { "p-12.0_40.0_4.0=Tropical" });
+                using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                {
+                    TwoNamedPools(g);
+                    Assert.Contains("Beta</color> | Position -12, 4 (height 40) | No portal in this world | [Default (Game water) ▾]", g.Run("hub pools"));
+                    Assert.Contains("PoolStyles: could not read " + file, g.Log);
+                }
+                g.Run("choose Alpha Lake", "wait 1");
+                Assert.Equal(new[] { "p-12.0_40.0_4.0=Tropical", "p12.0_40.0_4.0=Lake" }, File.ReadAllLines(file).OrderBy(l => l).ToArray());
+            }
+        }
+
         // The server's list goes to a remote asker as one package that the client side reads back
         // field by field.
         [Fact]
