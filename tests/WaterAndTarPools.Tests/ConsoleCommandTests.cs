@@ -1,4 +1,4 @@
-// The console commands Plugin hands to DrainTarPit's `dtp` (jobs J23-J25): dtp ptest, dtp meshdump
+// The console commands Plugin hands to DrainTarPit's `dtp`: dtp ptest, dtp meshdump
 // and dtp cleanpools, typed as a player would, plus the argument rules they read.
 using System.IO;
 using System.Linq;

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace WaterAndTarPools.Tests
 {
-    // J14 (fish stay in pools) and J15 (a jump lifts the player out of a pool).
+    // Fish stay in pools, and a jump lifts the player out of a pool.
     public class CreatureTests
     {
         // A bowl of radius 6 and depth 3 at (10, 0) filled from its flat rim: surface about 38.8,

@@ -1,4 +1,4 @@
-// The hub's Pools tab (jobs J20-J22): the server's list of named pools, the admin's world water
+// The hub's Pools tab: the server's list of named pools, the admin's world water
 // style and the player's own style per pool.
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Pumped tar and water settling in pools (jobs J4-J10): each through the plug-in as the host starts
+// Pumped tar and water settling in pools: each through the plug-in as the host starts
 // it, then the rules the jobs rest on (HeightField's fill, RunoffMath, the deposit request checks).
 using System;
 using System.Collections.Generic;

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace WaterAndTarPools.Tests
 {
-    // J16-J19: the pool sign, built on a pump pool the host made, through host lines.
+    // The pool sign, built on a pump pool the host made, through host lines.
     public class SignTests
     {
         private const string Unnamed = "Unnamed pool sign\nNames the pool here\n[<color=yellow><b>E</b></color>] Edit sign";

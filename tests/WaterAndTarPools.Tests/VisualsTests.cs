@@ -1,5 +1,5 @@
-// Pool water look and styles (J11), the pool mesh fix (J12) and the water colour DrainTarPit asks
-// for (J13), on a water pump pool made through the host; and the WaterLook preset rules.
+// Pool water look and styles, the pool mesh fix and the water colour DrainTarPit asks
+// for, on a water pump pool made through the host; and the WaterLook preset rules.
 using System;
 using System.IO;
 using System.Linq;
