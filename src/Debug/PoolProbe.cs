@@ -125,17 +125,17 @@ namespace WaterAndTarPools.Debug
                 + ", wall cells remembered: " + TarPitWalls.WallCellCount(v)
                 + (spill >= 12.49f ? ". The basin is closed up to the top of the grid's height range." : ""));
             // the deposit rule's own answer for the same basin
-            HeightField.Basin homeMine;
+            HeightField.Basin ruleBasin;
             // FindBasin gets the live depth and height lists under the lock, not the copy, and
             // starts from the same floor point. An infinite rim prints as closed with a dash for
             // depth, and the area is cells times the cell size squared.
-            using (PoolDebug.Lock(v)) homeMine = HeightField.FindBasin(PoolDebug.DepthList(v), PoolDebug.HeightList(v), w, basinCell, float.NegativeInfinity);
-            PoolTestOut.Say("RIM (deposit rule): " + (homeMine.Enclosed ? "ENCLOSED pool" : "NOT a pool (a dent / slope: liquid just runs downhill)")
-                + ", floor y " + PoolTestOut.F2(o.y + homeMine.Floor) + ", rim y "
-                + (float.IsInfinity(homeMine.Rim) ? "closed" : PoolTestOut.F2(o.y + homeMine.Rim)) + " ("
-                + (float.IsInfinity(homeMine.Rim) ? "-" : PoolTestOut.F2(homeMine.Depth)) + " m), "
-                + homeMine.Cells + " cells inside = " + PoolTestOut.F2(homeMine.Cells * v.m_scale * v.m_scale)
-                + " m2; lowest rim point " + P(homeMine.RimCell)
+            using (PoolDebug.Lock(v)) ruleBasin = HeightField.FindBasin(PoolDebug.DepthList(v), PoolDebug.HeightList(v), w, basinCell, float.NegativeInfinity);
+            PoolTestOut.Say("RIM (deposit rule): " + (ruleBasin.Enclosed ? "ENCLOSED pool" : "NOT a pool (a dent / slope: liquid just runs downhill)")
+                + ", floor y " + PoolTestOut.F2(o.y + ruleBasin.Floor) + ", rim y "
+                + (float.IsInfinity(ruleBasin.Rim) ? "closed" : PoolTestOut.F2(o.y + ruleBasin.Rim)) + " ("
+                + (float.IsInfinity(ruleBasin.Rim) ? "-" : PoolTestOut.F2(ruleBasin.Depth)) + " m), "
+                + ruleBasin.Cells + " cells inside = " + PoolTestOut.F2(ruleBasin.Cells * v.m_scale * v.m_scale)
+                + " m2; lowest rim point " + P(ruleBasin.RimCell)
                 + "; [Drain] PoolRimDisappear=" + ModSettings.PoolRimDisappear.Value);
         }
 

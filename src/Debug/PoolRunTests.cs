@@ -17,7 +17,7 @@ using static WaterAndTarPools.Drain.TarPoolDebug;
 using static WaterAndTarPools.Drain.TarPool;
 using static WaterAndTarPools.Drain.TarPitStats;
 using RuleLog = WaterAndTarPools.Core.RuleLog;
-using ModSettings = DrainTarPit.ModSettings;
+using DrainTarPitSettings = DrainTarPit.ModSettings;
 using static WaterAndTarPools.Drain.TarPoolDiagnostics;
 
 namespace WaterAndTarPools.Debug;
@@ -73,7 +73,7 @@ internal static class PoolRunTests
         if (rule) ModLog.Verbose($"PoolRunTests.Pour(strokes={strokes}, interval={interval})");
         if (!PoolTestOut.Crosshair(out var land)) { PoolTestOut.Say("ptest pour: the crosshair points at nothing within 80 m."); yield break; }
         _ = Player.m_localPlayer.transform.position;
-        var vol = DrainTarPit.ModSettings.VolumePerStroke.Value;
+        var vol = DrainTarPitSettings.VolumePerStroke.Value;
         PoolTestOut.Out($"=== POUR {strokes} strokes of {PoolTestOut.F2(vol)} m3 every {PoolTestOut.F2(interval)} s at the crosshair {land:0.00} (the real deposit path), then {PoolTestOut.F2(PoolHoldAfterPour)} s of watching");
         PoolTestOut.Out(PoolTestOut.EnvLine(land));
         PoolTestOut.Out(PoolTestOut.ConfigLine());

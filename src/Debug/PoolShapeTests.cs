@@ -175,10 +175,10 @@ namespace WaterAndTarPools.Debug
                 // The settle lasts ShapeHold (15 s) from the end of the pour, or until cancel;
                 // r.Last then holds the settled snapshot.
                 while (Time.time < tEnd + ShapeHold && !PoolTests.Cancel) { PoolObserver.Sample(r); yield return new WaitForSeconds(0.25f); }
-                PoolSnapshot.Snap b = r.Last;
+                PoolSnapshot.Snap settled = r.Last;
                 // Last can be null or invalid if no sample succeeded; a comparison against such a
                 // snapshot would mean nothing.
-                if (b == null || !b.Valid || !endPour.Valid)
+                if (settled == null || !settled.Valid || !endPour.Valid)
                 {
                     res.Summary = label + ": FAILED - invalid snapshot; " + TarPoolDiagnostics.DescribeVolume(v);
                     PoolTestOut.Out("SHAPE RESULT " + res.Summary);
@@ -191,7 +191,7 @@ namespace WaterAndTarPools.Debug
                 foreach (var ln in TarPitLedger.LinesSince(v, r.T0)) PoolTestOut.Out("LEDGER " + ln);
                 TarPitLedger.Book led = TarPitLedger.Of(v);
                 float poured = r.Poured;
-                float inTank = b.TankIn;
+                float inTank = settled.TankIn;
                 // Example: capacity 4 m3 and 6 m3 poured give over = 2; with the rim switch on, at
                 // least 1.6 removed at the rim and at most 0.2 thin overflow are needed.
                 float over = Mathf.Max(0f, poured - cap);           // the over-fill at the end of the pour
@@ -229,8 +229,8 @@ namespace WaterAndTarPools.Debug
                 // "Elsewhere in the grid" is what is left of the total once the tank and ring
                 // amounts are taken away.
                 res.Summary = label + ": " + (mis.Count == 0 ? "PASS" : "FAIL (" + string.Join("; ", mis.ToArray()) + ")") + " - poured " + PoolTestOut.F2(poured) + ", capacity " +
-                    PoolTestOut.F2(cap) + ", in tank " + PoolTestOut.F2(inTank) + " (after the pour " + PoolTestOut.F2(endPour.TankIn) + "), on the ring " + PoolTestOut.F2(b.Ring) + ", elsewhere in the grid " +
-                    PoolTestOut.F2(b.Total - b.TankIn - b.Ring) + ", level " + PoolTestOut.F2(level) + (hasRim ? " (rim " + PoolTestOut.F2(o.y + rimY) + ")" : "") +
+                    PoolTestOut.F2(cap) + ", in tank " + PoolTestOut.F2(inTank) + " (after the pour " + PoolTestOut.F2(endPour.TankIn) + "), on the ring " + PoolTestOut.F2(settled.Ring) + ", elsewhere in the grid " +
+                    PoolTestOut.F2(settled.Total - settled.TankIn - settled.Ring) + ", level " + PoolTestOut.F2(level) + (hasRim ? " (rim " + PoolTestOut.F2(o.y + rimY) + ")" : "") +
                     ", on the obstacle " + PoolTestOut.F2(onObstacle) + "; budget: stayed " + PoolTestOut.F2(bd.Stayed) + " (inner " + PoolTestOut.F2(bd.Inner) + ", outside rim " +
                     PoolTestOut.F2(bd.OutsideRim) + "), rimRemoved " + PoolTestOut.F2(bd.RimRemoved) + ", overflow thin " + PoolTestOut.F2(bd.Thin) + ", edge " + PoolTestOut.F2(bd.Edge) +
                     ", unplaced " + PoolTestOut.F2(bd.Lost) + ", shedEdge " + PoolTestOut.F2(bd.ShedEdge) + ", evap " + PoolTestOut.F2(bd.Evap) + "; " + TarPitLedger.Summary(v);
@@ -420,7 +420,7 @@ namespace WaterAndTarPools.Debug
             if (RuleLog.IsOn()) ModLog.Verbose($"PoolShapeTests.TankNumbers(v={v}, t={t})");
             // Both outputs get defaults first, so level stays NaN when no cell is wet.
             onObstacle = 0f; level = float.NaN;
-            int width = v.m_width + 1, center = v.m_width / 2;
+            int stride = v.m_width + 1, center = v.m_width / 2;
             double sum = 0; int wet = 0;
             using (PoolDebug.Lock(v))
             {
@@ -430,7 +430,7 @@ namespace WaterAndTarPools.Debug
                 for (int y = -t.R; y <= t.R; y++)
                     for (int x = -t.R; x <= t.R; x++)
                     {
-                        int i = (center + y) * width + (center + x);
+                        int i = (center + y) * stride + (center + x);
                         // Obstacle cells add depth only; other cells count toward the level only
                         // when deeper than 0.02, and then add ground height plus depth.
                         if (PoolShapes.IsObstacle(t, x, y)) onObstacle += dep[i];

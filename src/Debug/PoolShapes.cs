@@ -29,7 +29,7 @@ internal static class PoolShapes
     {
         if (RuleLog.IsOn()) ModLog.Every("PoolShapes.Height", 2.0, $"PoolShapes.Height(t={t}, dx={dx}, dy={dy})");
         var d = t.Top - t.Floor;
-        var mid = t.Floor - 0.5f;
+        var outsideGround = t.Floor - 0.5f;
         var ax = Mathf.Abs(dx);
         var ay = Mathf.Abs(dy);
         // Square distance: cells with max(|dx|,|dy|) <= R form the floor, and the next Ring cells
@@ -95,9 +95,9 @@ internal static class PoolShapes
                 break;
             }
         }
-        // mid lies half a unit below Floor, so ground outside the wall is lower than the tank
-        // floor.
-        var fallback = inside ? t.Floor : (ring ? t.Top : mid);
+        // outsideGround lies half a unit below Floor, so ground outside the wall is lower than the
+        // tank floor.
+        var fallback = inside ? t.Floor : (ring ? t.Top : outsideGround);
         if (RuleLog.IsOn()) ModLog.Every("PoolShapes.Height:64", 2.0, $"PoolShapes.Height: returns {fallback} (line 64)");
         return fallback;
     }

@@ -16,7 +16,7 @@ using UnityEngine;
 using WaterAndTarPools.Core;
 using WaterAndTarPools.Drain;
 using static WaterAndTarPools.Debug.PoolTankTests;
-using TirModSettings = DrainTarPit.ModSettings;
+using DrainTarPitSettings = DrainTarPit.ModSettings;
 
 namespace WaterAndTarPools.Debug
 {
@@ -174,7 +174,7 @@ namespace WaterAndTarPools.Debug
             bool oldSave = cfg.SaveOnConfigSet;
             // The film flag is stored as 1 or 0 and turned back into a bool by the > 0.5 test when
             // restoring.
-            float oShed = ModSettings.PoolShedFilm.Value ? 1f : 0f, oBoost = TirModSettings.PitFlowBoost.Value,
+            float oShed = ModSettings.PoolShedFilm.Value ? 1f : 0f, oBoost = DrainTarPitSettings.PitFlowBoost.Value,
                 oFlow = ModSettings.WaterFlow.Value;
             bool oOver = ModSettings.PoolOverflow.Value, oRun = ModSettings.PoolRunoff.Value;
             // With BepInEx's SaveOnConfigSet off, the temporary values are not written to the
@@ -188,7 +188,7 @@ namespace WaterAndTarPools.Debug
                     // everything.
                     if (PoolTests.Cancel) break;
                     if (v.Shed.HasValue) ModSettings.PoolShedFilm.Value = v.Shed.Value;
-                    if (v.Boost.HasValue) TirModSettings.PitFlowBoost.Value = v.Boost.Value;
+                    if (v.Boost.HasValue) DrainTarPitSettings.PitFlowBoost.Value = v.Boost.Value;
                     if (v.Flow.HasValue) ModSettings.WaterFlow.Value = v.Flow.Value;
                     if (v.Overflow.HasValue) ModSettings.PoolOverflow.Value = v.Overflow.Value;
                     if (v.Runoff.HasValue) ModSettings.PoolRunoff.Value = v.Runoff.Value;
@@ -202,7 +202,7 @@ namespace WaterAndTarPools.Debug
                     ModSettings.PoolShedFilm.Value = oShed > 0.5f;
                     // Restoring after every run means each variant starts from the user's
                     // settings, not the previous variant's changes.
-                    TirModSettings.PitFlowBoost.Value = oBoost;
+                    DrainTarPitSettings.PitFlowBoost.Value = oBoost;
                     ModSettings.WaterFlow.Value = oFlow;
                     ModSettings.PoolOverflow.Value = oOver;
                     ModSettings.PoolRunoff.Value = oRun;
@@ -215,7 +215,7 @@ namespace WaterAndTarPools.Debug
                 // Runs on normal completion, on a cancel break, or if an exception leaves the
                 // loop, restoring the settings and the save flag.
                 ModSettings.PoolShedFilm.Value = oShed > 0.5f;
-                TirModSettings.PitFlowBoost.Value = oBoost;
+                DrainTarPitSettings.PitFlowBoost.Value = oBoost;
                 ModSettings.WaterFlow.Value = oFlow;
                 ModSettings.PoolOverflow.Value = oOver;
                 ModSettings.PoolRunoff.Value = oRun;
@@ -260,7 +260,7 @@ namespace WaterAndTarPools.Debug
             Synth[v] = t;
             // The square's width is (2R+1) cells times m_scale; R 10 at a scale of 0.5 gives 10.50
             // m.
-            PoolTestOut.Out($"=== TANK {label}: R {radius} cells ({PoolTestOut.F2((2 * radius + 1) * v.m_scale)} m square), walls {PoolTestOut.F2(t.Top - t.Floor)} m high, {strokes} strokes of {PoolTestOut.F2(TirModSettings.VolumePerStroke.Value)} m3, mode {(inject ? "inject (even spread, no FloodPass)" : "flood (the real FloodPass)")}; synthetic tank observer={TarPoolDiagnostics.DescribeVolume(v)}");
+            PoolTestOut.Out($"=== TANK {label}: R {radius} cells ({PoolTestOut.F2((2 * radius + 1) * v.m_scale)} m square), walls {PoolTestOut.F2(t.Top - t.Floor)} m high, {strokes} strokes of {PoolTestOut.F2(DrainTarPitSettings.VolumePerStroke.Value)} m3, mode {(inject ? "inject (even spread, no FloodPass)" : "flood (the real FloodPass)")}; synthetic tank observer={TarPoolDiagnostics.DescribeVolume(v)}");
             PoolTestOut.Out(PoolTestOut.EnvLine(at)); PoolTestOut.Out(PoolTestOut.ConfigLine());
             // Waits up to 15 s for the volume to report its ground heights.
             float t0 = Time.time;                                    // until ApplySynthetic has shaped it
@@ -292,7 +292,7 @@ namespace WaterAndTarPools.Debug
             int interior = (2 * radius + 1) * (2 * radius + 1);
             // At a scale of 0.5 each cell is 0.25 m², so 441 cells give 110.25 m².
             float cell = v.m_scale * v.m_scale, areaIn = interior * cell;
-            float vol = TirModSettings.VolumePerStroke.Value;
+            float vol = DrainTarPitSettings.VolumePerStroke.Value;
             var obs = new PoolObserver.Obs { Label = "T", V = v, Tank = t, T0 = Time.time };
             PoolObserver.Sample(obs);
             // next starts at the current time so the first stroke pours at once.

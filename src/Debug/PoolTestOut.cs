@@ -15,7 +15,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using WaterAndTarPools.Core;
 using WaterAndTarPools.Drain;
-using TirModSettings = DrainTarPit.ModSettings;
+using DrainTarPitSettings = DrainTarPit.ModSettings;
 
 namespace WaterAndTarPools.Debug
 {
@@ -34,7 +34,7 @@ namespace WaterAndTarPools.Debug
         // Where the report goes (TestOutDir/WaterAndTarPools.PoolTests.txt, default the BepInEx config folder).
         internal static string OutDir()
         {
-            string d = TirModSettings.TestOutDir.Value;
+            string d = DrainTarPitSettings.TestOutDir.Value;
             try
             {
                 // CreateDirectory also succeeds when the folder exists; an empty setting or a
@@ -65,10 +65,10 @@ namespace WaterAndTarPools.Debug
         {
             if (RuleLog.IsOn()) ModLog.Verbose($"PoolTestOut.ConfigLine: WaterFlow={ModSettings.WaterFlow.Value}");
             // One line of the current values of every setting the tests vary or depend on.
-            return $"cfg: WaterFlow={F2(ModSettings.WaterFlow.Value)} PitFlowBoost={F2(TirModSettings.PitFlowBoost.Value)}/{F2(TirModSettings.PitFlowBoostSeconds.Value)}s"
+            return $"cfg: WaterFlow={F2(ModSettings.WaterFlow.Value)} PitFlowBoost={F2(DrainTarPitSettings.PitFlowBoost.Value)}/{F2(DrainTarPitSettings.PitFlowBoostSeconds.Value)}s"
                  + $" PoolWalls={ModSettings.PoolWalls.Value} PoolOverflow={ModSettings.PoolOverflow.Value} PoolRimDisappear={ModSettings.PoolRimDisappear.Value}"
                  + $" PoolShedFilm={ModSettings.PoolShedFilm.Value} PoolFilmDepth={F2(ModSettings.PoolFilmDepth.Value)} PoolFilmEvaporates={ModSettings.PoolFilmEvaporates.Value}"
-                 + $" PoolRunoff={ModSettings.PoolRunoff.Value} VolumePerStroke={F2(TirModSettings.VolumePerStroke.Value)} cell={F2(ModSettings.LiquidCellSize.Value)} size={F2(ModSettings.WaterPoolSize.Value)}";
+                 + $" PoolRunoff={ModSettings.PoolRunoff.Value} VolumePerStroke={F2(DrainTarPitSettings.VolumePerStroke.Value)} cell={F2(ModSettings.LiquidCellSize.Value)} size={F2(ModSettings.WaterPoolSize.Value)}";
         }
 
         // The terrain at the test spot, the sea level (m_waterLevel on the game's ZoneSystem, 30 if
