@@ -612,7 +612,7 @@ namespace WaterAndTarPools.Drain {
             int n = stride * stride;
             var isRaised = new bool[n];
             var raisedCells = new List<int>();
-            var deckCells = new List<KeyValuePair<int, float>>();
+            var toMove = new List<KeyValuePair<int, float>>();
             foreach (KeyValuePair<int, float> raiseChange in raise) {
                 int c = raiseChange.Key;
                 float target = raiseChange.Value;
@@ -645,18 +645,18 @@ namespace WaterAndTarPools.Drain {
                 if (keep > 0f) { r.KeptCells++; r.KeptDepth += keep; }
                 if (displacedLocal <= 0f) continue;
                 d[c] = keep;
-                deckCells.Add(new KeyValuePair<int, float>(c, displacedLocal));
+                toMove.Add(new KeyValuePair<int, float>(c, displacedLocal));
             }
             // Nothing was displaced, so only the raise counters are set.
-            if (deckCells.Count == 0) return r;
+            if (toMove.Count == 0) return r;
             int[] dix = { 1, -1, 0, 0 };
             int[] diy = { 0, 0, 1, -1 };
             int[] nearestOpen = null;   // computed on demand
             // All raises are applied before any liquid moves, so isRaised is complete here and no
             // share lands on a cell raised in the same call.
-            foreach (KeyValuePair<int, float> deck in deckCells) {
-                int c = deck.Key;
-                float net = deck.Value;
+            foreach (KeyValuePair<int, float> move in toMove) {
+                int c = move.Key;
+                float net = move.Value;
                 int cx = c % stride, cy = c / stride;
                 // Open means in the grid and not raised in this call; height and buried state are
                 // not checked.

@@ -481,9 +481,9 @@ namespace WaterAndTarPools.Drain
                 // needs 81 entries.
                 using (TarPits.Hold(v))
                 {
-                    List<float> col = TarPits.Depths(v);
-                    if (col == null || col.Count < (v.m_width + 1) * (v.m_width + 1)) continue;
-                    depth = TarPits.DepthAt(v, col, g.x, g.y);
+                    List<float> depths = TarPits.Depths(v);
+                    if (depths == null || depths.Count < (v.m_width + 1) * (v.m_width + 1)) continue;
+                    depth = TarPits.DepthAt(v, depths, g.x, g.y);
                 }
                 if (depth < MinWater) continue;
                 float s = v.GetSurface(p);
@@ -616,12 +616,12 @@ namespace WaterAndTarPools.Drain
                     Vector3 c = new Vector3(p.x + Mathf.Cos(a) * r, surfaceHint,
                         p.z + Mathf.Sin(a) * r);
                     if (!Inner(c, surfaceHint)) continue;
-                    float s = PoolDepth(c.x, c.z, surfaceHint, out float cs);
-                    if (s < 0.2f) continue;
+                    float depth = PoolDepth(c.x, c.z, surfaceHint, out float surface);
+                    if (depth < 0.2f) continue;
                     // The point sits half the depth below the surface but at most 1 m, so 3 m of
                     // water gives 1 m and 0.6 m gives 0.3 m. The returned ring radius is the exact
                     // distance to it.
-                    at = new Vector3(c.x, cs - Mathf.Min(1f, s * 0.5f), c.z);
+                    at = new Vector3(c.x, surface - Mathf.Min(1f, depth * 0.5f), c.z);
                     return r;
                 }
             }

@@ -32,9 +32,9 @@ namespace WaterAndTarPools.Drain
             PoolHooks.VolumeUpdate += Update;
             PoolHooks.VolumeDestroyed += Destroyed;
 
-            int cover = 3; // deposit RPC + pool/film work + drain-side clean-up
-            ModLog.Verbose("PoolVolumeHooks.Install: deposit RPC, per-frame pool work and clean-up hooked into DrainTarPit, returns " + cover);
-            return cover;
+            int handlers = 3; // deposit RPC + pool/film work + drain-side clean-up
+            ModLog.Verbose("PoolVolumeHooks.Install: deposit RPC, per-frame pool work and clean-up hooked into DrainTarPit, returns " + handlers);
+            return handlers;
         }
 
         private static void Register(LiquidVolume vol, ZNetView nv)
@@ -114,9 +114,9 @@ namespace WaterAndTarPools.Drain
             {
                 try { TarPitWalls.FixMissedHeights(__instance); }
                 catch (System.Exception e) { if (RuleLog.IsOn()) ModLog.Warn("FixMissedHeights: " + e.Message); }
-                bool syn;
-                // Walls are skipped only when IsSynthetic returns true with syn false.
-                if (!WaterAndTarPools.Debug.PoolTankTests.IsSynthetic(__instance, out syn) || syn)
+                bool realWalls;
+                // Walls are skipped only when IsSynthetic returns true with realWalls false.
+                if (!WaterAndTarPools.Debug.PoolTankTests.IsSynthetic(__instance, out realWalls) || realWalls)
                     try { TarPitWalls.ApplyWalls(__instance); } catch (System.Exception e) { if (RuleLog.IsOn()) ModLog.Warn("ApplyWalls: " + e.Message); }
                 // synthetic test volumes: their heights are applied after the real pass
                 try { WaterAndTarPools.Debug.PoolTankTests.ApplySynthetic(__instance); } catch (System.Exception e) { if (RuleLog.IsOn()) ModLog.Warn("PoolTankTests.ApplySynthetic: " + e.Message); }
