@@ -116,16 +116,16 @@ namespace WaterAndTarPools.Drain
             int n = v.m_width;
             // E.g. width 32 gives 33 × 33 = 1089 points; a shorter depth list makes Stats return
             // false instead of reading past its end.
-            int cn = (n + 1) * (n + 1);
-            if (d == null || d.Count < cn) { if (RuleLog.IsOn()) ModLog.Verbose($"PoolStats.Stats: returns false (line 61) - inputs (v={v})"); return false; }
+            int pointCount = (n + 1) * (n + 1);
+            if (d == null || d.Count < pointCount) { if (RuleLog.IsOn()) ModLog.Verbose($"PoolStats.Stats: returns false (line 61) - inputs (v={v})"); return false; }
 
-            float gap = ModSettings.PoolFilmDepth.Value;
+            float filmDepth = ModSettings.PoolFilmDepth.Value;
             float total = 0f;
             // The scan runs inside the using block, so the Hold is disposed when the loop ends,
             // even on an exception.
             using (TarPits.Hold(v))
             {
-                for (int i = 0; i < cn; i++)
+                for (int i = 0; i < pointCount; i++)
                 {
                     float dep = d[i];
                     // Points at or below 0.001 count as dry and add nothing; a wet point shallower
@@ -134,7 +134,7 @@ namespace WaterAndTarPools.Drain
                     s.Wet++;
                     total += dep;
                     if (dep > s.Max) s.Max = dep;
-                    if (dep < gap) s.Thin++;
+                    if (dep < filmDepth) s.Thin++;
                 }
             }
 

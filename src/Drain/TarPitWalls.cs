@@ -501,19 +501,19 @@ namespace WaterAndTarPools.Drain
                 }
                 // c % stride is cx and c / stride is cz, the inverse of the index used elsewhere.
                 var pos = new Vector3(x0 + (c % stride) * scale, topY, z0 + (c / stride) * scale);
-                int cnt2 = Physics.SphereCastNonAlloc(pos, radius, Vector3.down, WallHits,
+                int hitCount = Physics.SphereCastNonAlloc(pos, radius, Vector3.down, WallHits,
                     WallReach + maxDepth, _wallMask, QueryTriggerInteraction.Ignore);
-                if (cnt2 <= 0)
+                if (hitCount <= 0)
                 {
                     continue;
                 }
-                Array.Sort(WallHits, 0, cnt2, ByHeight);
+                Array.Sort(WallHits, 0, hitCount, ByHeight);
                 // The climb starts at the grid's current height at the cell. With h[c] = -1, a hit
-                // at +0.5 on a piece starting at -0.8 lifts the cap to +0.5; a piece starting at
-                // +1.0 then still continues it, but one starting at +1.2 does not.
-                float cap = origin.y + h[c];
-                float capY = float.NegativeInfinity;
-                for (int i = 0; i < cnt2; i++)
+                // at +0.5 on a piece starting at -0.8 lifts the surface to +0.5; a piece starting
+                // at +1.0 then still continues it, but one starting at +1.2 does not.
+                float surface = origin.y + h[c];
+                float wallTop = float.NegativeInfinity;
+                for (int i = 0; i < hitCount; i++)
                 {
                     var col = WallHits[i].collider;
                     if (col == null || !IsWallCollider(col))
@@ -521,30 +521,30 @@ namespace WaterAndTarPools.Drain
                         continue;
                     }
                     // A piece starting more than 0.6 m above the current top does not continue it.
-                    if (col.bounds.min.y > cap + 0.6f)
+                    if (col.bounds.min.y > surface + 0.6f)
                     {
                         continue;
                     }
                     float wy = WallHits[i].point.y;
-                    if (wy > cap)
+                    if (wy > surface)
                     {
-                        cap = wy;
-                        capY = wy;
+                        surface = wy;
+                        wallTop = wy;
                     }
                 }
                 // Still negative infinity when no wall hit rose above the cell's own height.
-                if (float.IsNegativeInfinity(capY))
+                if (float.IsNegativeInfinity(wallTop))
                 {
                     continue;
                 }
                 // Back in pit space, clamped to the same ±maxDepth range as the grid.
-                float lv = Mathf.Clamp(capY - origin.y, -maxDepth, maxDepth);
+                float raisedTo = Mathf.Clamp(wallTop - origin.y, -maxDepth, maxDepth);
                 // 2 cm of overhang is not a wall.
-                if (lv <= h[c] + 0.02f)
+                if (raisedTo <= h[c] + 0.02f)
                 {
                     continue;
                 }
-                live[c] = lv;
+                live[c] = raisedTo;
             }
         }
 
@@ -652,7 +652,7 @@ namespace WaterAndTarPools.Drain
                 bd.WallPushed += result.Displaced * volOfCell;
                 bd.WallLost += result.Unplaced * volOfCell;
                 bd.WallRepeat += result.RepeatDepth * volOfCell;
-                string why = "wall pass: " + result.DisplacedCells + " of " + result.Raised
+                string passReport = "wall pass: " + result.DisplacedCells + " of " + result.Raised
                     + " raised cells displaced liquid, moved "
                     + (result.Displaced * volOfCell).ToString("0.000")
                     + " m3 to open cells (of it "
@@ -666,14 +666,14 @@ namespace WaterAndTarPools.Drain
                     + " cells, cells that also moved liquid at the last pass "
                     + result.RepeatCells + " (" + (result.RepeatDepth * volOfCell).ToString("0.000")
                     + " m3) (DESTROYED: 0, nothing is deleted)";
-                ModLog.Verbose("Pit " + v.name + ": " + why);
+                ModLog.Verbose("Pit " + v.name + ": " + passReport);
                 if (ledgerOn)
                 {
                     // Summed again after the raise and reported with the earlier total as the
                     // before and after volumes of the "wall" step.
                     double volumeAfter = HeightWalls.Sum(d, n);
                     TarPitLedger.Checkpoint(v, "wall",
-                        (float)(volumeBefore * volOfCell), (float)(volumeAfter * volOfCell), why);
+                        (float)(volumeBefore * volOfCell), (float)(volumeAfter * volOfCell), passReport);
                 }
             }
         }

@@ -281,12 +281,12 @@ namespace WaterAndTarPools.Drain
             catch (Exception e) { ModLog.Warn("TarPool: water tuning failed: " + e.Message); }
 
             // Water look derived from the original tar material, applied to every non-particle renderer.
-            Material host = null;
+            Material tarMaterial = null;
             // The first non-particle renderer that has a material supplies the source. The search
             // stays null if no renderer qualifies.
             foreach (var r in go.GetComponentsInChildren<Renderer>(true))
-                if (!(r is ParticleSystemRenderer) && r.sharedMaterial != null) { host = r.sharedMaterial; break; }
-            var mat = PoolWater.ClearLook(host);
+                if (!(r is ParticleSystemRenderer) && r.sharedMaterial != null) { tarMaterial = r.sharedMaterial; break; }
+            var mat = PoolWater.ClearLook(tarMaterial);
             foreach (var r in go.GetComponentsInChildren<Renderer>(true))
             {
                 if (r is ParticleSystemRenderer) continue;
@@ -312,9 +312,9 @@ namespace WaterAndTarPools.Drain
             // Before any water prefab is built there is no base to scale from, so the call does
             // nothing.
             if (_tarBaseVisc <= 0f || FViscosity == null) { if (RuleLog.IsOn()) ModLog.Verbose($"TarPool.ApplyWaterFlow: returns (line 183) - when _tarBaseVisc <= 0f || FViscosity == null: _tarBaseVisc={_tarBaseVisc}, FViscosity={FViscosity}"); return; }
-            // Despite its name this is the absolute viscosity, the tar base times the current
-            // setting, not a factor to apply again.
-            float mult = _tarBaseVisc * ModSettings.WaterFlow.Value;
+            // The absolute viscosity, the tar base times the current setting, not a factor to apply
+            // again.
+            float viscosity = _tarBaseVisc * ModSettings.WaterFlow.Value;
             try
             {
                 // Updating the prefabs makes future spawns start at the new value. Only water
@@ -322,10 +322,10 @@ namespace WaterAndTarPools.Drain
                 foreach (var p in new[] { _waterPrefab, _legacyWaterPrefab })
                 {
                     var lv = p != null ? p.GetComponentInChildren<LiquidVolume>(true) : null;
-                    if (lv != null) FViscosity.SetValue(lv, mult);
+                    if (lv != null) FViscosity.SetValue(lv, viscosity);
                 }
                 foreach (var pit in TarPits.All)
-                    if (pit != null && pit.m_liquidType == LiquidType.Water) TarPitFlow.SetBaseViscosity(pit, mult);
+                    if (pit != null && pit.m_liquidType == LiquidType.Water) TarPitFlow.SetBaseViscosity(pit, viscosity);
             }
             catch (Exception e) { if (RuleLog.IsOn()) ModLog.Warn("TarPool.ApplyWaterFlow: " + e.Message); }
         }
@@ -360,8 +360,8 @@ namespace WaterAndTarPools.Drain
             {
                 if (p == null) continue;
                 var carrier = p.GetComponentInChildren<LiquidVolume>(true);
-                bool named = p.name.IndexOf("tar", StringComparison.OrdinalIgnoreCase) >= 0;
-                if (carrier == null && !named) continue;
+                bool tarLike = p.name.IndexOf("tar", StringComparison.OrdinalIgnoreCase) >= 0;
+                if (carrier == null && !tarLike) continue;
                 if (++n > 25) { ModLog.Info($"TarPool: ... more candidates not listed (the first 25 of at least {n} were shown)"); break; }
                 ModLog.Info($"TarPool: candidate '{p.name}' LiquidVolume={(carrier != null ? carrier.m_liquidType.ToString() : "none")} ZNetView={p.GetComponent<ZNetView>() != null}");
             }
