@@ -79,18 +79,18 @@ namespace WaterAndTarPools.Signs
 
         internal static void Tick()
         {
-            ZRoutedRpc r = ZRoutedRpc.instance;
+            ZRoutedRpc rpc = ZRoutedRpc.instance;
             // Called repeatedly; it does work only when a new RPC instance has appeared, so each
             // handler is registered once per session.
-            if (r == null || r == _registeredOn)
+            if (rpc == null || rpc == _registeredOn)
             {
-                if (RuleLog.IsOn()) { ModLog.Every("Entry.Tick:49", 2, $"Entry.Tick: returns (line 49) - when rpc == null || rpc == _registeredOn: rpc={r}, _registeredOn={_registeredOn}"); }
+                if (RuleLog.IsOn()) { ModLog.Every("Entry.Tick:49", 2, $"Entry.Tick: returns (line 49) - when rpc == null || rpc == _registeredOn: rpc={rpc}, _registeredOn={_registeredOn}"); }
                 return;
             }
-            _registeredOn = r;
-            r.Register<ZPackage>(RpcListReq, OnListRequest);
-            r.Register<ZPackage>(RpcList, OnList);
-            r.Register<string>(RpcSetWorldStyle, OnSetWorldStyle);
+            _registeredOn = rpc;
+            rpc.Register<ZPackage>(RpcListReq, OnListRequest);
+            rpc.Register<ZPackage>(RpcList, OnList);
+            rpc.Register<string>(RpcSetWorldStyle, OnSetWorldStyle);
             // A new session can load different prefabs and a different world, so the portal prefab
             // list and the pool cache are dropped.
             _portalPrefabs = null;

@@ -298,11 +298,11 @@ namespace WaterAndTarPools.Signs {
             SignName = z.GetString(KeyName, "");
             // Only a real rename bumps Generation; a style-only change leaves it alone.
             if (old != SignName) Changed("sign renamed '" + old + "' -> '" + SignName + "'");
-            var style = new List<string>();
+            var problems = new List<string>();
             // Parse collects its problems in the list instead of failing, and those problems are
             // logged only while RuleLog is on.
-            Style = SignStyle.Parse(z.GetString(KeyStyle, ""), style);
-            if (style.Count > 0 && RuleLog.IsOn()) ModLog.Warn("PoolSign '" + SignName + "': style read with problems: " + string.Join("; ", style));
+            Style = SignStyle.Parse(z.GetString(KeyStyle, ""), problems);
+            if (problems.Count > 0 && RuleLog.IsOn()) ModLog.Warn("PoolSign '" + SignName + "': style read with problems: " + string.Join("; ", problems));
             if (_previewStyle == null) Draw(SignName, Style); // an open menu keeps its own preview untouched
             // Lets the owner add a missing key or liquid type whenever a revision change arrives.
             Stamp();

@@ -227,8 +227,8 @@ namespace WaterAndTarPools.Signs
                 m.transform.SetParent(fit.transform, false);
                 // Matrix from the pole mesh into wood_pole's space; its fourth column is the
                 // translation, giving the mesh's position relative to wood_pole.
-                Matrix4x4 ratio = wood.transform.worldToLocalMatrix * pole.transform.localToWorldMatrix;
-                m.transform.localPosition = ratio.GetColumn(3);
+                Matrix4x4 poleToWood = wood.transform.worldToLocalMatrix * pole.transform.localToWorldMatrix;
+                m.transform.localPosition = poleToWood.GetColumn(3);
                 m.transform.localRotation = Quaternion.Inverse(wood.transform.rotation) * pole.transform.rotation;
                 m.transform.localScale = pole.transform.lossyScale;
                 m.AddComponent<MeshFilter>().sharedMesh = pole.sharedMesh;

@@ -80,13 +80,13 @@ namespace WaterAndTarPools.Signs
 			if ((at - _lastAt).sqrMagnitude > 0.01f || (_lastDist >= 0f && _taken == null))
 			{
 				_lastAt = at;
-				float lastDist = _lastDist;
-				var last = _taken;
+				float prevDist = _lastDist;
+				var prevTaken = _taken;
 				var pool = PoolFinder.Find(at, 5f, out _lastDist);
 				_taken = pool != null ? PoolSign.SignOn(pool) : null;
 				// Logs only when a pool appears or disappears or the sign on it changes, not on
 				// every move.
-				if ((lastDist >= 0) != (_lastDist >= 0) || last != _taken)
+				if ((prevDist >= 0) != (_lastDist >= 0) || prevTaken != _taken)
 					ModLog.Verbose("PoolSignPlacement: ghost at " + at.ToString("0.0") + (_lastDist >= 0
 						? " - pool " + (_lastDist <= 0 ? "under it" : _lastDist.ToString("0.0") + " m away") + (_taken != null
 							? ", it has a sign already ('" + _taken.SignName + "' at " + _taken.transform.position.ToString("0.0") + "), refused"
@@ -95,10 +95,10 @@ namespace WaterAndTarPools.Signs
 			}
 
 			// 1: no pool near, 2: the pool has a named sign already, 0: buildable.
-			int _reaching = _lastDist < 0 ? StatusInvalid : (_taken != null ? 2 : StatusValid);
-			// _reaching reuses StatusInvalid (1) as the no-pool code. Example: _lastDist −1 gives
+			int verdict = _lastDist < 0 ? StatusInvalid : (_taken != null ? 2 : StatusValid);
+			// verdict reuses StatusInvalid (1) as the no-pool code. Example: _lastDist −1 gives
 			// 1; a pool 2.3 m away with a named sign gives 2; a pool without one gives 0.
-			if (_reaching == StatusValid) { _blocked = 0; if (RuleLog.IsOn()) ModLog.Verbose($"PoolSignPlacement.Check: returns 0 (line 52) - inputs (p={p})"); return 0; }
+			if (verdict == StatusValid) { _blocked = 0; if (RuleLog.IsOn()) ModLog.Verbose($"PoolSignPlacement.Check: returns 0 (line 52) - inputs (p={p})"); return 0; }
 
 			// The field holds an enum, so the int is converted to that enum type before it is
 			// stored.
@@ -106,8 +106,8 @@ namespace WaterAndTarPools.Signs
 			// Turns the ghost red.
 			if (MGhostValid != null) MGhostValid.Invoke(p, new object[] { false });
 			// Remembered for Tell, which runs separately and must know which message fits.
-			_blocked = _reaching;
-			int _r = _reaching; if (RuleLog.IsOn()) ModLog.Verbose($"PoolSignPlacement.Check: returns {_r} (line 56)"); return _r;
+			_blocked = verdict;
+			int _r = verdict; if (RuleLog.IsOn()) ModLog.Verbose($"PoolSignPlacement.Check: returns {_r} (line 56)"); return _r;
 		}
 
 		/// <summary>

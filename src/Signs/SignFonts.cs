@@ -145,11 +145,11 @@ namespace WaterAndTarPools.Signs
             }
             // Runs after the font is assigned, so the material it reads and recolours belongs to
             // the chosen font.
-            string nt = NeutralFace(text);
+            string face = NeutralFace(text);
             string z = "font " + (f != null ? f.name : ("default" + (string.IsNullOrEmpty(style.Font)
                 ? "" : " ('" + style.Font + "' not loaded)")))
                 + ", size " + (style.Size <= 0f ? "auto" : style.Size.ToString("0.0"))
-                + ", " + nt;
+                + ", " + face;
             return z;
         }
 

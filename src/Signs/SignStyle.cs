@@ -11,8 +11,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using UnityEngine;
-using CU = System.Globalization.CharUnicodeInfo;
-using UC = System.Globalization.UnicodeCategory;
 using WaterAndTarPools.Core;
 
 namespace WaterAndTarPools.Signs
@@ -300,7 +298,7 @@ namespace WaterAndTarPools.Signs
             // selector, and U+2600 as an OtherSymbol. The arrow U+2192 is a MathSymbol and does
             // not qualify, and plain letters lie below U+2190.
             return cp >= 0x1F000 || letter.IndexOf('\ufe0f') >= 0
-                || (cp >= 0x2190 && CU.GetUnicodeCategory(letter, 0) == UC.OtherSymbol);
+                || (cp >= 0x2190 && CharUnicodeInfo.GetUnicodeCategory(letter, 0) == UnicodeCategory.OtherSymbol);
         }
 
         // The name as TMP rich text for the sign: alignment, spacing and style tags, the
