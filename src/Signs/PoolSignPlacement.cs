@@ -43,7 +43,7 @@ namespace WaterAndTarPools.Signs
 
 		/// <summary>What the current refusal is about: 0 none, 1 no pool, 2 a taken pool.</summary>
 		private static int _blocked;
-		/// <summary>The ghost spot measured last; the pool search runs again only when the ghost has moved.</summary>
+		/// <summary>The ghost spot measured last; the pool search runs again when the ghost has moved, or while the pool near it has no sign.</summary>
 		private static Vector3 _lastAt = new Vector3(float.MaxValue, 0, 0);
 		/// <summary>
 		/// Distance from the last search, -1 before any. Afterwards a negative value means no pool
