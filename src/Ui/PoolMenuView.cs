@@ -96,9 +96,9 @@ namespace WaterAndTarPools.Ui
             if (_host.IsAdmin)
             {
                 // The leading "" lets the admin choose no world style, shown as the not-set text.
-                List<string> list = new List<string> { "" };
-                list.AddRange(_host.Styles);
-                _content.Add(UiControls.Row(_host.T("dtp_ui_world_style_all"), UiControls.Dropdown(list, _host.WorldStyle, StyleName, delegate(string s)
+                List<string> options = new List<string> { "" };
+                options.AddRange(_host.Styles);
+                _content.Add(UiControls.Row(_host.T("dtp_ui_world_style_all"), UiControls.Dropdown(options, _host.WorldStyle, StyleName, delegate(string s)
                 {
                     _host.SetWorldStyle(s);
                 })));
@@ -115,11 +115,11 @@ namespace WaterAndTarPools.Ui
         private void BuildList()
         {
             _content.Add(UiControls.Heading(_host.T("dtp_ui_pools")));
-            VisualElement visualElement = UiControls.Line(
+            VisualElement countLine = UiControls.Line(
                 UiKit.Label(_host.T("dtp_ui_pools_count", _host.Pools.Count.ToString()), 22f, UiKit.Text, false),
                 UiControls.Button(_host.T("dtp_ui_refresh"), _host.Refresh, false));
-            visualElement.style.justifyContent = Justify.SpaceBetween;
-            _content.Add(visualElement);
+            countLine.style.justifyContent = Justify.SpaceBetween;
+            _content.Add(countLine);
             _content.Add(UiControls.Note(_host.T("dtp_ui_pools_note")));
             // While waiting, an empty list shows loading text instead of the empty-list note.
             if (_host.Waiting && _host.Pools.Count == 0)
@@ -140,26 +140,25 @@ namespace WaterAndTarPools.Ui
 
         private VisualElement Card(PoolMenuEntry p)
         {
-            VisualElement visualElement = new VisualElement();
-            visualElement.style.flexShrink = 0f;
-            visualElement.style.backgroundColor = UiKit.PanelLight;
-            UiKit.Borders(visualElement, 1f, UiKit.Border);
-            UiKit.Radius(visualElement, 6f);
-            UiKit.Pad(visualElement, 10f, 14f);
-            visualElement.style.marginTop = 8f;
+            VisualElement card = new VisualElement();
+            card.style.flexShrink = 0f;
+            card.style.backgroundColor = UiKit.PanelLight;
+            UiKit.Borders(card, 1f, UiKit.Border);
+            UiKit.Radius(card, 6f);
+            UiKit.Pad(card, 10f, 14f);
+            card.style.marginTop = 8f;
             // The card title uses the pool's stored style, not the viewer's own one.
-            string content = Signs.SignStyle.Parse(p.Style, null).RenderForUi(p.Name);
-            Label element = new Label(content);
-            element.enableRichText = true;
-            element.style.fontSize = 28f;
-            element.style.flexShrink = 0f;
-            element.style.whiteSpace = WhiteSpace.Normal;
-            visualElement.Add(element);
+            Label title = new Label(Signs.SignStyle.Parse(p.Style, null).RenderForUi(p.Name));
+            title.enableRichText = true;
+            title.style.fontSize = 28f;
+            title.style.flexShrink = 0f;
+            title.style.whiteSpace = WhiteSpace.Normal;
+            card.Add(title);
             // The position is shown as x, z, then y, so the height comes last.
-            visualElement.Add(Info(_host.T("dtp_ui_pool_pos", p.Pos.x.ToString("0"), p.Pos.z.ToString("0"), p.Pos.y.ToString("0"))));
+            card.Add(Info(_host.T("dtp_ui_pool_pos", p.Pos.x.ToString("0"), p.Pos.z.ToString("0"), p.Pos.y.ToString("0"))));
             // A negative distance means no portal; a portal with an empty name shows the unnamed
             // text.
-            visualElement.Add(Info(p.PortalDistance < 0f ? _host.T("dtp_ui_pool_noportal") : _host.T("dtp_ui_pool_portal", (p.Portal.Length > 0) ? p.Portal : _host.T("dtp_ui_pool_portal_unnamed"), p.PortalDistance.ToString("0"))));
+            card.Add(Info(p.PortalDistance < 0f ? _host.T("dtp_ui_pool_noportal") : _host.T("dtp_ui_pool_portal", (p.Portal.Length > 0) ? p.Portal : _host.T("dtp_ui_pool_portal_unnamed"), p.PortalDistance.ToString("0"))));
             List<string> options = new List<string> { "" };
             options.AddRange(_host.Styles);
             string overrideLabel = _host.T("dtp_ui_style_default", StyleName(_host.DefaultStyle));
@@ -178,9 +177,9 @@ namespace WaterAndTarPools.Ui
                 button.SetEnabled(false);
                 button.style.opacity = 0.5f;
             }
-            visualElement.Add(UiControls.Row(_host.T("dtp_ui_my_style"), button));
+            card.Add(UiControls.Row(_host.T("dtp_ui_my_style"), button));
             UiLog.Verbose("PoolMenuView: card '" + p.Name + "' (" + (p.Tar ? "tar, style drop-down disabled" : "water, my style '" + p.MyStyle + "'") + ")");
-            return visualElement;
+            return card;
         }
 
         private static Label Info(string text)

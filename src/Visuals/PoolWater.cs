@@ -292,11 +292,11 @@ namespace WaterAndTarPools.Visuals
         {
             if (RuleLog.IsOn()) { ModLog.Every("PoolWater.Configure", 2.0, $"PoolWater.Configure(m={m})"); }
             // Every depth channel gets the same level.
-            var levels = Mathf.Clamp01(ModSettings.VisualsEnable.Value ? ModSettings.WaterDepthLook.Value : (float)ModSettings.WaterDepthLook.DefaultValue);
+            var level = Mathf.Clamp01(ModSettings.VisualsEnable.Value ? ModSettings.WaterDepthLook.Value : (float)ModSettings.WaterDepthLook.DefaultValue);
             // With visuals off, the setting's default replaces its value. The level is clamped to
             // 0..1 (for example 1.4 becomes 1) and the same level fills all four entries of the
             // array.
-            m.SetFloatArray("_depth", new[] { levels, levels, levels, levels });
+            m.SetFloatArray("_depth", new[] { level, level, level, level });
             m.SetFloat("_UseGlobalWind", 0f);  // a pool does not follow the global wind
         }
 

@@ -138,12 +138,10 @@ namespace WaterAndTarPools.Visuals
 		private static LiquidVolume WaterPoolAt(Vector3 p)
 		{
 			if (RuleLog.IsOn()) ModLog.Verbose($"WaterTint.WaterPoolAt(p={p})");
-			LiquidVolume liquidVolume;
-			float num;
-			float num2;
+			LiquidVolume volume;
 			// An end counts only if sampling finds water there and that water is a pump pool. Any
 			// other liquid or pool gives null, so that end does not vote.
-			LiquidVolume o = DrainTarPit.Drain.TarPits.TrySample(p, out liquidVolume, out num, out num2, LiquidType.Water) && DrainTarPit.Drain.TarPits.IsPumpPool(liquidVolume) ? liquidVolume : null;
+			LiquidVolume o = DrainTarPit.Drain.TarPits.TrySample(p, out volume, out _, out _, LiquidType.Water) && DrainTarPit.Drain.TarPits.IsPumpPool(volume) ? volume : null;
 			if (RuleLog.IsOn()) ModLog.Verbose($"WaterTint.WaterPoolAt: returns {o} (line 82)");
 			return o;
 		}
@@ -157,27 +155,27 @@ namespace WaterAndTarPools.Visuals
 			if (RuleLog.IsOn()) ModLog.Every("WaterTint.Derive", 2.0, $"WaterTint.Derive(style={style})");
 			// When the material lacks these properties, the fixed absorption and scatter colours
 			// given here are used instead.
-			Color color = style.HasProperty("_Absorption")
+			Color absorption = style.HasProperty("_Absorption")
 				? style.GetColor("_Absorption") : new Color(0.30f, 0.10f, 0.05f);
-			Color color2 = style.HasProperty("_ScatterColor")
+			Color scatter = style.HasProperty("_ScatterColor")
 				? style.GetColor("_ScatterColor") : new Color(0.05f, 0.30f, 0.33f);
-			Color value = new Color(
-				Mathf.Exp(-color.r * 4f),
-				Mathf.Exp(-color.g * 4f),
-				Mathf.Exp(-color.b * 4f));
-			Color color3 = value * 0.6f + color2 * 0.6f;
+			Color through = new Color(
+				Mathf.Exp(-absorption.r * 4f),
+				Mathf.Exp(-absorption.g * 4f),
+				Mathf.Exp(-absorption.b * 4f));
+			Color mix = through * 0.6f + scatter * 0.6f;
 			// The floor prevents a division by zero, so an all-black mix stays black.
-			float num = Mathf.Max(color3.maxColorComponent, 0.001f);
+			float brightest = Mathf.Max(mix.maxColorComponent, 0.001f);
 			// With both fallback colours, the through-colour is about (0.30, 0.67, 0.82). The
 			// 0.6-weighted sum is about (0.21, 0.58, 0.69), and scaling by 0.6/0.69 gives roughly
 			// (0.18, 0.51, 0.60).
-			body = color3 * (0.6f / num);
+			body = mix * (0.6f / brightest);
 			body.a = 1f;
 			glow = style.HasProperty("_Emission")
 				? style.GetColor("_Emission") * 2f : Color.black;
 			// Alpha is reset after the doubling, which also doubled the emission's alpha.
 			glow.a = 1f;
-			Note(((UnityEngine.Object)style).name, body, glow, "absorption " + color + ", scatter " + color2 + ", through 1 m " + value);
+			Note(style.name, body, glow, "absorption " + absorption + ", scatter " + scatter + ", through 1 m " + through);
 		}
 
 		private static string _lastKey = "";
