@@ -61,7 +61,7 @@ namespace WaterAndTarPools.Bootstrap {
 
 		/// <summary>Stop every feature and remove the Hub page.</summary>
 		internal bool Uninstall() {
-		if (RuleLog.IsOn()) { ModLog.Verbose($"ModInstaller.Uninstall: this is the current installer: {(object)Current == this}"); }
+		if (RuleLog.IsOn()) { ModLog.Verbose($"ModInstaller.Uninstall: this is the current installer: {Current == this}"); }
 			var stopped = Features.StopAll();
 			bool page = HubTabs.UnregisterModPage();
 			// Checked so that an older installer being removed cannot clear a newer one.

@@ -34,8 +34,7 @@ internal static class PoolRunTests
     /// <summary>ptest watch - observe a pre-existing water pool.</summary>
     internal static IEnumerator Watch(float seconds)
     {
-        var rule = RuleLog.IsOn();
-        if (rule) ModLog.Verbose($"PoolRunTests.Watch(seconds={seconds})");
+        if (RuleLog.IsOn()) ModLog.Verbose($"PoolRunTests.Watch(seconds={seconds})");
         var p = Player.m_localPlayer.transform.position;
         var v = PoolTestOut.NearestPool(p);
         if (v == null) { PoolTestOut.Say("ptest watch: no water pool is loaded."); yield break; }
@@ -69,8 +68,7 @@ internal static class PoolRunTests
     /// <summary>ptest pour - pour into a pool with the fixed deposit path, observing the same one the whole time.</summary>
     internal static IEnumerator Pour(int strokes, float interval)
     {
-        var rule = RuleLog.IsOn();
-        if (rule) ModLog.Verbose($"PoolRunTests.Pour(strokes={strokes}, interval={interval})");
+        if (RuleLog.IsOn()) ModLog.Verbose($"PoolRunTests.Pour(strokes={strokes}, interval={interval})");
         if (!PoolTestOut.Crosshair(out var land)) { PoolTestOut.Say("ptest pour: the crosshair points at nothing within 80 m."); yield break; }
         _ = Player.m_localPlayer.transform.position;
         var vol = DrainTarPitSettings.VolumePerStroke.Value;

@@ -234,8 +234,7 @@ namespace WaterAndTarPools.Debug
             // Diagonal steps only add paths, so Spill8 is at most Spill4, apart from bisection
             // error. Only the 8-neighbour pass is reported.
             s.Spill4 = pos.y + SpillLevel(deepest, width, stride, false, out int p4);
-            s.Spill8 = pos.y + SpillLevel(deepest, width, stride, true,  out int p8);
-            int pass = p8;
+            s.Spill8 = pos.y + SpillLevel(deepest, width, stride, true,  out int pass);
             // A grid index maps to world x and z around pos, with index width/2 at the centre. For
             // example, width 4, scale 0.5 and i 3 give pos.x + 0.5.
             s.Pass = pass < 0 ? "-" :

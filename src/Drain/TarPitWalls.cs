@@ -230,8 +230,7 @@ namespace WaterAndTarPools.Drain
                         for (int i = 0; i < count; i++)
                         {
                             int cell = zp.ReadInt();
-                            float d = zp.ReadSingle();
-                            memo.Cells[cell] = d;
+                            memo.Cells[cell] = zp.ReadSingle();
                         }
                     }
                     ModLog.Verbose("Pit " + v.name + ": " + memo.Cells.Count

@@ -80,8 +80,7 @@ namespace WaterAndTarPools.Drain {
 			}
 			// The world point is converted to this pool's grid coordinates and then bounds-checked
 			// by TarPits.InGrid.
-			var g = TarPits.ToGrid(v, p);
-			bool r = TarPits.InGrid(v, g);
+			bool r = TarPits.InGrid(v, TarPits.ToGrid(v, p));
 		if (RuleLog.IsOn()) { ModLog.Verbose($"TarPoolDiagnostics.GridCoversPoint: returns {r} (line 63)"); }
 			return r;
 		}

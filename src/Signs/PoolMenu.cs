@@ -232,8 +232,7 @@ namespace WaterAndTarPools.Signs
             yield return new WaitForSecondsRealtime(0.6f);
             // Adds the page again with the same arguments as Register and refreshes the returned
             // tab, if any.
-            KyTab tab = KyHub.AddPage("com.velvemex.WaterAndTarPools", TabId, Loc.T("wtp_ui_pools_title"), Build, 0, 2);
-            tab?.Refresh();
+            KyHub.AddPage("com.velvemex.WaterAndTarPools", TabId, Loc.T("wtp_ui_pools_title"), Build, 0, 2)?.Refresh();
             ModLog.Verbose("PoolMenu: redrawn after the world style change (now '" + WorldStyle + "')");
         }
 

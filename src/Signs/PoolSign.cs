@@ -257,10 +257,9 @@ namespace WaterAndTarPools.Signs {
             // 0.36, 1), and alpha is never scaled.
             float f = ModSettings.SignBoardBrightness != null ? ModSettings.SignBoardBrightness.Value : 1f;
             foreach (BoardMat b in _board) {
-                // The loop variable of a struct is read-only, so a copy is taken; Mat is a
-                // reference, so setting its colour still reaches the real material.
-                BoardMat b2 = b;
-                b2.Mat.color = new Color(b2.Orig.r * f, b2.Orig.g * f, b2.Orig.b * f, b2.Orig.a);
+                // Mat is a reference, so setting its colour through the read-only loop variable
+                // still reaches the real material.
+                b.Mat.color = new Color(b.Orig.r * f, b.Orig.g * f, b.Orig.b * f, b.Orig.a);
             }
             ModLog.Verbose("PoolSign: board x" + f.ToString("0.00") + " (" + _board.Count + " material(s)), text x" + (ModSettings.SignTextBrightness != null ? ModSettings.SignTextBrightness.Value.ToString("0.00") : "1"));
         }
@@ -377,9 +376,8 @@ namespace WaterAndTarPools.Signs {
             // Null and empty input both become "", which Save stores as an unnamed board.
             if (string.IsNullOrEmpty(name)) { if (RuleLog.IsOn()) ModLog.Every("BoardMat.Clean:207", 2, "BoardMat.Clean: returns \"\" (line 207) - inputs (name=" + name + ")"); return ""; }
             StringBuilder kept = new StringBuilder();
-            string src = name;
-            for (int i = 0; i < src.Length; i++) {
-                char c = src[i];
+            for (int i = 0; i < name.Length; i++) {
+                char c = name[i];
                 // Control characters such as tabs and line breaks are dropped before trimming, so
                 // "\tAb c \n" ends up as "Ab c".
                 if (!char.IsControl(c)) kept.Append(c);

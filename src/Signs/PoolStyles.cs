@@ -141,7 +141,7 @@ namespace WaterAndTarPools.Signs
 			if (RuleLog.IsOn()) ModLog.Every("PoolStyles.MineFor", 2d, $"PoolStyles.MineFor(signId={signId})");
 			Load();
 			// A null signId returns null without a lookup, since Dictionary keys cannot be null.
-			DrainTarPit.WaterStyleOption w; DrainTarPit.WaterStyleOption? _r = signId != null && Mine.TryGetValue(signId, out w) ? (DrainTarPit.WaterStyleOption?)w : (DrainTarPit.WaterStyleOption?)null; if (RuleLog.IsOn()) ModLog.Every("PoolStyles.MineFor:100", 2d, $"PoolStyles.MineFor: returns {_r} (line 100)");return _r;
+			DrainTarPit.WaterStyleOption w; DrainTarPit.WaterStyleOption? _r = signId != null && Mine.TryGetValue(signId, out w) ? (DrainTarPit.WaterStyleOption?)w : null; if (RuleLog.IsOn()) ModLog.Every("PoolStyles.MineFor:100", 2d, $"PoolStyles.MineFor: returns {_r} (line 100)");return _r;
 		}
 
 		/// <summary>Sets (or with null restores) a pool's own style and saves it. Returns how many the file now has.</summary>
@@ -180,8 +180,8 @@ namespace WaterAndTarPools.Signs
 			if (RuleLog.IsOn()) ModLog.Every("PoolStyles.For", 2d, $"PoolStyles.For(v={v})");
 			PoolSign sign = SignFor(v);
 			// No named sign and no personal entry both fall to Default.
-			DrainTarPit.WaterStyleOption? m = sign != null ? MineFor(sign.Id) : (DrainTarPit.WaterStyleOption?)null; DrainTarPit.WaterStyleOption? _r = m != null ? m.Value : Default;
-			if (RuleLog.IsOn()) ModLog.Every("PoolStyles.For:130", 2d, $"PoolStyles.For: returns {_r} (line 130)");return (DrainTarPit.WaterStyleOption)_r; }
+			DrainTarPit.WaterStyleOption? m = sign != null ? MineFor(sign.Id) : null; DrainTarPit.WaterStyleOption _r = m != null ? m.Value : Default;
+			if (RuleLog.IsOn()) ModLog.Every("PoolStyles.For:130", 2d, $"PoolStyles.For: returns {_r} (line 130)");return _r; }
 
 		private static PoolSign SignFor(LiquidVolume v)
 		{

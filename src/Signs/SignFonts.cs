@@ -146,11 +146,10 @@ namespace WaterAndTarPools.Signs
             // Runs after the font is assigned, so the material it reads and recolours belongs to
             // the chosen font.
             string face = NeutralFace(text);
-            string z = "font " + (f != null ? f.name : ("default" + (string.IsNullOrEmpty(style.Font)
+            return "font " + (f != null ? f.name : ("default" + (string.IsNullOrEmpty(style.Font)
                 ? "" : " ('" + style.Font + "' not loaded)")))
                 + ", size " + (style.Size <= 0f ? "auto" : style.Size.ToString("0.0"))
                 + ", " + face;
-            return z;
         }
 
         // The font material's face colour and the label's own colour multiply the letter

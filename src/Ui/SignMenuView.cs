@@ -131,8 +131,7 @@ namespace WaterAndTarPools.Ui
                 row.style.flexShrink = 0f;
                 foreach (string em in Emoji)
                 {
-                    string e = em;
-                    row.Add(UiControls.Button(e, () => AddEmoji(e)));
+                    row.Add(UiControls.Button(em, () => AddEmoji(em)));
                 }
                 // Emoji as a Row, so the row of them is as tall as what is on it.
                 _content.Add(UiControls.Row(_host.T("wtp_ui_emoji"), row));
