@@ -53,7 +53,7 @@ internal static class PoolRunTests
         {
             var s = PoolObserver.Sample(o);
             if (first == null && s.Valid) first = s;
-            yield return new WaitForSeconds(0.25f);
+            yield return new WaitForSeconds(PoolTests.SampleSeconds);
         }
         if (v == null) yield break;
         var last = o.Last;
@@ -132,13 +132,13 @@ internal static class PoolRunTests
                 }
                 o.Poured += vol; done++; next = Time.time + interval;
             }
-            yield return new WaitForSeconds(0.25f);
+            yield return new WaitForSeconds(PoolTests.SampleSeconds);
         }
         // Retention is measured here, at the end of pouring. The last sample of the hold then
         // gives the settled total and level.
         var endPour = PoolObserver.Sample(o);
         var tPourEnd = Time.time;
-        while (Time.time < tPourEnd + PoolHoldAfterPour && !PoolTests.Cancel) { PoolObserver.Sample(o); yield return new WaitForSeconds(0.25f); }
+        while (Time.time < tPourEnd + PoolHoldAfterPour && !PoolTests.Cancel) { PoolObserver.Sample(o); yield return new WaitForSeconds(PoolTests.SampleSeconds); }
         var last = o.Last;
         // Region counts cells; it is multiplied by m_scale squared for the area shown in m2, e.g.
         // 40 cells at m_scale 0.5 gives 10.

@@ -168,13 +168,13 @@ namespace WaterAndTarPools.Debug
                     // the strokes this loop made.
                     if (Time.time >= next) { TarPitDeposit.DepositLocal(v, centre, vol, 0); r.Poured += vol; done++; next = Time.time + 0.5f; }
                     PoolObserver.Sample(r);
-                    yield return new WaitForSeconds(0.25f);
+                    yield return new WaitForSeconds(PoolTests.SampleSeconds);
                 }
                 PoolSnapshot.Snap endPour = PoolObserver.Sample(r);   // right after the last stroke, before the settle ran to its end
                 float tEnd = Time.time;
                 // The settle lasts ShapeHold (15 s) from the end of the pour, or until cancel;
                 // r.Last then holds the settled snapshot.
-                while (Time.time < tEnd + ShapeHold && !PoolTests.Cancel) { PoolObserver.Sample(r); yield return new WaitForSeconds(0.25f); }
+                while (Time.time < tEnd + ShapeHold && !PoolTests.Cancel) { PoolObserver.Sample(r); yield return new WaitForSeconds(PoolTests.SampleSeconds); }
                 PoolSnapshot.Snap settled = r.Last;
                 // Last can be null or invalid if no sample succeeded; a comparison against such a
                 // snapshot would mean nothing.

@@ -155,7 +155,7 @@ namespace WaterAndTarPools.Debug
             for (int k = 0; k < len; k++)
             {
                 float dep = _d[k];
-                if (dep <= 0.001f) continue;
+                if (dep <= PoolDebug.Wet) continue;
                 // The grid is row-major, k = j * stride + i. With stride 5, k 12 gives i 2 and j
                 // 2, which is the centre when width is 4.
                 int i = k % stride, j = k / stride;

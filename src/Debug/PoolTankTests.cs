@@ -312,13 +312,13 @@ namespace WaterAndTarPools.Debug
                     obs.Expected = p0.y + t.Floor + obs.Poured / areaIn; // the evenly-spread prediction
                 }
                 PoolObserver.Sample(obs);
-                yield return new WaitForSeconds(0.25f);
+                yield return new WaitForSeconds(PoolTests.SampleSeconds);
             }
             // After the pouring the observer keeps sampling for HoldAfterPour.
             PoolSnapshot.Snap endPour = PoolObserver.Sample(obs);
             // The hold is timed from the snapshot taken right after the last stroke.
             float tEnd = Time.time;
-            while (Time.time < tEnd + HoldAfterPour && !PoolTests.Cancel) { PoolObserver.Sample(obs); yield return new WaitForSeconds(0.25f); }
+            while (Time.time < tEnd + HoldAfterPour && !PoolTests.Cancel) { PoolObserver.Sample(obs); yield return new WaitForSeconds(PoolTests.SampleSeconds); }
             // Last is the observer's most recent sample, the end of the hold.
             PoolSnapshot.Snap last = obs.Last;
             if (!endPour.Valid || last == null || !last.Valid)

@@ -26,7 +26,7 @@ namespace WaterAndTarPools.Drain
         /// <summary>
         /// A point deeper than this is wet; TarPitStats counts wet points the same way.
         /// </summary>
-        private const float Wet = 0.001f;
+        internal const float Wet = 0.001f;
 
         /// <summary>
         /// ZDO key of the depths the game saves for a pool (a byte array).

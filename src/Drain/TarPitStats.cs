@@ -130,7 +130,7 @@ namespace WaterAndTarPools.Drain
                     float dep = d[i];
                     // Points at or below 0.001 count as dry and add nothing; a wet point shallower
                     // than the film depth also counts as thin.
-                    if (dep <= 0.001f) continue;
+                    if (dep <= PoolDebug.Wet) continue;
                     s.Wet++;
                     total += dep;
                     if (dep > s.Max) s.Max = dep;

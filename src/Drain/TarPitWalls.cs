@@ -539,7 +539,7 @@ namespace WaterAndTarPools.Drain
                 // Back in pit space, clamped to the same ±maxDepth range as the grid.
                 float raisedTo = Mathf.Clamp(wallTop - origin.y, -maxDepth, maxDepth);
                 // 2 cm of overhang is not a wall.
-                if (raisedTo <= h[c] + 0.02f)
+                if (raisedTo <= h[c] + HeightField.WallMinRise)
                 {
                     continue;
                 }

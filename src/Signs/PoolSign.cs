@@ -38,7 +38,7 @@ namespace WaterAndTarPools.Signs {
         internal const string KeyId = "DTP_signKey";
         internal const string KeyLiquid = "DTP_signLiquid";
         internal const int MaxName = 40; // letters kept on a board
-        private const float PoolReach = 5f; // how far from the board the pool is looked for
+        private const float PoolReach = PoolFinder.Reach; // how far from the board the pool is looked for
 
         // bumped when signs or pools change
         internal static int Generation;

@@ -82,7 +82,7 @@ namespace WaterAndTarPools.Signs
 				_lastAt = at;
 				float prevDist = _lastDist;
 				var prevTaken = _taken;
-				var pool = PoolFinder.Find(at, 5f, out _lastDist);
+				var pool = PoolFinder.Find(at, PoolFinder.Reach, out _lastDist);
 				_taken = pool != null ? PoolSign.SignOn(pool) : null;
 				// Logs only when a pool appears or disappears or the sign on it changes, not on
 				// every move.
@@ -91,7 +91,7 @@ namespace WaterAndTarPools.Signs
 						? " - pool " + (_lastDist <= 0 ? "under it" : _lastDist.ToString("0.0") + " m away") + (_taken != null
 							? ", it has a sign already ('" + _taken.SignName + "' at " + _taken.transform.position.ToString("0.0") + "), refused"
 							: ", can be built")
-						: " - no pool within " + 5f.ToString() + " m, refused"));
+						: " - no pool within " + PoolFinder.Reach.ToString() + " m, refused"));
 			}
 
 			// 1: no pool near, 2: the pool has a named sign already, 0: buildable.
@@ -124,8 +124,8 @@ namespace WaterAndTarPools.Signs
 				return 0;
 			}
 
-			p.Message(MessageHud.MessageType.TopLeft, _blocked == 2 ? Loc.T("wtp_sign_pool_taken") : Loc.T("wtp_sign_need_pool", 5f.ToString("0")));
-			ModLog.Verbose("PoolSignPlacement: pool sign not placed at " + _lastAt.ToString("0.0") + (_blocked == 2 ? ", the pool has a sign already" : ", no pool within " + 5f.ToString() + " m"));
+			p.Message(MessageHud.MessageType.TopLeft, _blocked == 2 ? Loc.T("wtp_sign_pool_taken") : Loc.T("wtp_sign_need_pool", PoolFinder.Reach.ToString("0")));
+			ModLog.Verbose("PoolSignPlacement: pool sign not placed at " + _lastAt.ToString("0.0") + (_blocked == 2 ? ", the pool has a sign already" : ", no pool within " + PoolFinder.Reach.ToString() + " m"));
 			return 1;
 		}
 

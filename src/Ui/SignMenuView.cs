@@ -153,7 +153,7 @@ namespace WaterAndTarPools.Ui
             _content.Add(UiControls.Row(_host.T("wtp_ui_size"), UiControls.Line(
                 UiControls.Toggle(_host.T("wtp_ui_auto"), _style.Size <= 0f,
                     on => { _style.Size = on ? 0f : 4f; Changed("auto size " + on); }),
-                Grow(UiControls.Slider(0.5f, 12f,
+                Grow(UiControls.Slider(SignStyle.MinSize, SignStyle.MaxSize,
                     _style.Size <= 0f ? 4f : _style.Size, "0.0",
                     v => { _style.Size = v; Changed("size"); })))));
             _content.Add(UiControls.Row(_host.T("wtp_ui_style"), UiControls.Line(
