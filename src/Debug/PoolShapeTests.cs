@@ -20,7 +20,7 @@ using KydlCore.Common;
 
 namespace WaterAndTarPools.Debug
 {
-    /// <summary>Pool-shape controls (step 14): shapes for water with the rim switch off and on, tar parity, the
+    /// <summary>Pool-shape controls: shapes for water with the rim switch off and on, tar parity, the
     /// rim-switch-off decision, and the wall-correction controls.</summary>
     internal static class PoolShapeTests
     {
