@@ -106,6 +106,16 @@ namespace WaterAndTarPools.Tests
             }
         }
 
+        // The stand-in world's personal styles file, written with the given lines.
+        private static string StylesFile(Game g, params string[] lines)
+        {
+            var dir = Path.Combine(g.ConfigDir, "WaterAndTarPools.PoolStyles");
+            var file = Path.Combine(dir, "StandIn_" + ZNet.World.m_uid + ".txt");
+            Directory.CreateDirectory(dir);
+            File.WriteAllLines(file, lines);
+            return file;
+        }
+
         [Fact]
         public void MyStyle_IsWrittenPerWorldAndReadBack()
         {
@@ -113,10 +123,7 @@ namespace WaterAndTarPools.Tests
             {
                 // A file left from an earlier visit: Beta's choice, a line without '=' and an
                 // unknown style (both skipped).
-                var dir = Path.Combine(g.ConfigDir, "WaterAndTarPools.PoolStyles");
-                var file = Path.Combine(dir, "StandIn_" + ZNet.World.m_uid + ".txt");
-                Directory.CreateDirectory(dir);
-                File.WriteAllLines(file, new[] { "p-12.0_40.0_4.0=Tropical", "junk", "p0.0_0.0_0.0=Purple" });
+                var file = StylesFile(g, "p-12.0_40.0_4.0=Tropical", "junk", "p0.0_0.0_0.0=Purple");
 
                 TwoNamedPools(g);
                 var page = g.Run("hub pools");
@@ -143,10 +150,7 @@ namespace WaterAndTarPools.Tests
         {
             using (var g = new Game())
             {
-                var dir = Path.Combine(g.ConfigDir, "WaterAndTarPools.PoolStyles");
-                var file = Path.Combine(dir, "StandIn_" + ZNet.World.m_uid + ".txt");
-                Directory.CreateDirectory(dir);
-                File.WriteAllLines(file, new[] { "p-12.0_40.0_4.0=Tropical" });
+                var file = StylesFile(g, "p-12.0_40.0_4.0=Tropical");
                 using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                 {
                     TwoNamedPools(g);
