@@ -2,8 +2,8 @@
  * Check inspects the local player's placement ghost. When the ghost holds a PoolSign and the game
  * already rates it valid, Check searches for a pool within 5 m and overrides the verdict through
  * reflected Player members. The search result is cached in _lastAt, _lastDist and _taken and
- * redone when the ghost moves or while the pool near it has no sign. _blocked carries the refusal kind from Check to Tell, so Tell
- * speaks only after a Check that refused.
+ * redone when the ghost moves or while the pool near it has no sign. _blocked carries the refusal
+ * kind from Check to Tell, so Tell speaks only after a Check that refused.
  */
 using System;
 using System.Reflection;
