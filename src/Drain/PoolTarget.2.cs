@@ -17,7 +17,7 @@ namespace WaterAndTarPools.Drain
 
         // All our pits of this liquid type containing a point, the closest wins. Pump pools
         // are taken wherever their grid reaches; other pits only where vanilla's own rules
-        // would take the pour (the 16 m sphere and tar within 1.5 m). Tar goes to pump pools only.
+        // would take the pour (the 16 m sphere and tar within 1.5 m). Water goes to pump pools only.
         internal static LiquidVolume Find(Vector3 p, DrainTarPit.Drain.PumpLiquid liquid)
         {
             // This stays null when no pit matches, and null is returned.
@@ -33,7 +33,7 @@ namespace WaterAndTarPools.Drain
                 Vector2 gp = DrainTarPit.Drain.TarPits.ToGrid(v, p);
                 if (!DrainTarPit.Drain.TarPits.InGrid(v, gp) || !DrainTarPit.Drain.TarPits.Contains(v, p, 1.5f)) continue;
                 bool pump = DrainTarPit.Drain.TarPits.IsPumpPool(v);
-                if (liquid == DrainTarPit.Drain.PumpLiquid.Tar && !pump) continue;
+                if (liquid == DrainTarPit.Drain.PumpLiquid.Water && !pump) continue;
                 if (!pump && !VanillaTakes(v, p)) continue;
                 // The 3D distance to the pit's centre decides. On an exact tie the first pit
                 // enumerated stays, since the test is strict.

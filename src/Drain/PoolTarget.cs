@@ -16,10 +16,10 @@ using WaterAndTarPools.Core;
 namespace WaterAndTarPools.Drain
 {
     // the pool that takes a pour at a position: the nearest pool of the
-    // matching liquid whose grid holds the position. Tar only ever goes into a
-    // pump-made pool; any other liquid may also go into a vanilla pool, when
-    // the pour lands within reach of its centre and there is liquid right
-    // around the grid point under it
+    // matching liquid whose grid holds the position. Water only ever goes into
+    // a pump-made pool; tar may also go into a vanilla pit, when the pour
+    // lands within reach of its centre and there is liquid right around the
+    // grid point under it
     internal static class PoolTarget
     {
         // how far from a vanilla pool's centre a pour may land
@@ -37,8 +37,8 @@ namespace WaterAndTarPools.Drain
                 if (v == null || TarPits.LiquidOf(v) != liquid || !TarPoolDiagnostics.HasUsableGridGeometry(v)) continue;
                 Vector2 g = TarPits.ToGrid(v, p);
                 if (!TarPits.InGrid(v, g) || !TarPits.Contains(v, p, 1.5f)) continue;
-                // tar only into a pump-made pool
-                if (liquid == PumpLiquid.Tar && !TarPits.IsPumpPool(v)) continue;
+                // water only into a pump-made pool
+                if (liquid == PumpLiquid.Water && !TarPits.IsPumpPool(v)) continue;
                 // A pump pool passes without further tests; every other pool must also pass
                 // VanillaTakes.
                 if (!TarPits.IsPumpPool(v) && !VanillaTakes(v, p)) continue;

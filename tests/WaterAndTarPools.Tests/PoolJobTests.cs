@@ -53,7 +53,7 @@ namespace WaterAndTarPools.Tests
         }
 
         [Fact]
-        public void PourIntoDugBowl_KeepsItsVolume_AndKeepsItOverAReload()
+        public void PourIntoDugBowl_KeepsItsVolume_AndKeepsItOverAReload_AndTarJoinsAVanillaPit()
         {
             using (var g = new Game())
             {
@@ -76,6 +76,15 @@ namespace WaterAndTarPools.Tests
                 StandInEngine.RunSeconds(3f);
                 Assert.Equal(2f, TarPits.TotalVolume(Assert.Single(Pools(PumpLiquid.Water))), 2);
                 Assert.Equal(2f, TarPits.TotalVolume(Assert.Single(Pools(PumpLiquid.Tar))), 2);
+
+                // Tar poured where a vanilla tar pit holds tar goes into that pit, not a new pool.
+                g.Run("dig 30 0 4 2");
+                var pit = StandInWorld.Spawn("TarLiquid", new Vector3(30f, 38f, 0f), Quaternion.identity).GetComponent<LiquidVolume>();
+                StandInEngine.RunSeconds(2f);
+                float inPit = TarPits.TotalVolume(pit);
+                said = g.Run("at 26 40 0", "aim 30 38 0", "pump tar 4", "wait 4");
+                Assert.Equal(inPit + 2f, TarPits.TotalVolume(pit), 2);
+                Assert.DoesNotContain("TarPool: new Tar pool at", said);
             }
         }
 
